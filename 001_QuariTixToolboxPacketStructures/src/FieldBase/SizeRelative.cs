@@ -1,0 +1,36 @@
+using QuariTix.Toolbox.PacketStructures.Metrics;
+
+namespace QuariTix.Toolbox.PacketStructures.FieldBase
+{
+    public sealed class SizeRelative : FieldSize
+    {
+        public override int Value { get; }
+
+        private SizeRelative()
+        {
+        }
+
+        public SizeRelative(FieldBaseClass fieldBase)
+        {
+            FieldBase = fieldBase;
+        }
+
+        public SizeRelative(StructureRef reference)
+        {
+            Reference = reference;
+        }
+
+        /// <summary>
+        /// The copy shares the original's FieldBase and Reference. Realize on the copy changes only
+        /// the copy's fields.
+        /// </summary>
+        public override FieldSize Copy()
+        {
+            return new SizeRelative
+            {
+                FieldBase = FieldBase,
+                Reference = Reference,
+            };
+        }
+    }
+}

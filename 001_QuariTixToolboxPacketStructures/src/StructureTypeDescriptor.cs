@@ -1,0 +1,19 @@
+using System;
+using QuariTix.Toolbox.PacketStructures.Metrics;
+using QuariTix.Toolbox.BaseStructures.DataTypes;
+
+namespace QuariTix.Toolbox.PacketStructures;
+
+public readonly struct StructureTypeDescriptor
+{
+    public DataType Type { get; }
+    
+    public StructureLength Length { get; }
+
+    public override string ToString()
+    {
+        // An indefinite length prints as Name[], and any other length as Name[length], for example
+        // Name[4].
+        return Length is StructureLengthIndefinite ? $"{Type.Name}[]" : $"{Type.Name}[{Length}]";
+    }
+}

@@ -1,0 +1,80 @@
+using QuariTix.Toolbox.Messenger.PacketManager.Devices;
+using QuariTix.Toolbox.DataLinks;
+using QuariTix.Toolbox.Messenger.PacketManager.Protocols;
+
+namespace QuariTix.Toolbox.Messenger.PacketManager.Communication;
+
+public class CommunicatorPhysical : Communicator, IDisposable {
+    public DataLink Link {
+        get; set;
+    }
+
+    public CommunicatorPhysical(Protocol protocol, DataLink link) : base(protocol) {
+        Link = link;
+
+        // The deserializer reads from Link and fills the shared MessageBuffer that the base worker
+        // drains.
+        protocol.InitDeserializer(Link, MessageBuffer);
+        Link.DatalinkForciblyClosed += DatalinkForciblyClosedHandle;
+    }
+
+    public override void Start() {
+        // Link.Start runs on every call, even when the base is already running.
+        Link.Start();
+        base.Start();
+    }
+
+    public override void Stop() {
+        base.Stop();
+    }
+
+    public override void SendBytes(byte[] bytes) {
+        Link.Write(bytes);
+    }
+
+    public override void UpdateDataLink(DataLink newLink) {
+        if (newLink == null) {
+            throw new InvalidOperationException("Datalink is null");
+        } else if(newLink.Config == null) {
+            throw new InvalidOperationException("DatalinkConfig is null");
+        }
+        newLink.Config.VerifyParameters();
+
+        // Fetched before Link is replaced, so a missing channel throws with the old link still in
+        // place.
+        var parent = this.RequireParentChannel();
+        this.Link = newLink;
+
+        this.Protocol.Serializer.ClearRegisteredQueues();
+        this.Protocol.InitDeserializer(this.Link, MessageBuffer);
+
+        this.ReattachParentChannel(parent);
+    }
+
+    public override void ConfigureDataLink(DataLinkConfig newConfig) {
+        this.Link.Configure(newConfig);
+    }
+
+    public override void UpdateProtocol(Protocol newProtocol) {
+        var parent = this.RequireParentChannel();
+
+        this.Protocol = newProtocol;
+        // Messages parsed under the old protocol are dropped before the new deserializer starts
+        // filling the buffer.
+        while (this.MessageBuffer.Count > 0)
+            this.MessageBuffer.TryTake(out _);
+        this.Protocol.InitDeserializer(this.Link, MessageBuffer);
+
+        this.ReattachParentChannel(parent);
+    }
+
+    private void DatalinkForciblyClosedHandle() {
+        // Close notifications are ignored while the communicator is stopped.
+        if (IsRunning)
+            this.CommunicatorForciblyClosed?.Invoke();
+    }
+
+    public void Dispose() {
+        this.Link.DatalinkForciblyClosed -= DatalinkForciblyClosedHandle;
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace BrariDor.Toolbox;
+
+public static class GenericUtils
+{
+    public static bool IsValidRange(ReadOnlyMemory<byte> memory, Range range)
+    {
+        var startOffset = range.Start.Value >= 0 ? range.Start.Value : memory.Length + range.Start.Value;
+        var endOffset = range.End.Value >= 0 ? range.End.Value: memory.Length + range.End.Value;
+        
+        // An empty range, with start equal to end, is valid. Start past end, or end past Length,
+        // is not.
+        return startOffset >= 0 && endOffset <= memory.Length && startOffset <= endOffset;
+    }
+
+    public static bool IsValidLength(int length)
+    {
+        return length >= 0;
+    }
+}

@@ -1,0 +1,90 @@
+using System.Linq;
+using System.Collections.Generic;
+
+using QuariTix.Toolbox.PacketStructures.PacketUtilities;
+using QuariTix.Toolbox.PacketStructures.PacketFieldValues;
+using QuariTix.Toolbox.PacketStructures.PacketFields;
+using QuariTix.Toolbox.PacketStructures.Fields;
+
+namespace QuariTix.Toolbox.ParserStructures.PacketParser
+{
+    /// <summary>
+    /// Base for checks attached to a parser unit. It carries no behaviour of its own.
+    /// </summary>
+    public abstract class PacketParserUnitValidator
+    {
+
+        protected PacketParserUnitValidator()
+        {
+
+        }
+    }
+
+
+    public class PacketParserUnitValidatorSync : PacketParserUnitValidator
+    {
+        public PacketStructure Structure { get; }
+        public PacketFieldValue Sync { get; }
+
+        public PacketParserUnitValidatorSync(PacketStructure structure, PacketFieldValue syncValue)
+        {
+            Sync = syncValue;
+
+            // A sync on a bit field is stored against the bit field's DataField, not the bit field
+            // itself.
+            if (structure is PacketBitField bitField)
+            {
+                Structure = bitField.DataField;
+            }
+            else
+            {
+                Structure = structure;
+            }
+        }
+    }
+
+
+    public class PacketParserUnitValidatorChecksum : PacketParserUnitValidator
+    {
+        public PacketParserUnitValidatorChecksum()
+        {
+
+        }
+    }
+
+    public class PacketParserUnitValidatorCollection : PacketParserUnitValidator
+    {
+
+        private readonly IReadOnlyCollection<PacketParserUnitValidator> _validators;
+        public PacketParserUnitValidatorCollection(IEnumerable<PacketParserUnitValidator> validators)
+        {
+            // ToArray takes a copy, so later changes to the source sequence are not seen.
+            _validators = validators.ToArray();
+        }
+
+
+        /// <summary>
+        /// Adding to an existing collection flattens it rather than nesting. A new array is built,
+        /// so old keeps its own validators.
+        /// </summary>
+        public PacketParserUnitValidatorCollection(PacketParserUnitValidator old, PacketParserUnitValidator validator)
+        {
+            if (old is PacketParserUnitValidatorCollection o)
+            {
+                _validators = o.GetValidators()
+                    .Append(validator)
+                    .ToArray();
+            }
+            else
+            {
+                _validators = new PacketParserUnitValidator[] { old, validator };
+            }
+        }
+
+
+        public IEnumerable<PacketParserUnitValidator> GetValidators()
+        {
+            return _validators;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+namespace QuariTix.Toolbox.DataIntegrity.CRC;
+
+internal static class CrcUtils
+{
+    /// <summary>
+    /// Mirrors the low bitCount bits, so 0b0011 with bitCount 4 gives 0b1100.
+    /// </summary>
+    public static ulong ReflectBitsU64(ulong word, int bitCount)
+    {
+        ulong res = 0;
+        for (int i = 0; i < bitCount; ++i)
+            if (((word >> i) & 1) == 1UL)
+                res |= (1UL << ((bitCount - 1) - i));
+        return res;
+    }
+}

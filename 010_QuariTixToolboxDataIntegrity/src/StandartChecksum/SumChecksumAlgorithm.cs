@@ -1,0 +1,31 @@
+namespace QuariTix.Toolbox.DataIntegrity.StandartChecksum;
+
+using System.Numerics;
+
+/// <summary>
+/// Represents a sum checksum algorithm.
+/// </summary>
+/// <typeparam name="T">
+/// Type of variable used for calculations. Must implement <see cref="IUnsignedNumber{TSelf}"/>.
+/// </typeparam>
+/// <param name="parameters">
+/// Specified <see cref="ChecksumParameters{T}"/> collection to initialize the <see cref="ChecksumAlgorithm{T}"/> instance.
+/// </param>
+/// <param name="name">
+/// Display name of the <see cref="ChecksumAlgorithm{T}"/> instance.
+/// </param>
+/// <seealso cref="ChecksumAlgorithm{T}"/>
+/// <seealso cref="ChecksumParameters{T}"/>
+public partial class SumChecksumAlgorithm<T>(IChecksumParameters<T> parameters, string name) : ChecksumAlgorithm<T>(parameters, name)
+    where T : IUnsignedNumber<T>, IBinaryInteger<T>, IMinMaxValue<T>, IBitwiseOperators<T, T, T>, IShiftOperators<T, int, T>
+{
+    /// <summary>
+    /// Holds the running value between Update calls. Until Initialize runs it is default(T), which
+    /// is zero, so a calculation started without Initialize ignores InitialValue.
+    /// </summary>
+    private T _crcState;
+    /// <inheritdoc cref="ChecksumAlgorithm{T}.Initialize(T)"/>
+    public override void Initialize(T seed) => _crcState = seed;
+    /// <inheritdoc cref="ChecksumAlgorithm{T}.Update(ReadOnlySpan{byte})"/>
+    public override void Update(ReadOnlySpan<byte> buffer) => _crcState = CalculateImplementation(_crcState, buffer);
+}

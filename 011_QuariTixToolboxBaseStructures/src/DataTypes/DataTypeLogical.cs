@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using System.Numerics;
+
+namespace QuariTix.Toolbox.BaseStructures.DataTypes
+{
+    public sealed class DataTypeLogical : DataType
+    {
+        #region Properties
+        public override object Default { get; }
+        public override BinarySerializer SerializerLittleEndian { get; }
+        public override BinarySerializer SerializerBigEndian { get; }
+        public override BinaryDeserializer DeserializerLittleEndian { get; }
+        public override BinaryDeserializer DeserializerBigEndian { get; }
+        #endregion
+        #region Constructors
+        /// <summary>
+        /// Constructing directly does not register the instance; only CreateLogicalDataType does.
+        /// </summary>
+        public DataTypeLogical(IEnumerable<string> names) : base(typeof(bool), names) 
+        {
+            // Booleans join no size-lookup list.
+            Default = false;
+        }
+        #endregion
+    }
+}
