@@ -24,9 +24,9 @@ public static class ChecksumAlgorithmFactory
         // string name, in that order.
         Type[] constructorParameterTypes = [parameters.GetType(), typeof(string)];
         object[] constructorParameters = [parameters, name];
-        // OfType decides which class is built. Only non-public instance constructors are searched,
-        // and finding none throws.
-        ConstructorInfo? constructorInfo = parameters.OfType.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, constructorParameterTypes, null);
+        // OfType decides which class is built. Public and non-public instance constructors are
+        // searched, and finding none throws.
+        ConstructorInfo? constructorInfo = parameters.OfType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, constructorParameterTypes, null);
         if (constructorInfo is null)
             throw new InvalidOperationException();
         IChecksumAlgorithm result;

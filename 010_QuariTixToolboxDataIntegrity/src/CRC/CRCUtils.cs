@@ -1,3 +1,5 @@
+using System.Numerics;
+
 namespace QuariTix.Toolbox.DataIntegrity.CRC;
 
 internal static class CrcUtils
@@ -11,6 +13,18 @@ internal static class CrcUtils
         for (int i = 0; i < bitCount; ++i)
             if (((word >> i) & 1) == 1UL)
                 res |= (1UL << ((bitCount - 1) - i));
+        return res;
+    }
+
+    /// <summary>
+    /// Same as <see cref="ReflectBitsU64"/> for any unsigned integer type, up to 128 bits.
+    /// </summary>
+    public static T ReflectBits<T>(T word, int bitCount) where T : IBinaryInteger<T>
+    {
+        T res = T.Zero;
+        for (int i = 0; i < bitCount; ++i)
+            if (((word >> i) & T.One) == T.One)
+                res |= T.One << ((bitCount - 1) - i);
         return res;
     }
 }

@@ -32,7 +32,7 @@ using System.Reflection;
 /// </typeparam>
 /// <seealso cref="IChecksumParameters"/>
 /// <seealso cref="IChecksumParameters{T}"/>
-public class CrcParameters<T>(int width, T poly, T initial, T xorOut, bool reflectIn, bool reflectOut) : ChecksumParameters<T>(typeof(CrcAlgorithm<T>), width, initial), IChecksumParametersCatatalog
+public class CrcParameters<T>(int width, T poly, T initial, T xorOut, bool reflectIn, bool reflectOut) : ChecksumParameters<T>(typeof(CrcAlgorithm<T>), ParameterValidityCheck(width, poly, initial, xorOut), initial), IChecksumParametersCatatalog
     where T : IUnsignedNumber<T>, IBinaryInteger<T>, IMinMaxValue<T>, IBitwiseOperators<T, T, T>, IShiftOperators<T, int, T>
 {
     /// <summary>
@@ -70,7 +70,7 @@ public class CrcParameters<T>(int width, T poly, T initial, T xorOut, bool refle
     /// <summary>
     /// Returns mask value calculated from current <see cref="ChecksumParameters{T}.Width"/>.
     /// </summary>
-    public T Mask { get; } = width == 128 ? T.MaxValue : (T.One << width) - T.One;
+    public T Mask { get; } = width >= T.Zero.GetByteCount() * 8 ? T.MaxValue : (T.One << width) - T.One;
 
     /// <summary>
     /// Returns where <see cref="ChecksumParameters{T}.Width"/> stored bit-value is stored.
@@ -83,13 +83,14 @@ public class CrcParameters<T>(int width, T poly, T initial, T xorOut, bool refle
     public int Bytes { get; } = (width + 7) >> 3;
 
     /// <summary>
-    /// Accepts widths from 3 to 128 inclusive. Polynomial, initial and xorOut values are not
-    /// checked here.
+    /// Accepts widths from 3 to 128 inclusive and returns the width. Polynomial, initial and xorOut
+    /// values are not checked here.
     /// </summary>
-    private static void ParameterValidityCheck(int width, T poly, T initial, T xorOut)
+    private static int ParameterValidityCheck(int width, T poly, T initial, T xorOut)
     {
         if (width < WidthMinimum || width > WidthMaximum)
             throw new ArgumentOutOfRangeException(nameof(width), $"Width must be between {WidthMinimum}-{WidthMaximum} bits.");
+        return width;
     }
 
     /// <summary>

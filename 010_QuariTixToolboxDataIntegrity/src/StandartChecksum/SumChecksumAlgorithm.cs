@@ -28,4 +28,15 @@ public partial class SumChecksumAlgorithm<T>(IChecksumParameters<T> parameters, 
     public override void Initialize(T seed) => _crcState = seed;
     /// <inheritdoc cref="ChecksumAlgorithm{T}.Update(ReadOnlySpan{byte})"/>
     public override void Update(ReadOnlySpan<byte> buffer) => _crcState = CalculateImplementation(_crcState, buffer);
+    /// <inheritdoc cref="ChecksumAlgorithm{T}.GetResult()"/>
+    public override T GetResult() => Parameters is SumChecksumParameters<T> p ? _crcState & p.Mask : _crcState;
+    /// <summary>
+    /// Returns <paramref name="seed"/> plus each byte of <paramref name="buffer"/>.
+    /// </summary>
+    protected virtual T CalculateImplementation(T seed, ReadOnlySpan<byte> buffer)
+    {
+        foreach (var b in buffer)
+            seed += T.CreateTruncating(b);
+        return seed;
+    }
 }

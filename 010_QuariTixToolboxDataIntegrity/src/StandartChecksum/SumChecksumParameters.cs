@@ -18,7 +18,7 @@ using System.Xml;
 /// <typeparam name="T">
 /// Unsigned integer type used for sum calculation and <see cref="IBinaryInteger{TSelf}.Zero"/> value.
 /// </typeparam>
-public class SumChecksumParameters<T>(int width, T initial) : ChecksumParameters<T>(typeof(SumChecksumAlgorithm<T>), width, initial), IChecksumParametersCatatalog
+public class SumChecksumParameters<T>(int width, T initial) : ChecksumParameters<T>(typeof(SumChecksumAlgorithm<T>), ParameterValidityCheck(width, initial), initial), IChecksumParametersCatatalog
     where T : IUnsignedNumber<T>, IBinaryInteger<T>, IMinMaxValue<T>, IBitwiseOperators<T, T, T>, IShiftOperators<T, int, T>
 {
     /// <summary>
@@ -36,7 +36,7 @@ public class SumChecksumParameters<T>(int width, T initial) : ChecksumParameters
     /// <summary>
     /// Returns mask value calculated from current <see cref="ChecksumParameters{T}.Width"/>.
     /// </summary>
-    public T Mask { get; } = width == 128 ? T.MaxValue : (T.One << width) - T.One;
+    public T Mask { get; } = width >= T.Zero.GetByteCount() * 8 ? T.MaxValue : (T.One << width) - T.One;
 
     /// <summary>
     /// Returns where <see cref="ChecksumParameters{T}.Width"/> stored bit-value is stored.
@@ -49,12 +49,13 @@ public class SumChecksumParameters<T>(int width, T initial) : ChecksumParameters
     public int Bytes { get; } = (width + 7) >> 3;
 
     /// <summary>
-    /// Accepts widths from 1 to 128 inclusive. The initial value is not checked against the width.
+    /// Accepts widths from 1 to 128 inclusive. Returns the width. The initial value is not checked against the width.
     /// </summary>
-    private static void ParameterValidityCheck(int width, T initial)
+    private static int ParameterValidityCheck(int width, T initial)
     {
         if (width < WidthMinimum || width > WidthMaximum)
             throw new ArgumentOutOfRangeException(nameof(width), $"Width must be between {WidthMinimum}-{WidthMaximum} bits.");
+        return width;
     }
 
     /// <summary>

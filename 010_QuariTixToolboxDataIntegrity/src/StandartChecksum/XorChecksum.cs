@@ -21,6 +21,17 @@ public partial class XorChecksumAlgorithm<T>(IChecksumParameters<T> parameters, 
     public override void Initialize(T seed) => _crcState = seed;
     /// <inheritdoc cref="ChecksumAlgorithm{T}.Update(ReadOnlySpan{byte})"/>
     public override void Update(ReadOnlySpan<byte> buffer) => _crcState = CalculateImplementation(_crcState, buffer);
+    /// <inheritdoc cref="ChecksumAlgorithm{T}.GetResult()"/>
+    public override T GetResult() => Parameters is XorChecksumParameters<T> p ? _crcState & p.Mask : _crcState;
+    /// <summary>
+    /// Returns <paramref name="seed"/> XOR-ed with each byte of <paramref name="buffer"/>.
+    /// </summary>
+    protected virtual T CalculateImplementation(T seed, ReadOnlySpan<byte> buffer)
+    {
+        foreach (var b in buffer)
+            seed ^= T.CreateTruncating(b);
+        return seed;
+    }
 }
 
 /// <see cref="XorChecksumAlgorithm{T}"/>

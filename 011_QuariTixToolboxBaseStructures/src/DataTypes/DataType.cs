@@ -172,14 +172,15 @@ namespace QuariTix.Toolbox.BaseStructures.DataTypes
                 .Aggregate((closest, next) => Math.Abs(next.SizeBits - sizeBits) < Math.Abs(closest.SizeBits - sizeBits) ? next : closest);
         }
         /// <summary>
-        /// Same rule as the signed lookup: 12 bits gives uint16, and above 128 it throws.
+        /// Same rule as the signed lookup: 12 bits gives uint16. Above 128 nothing qualifies and it
+        /// returns null.
         /// </summary>
-        public static DataTypeInteger GetUnsignedIntegerType(int sizeBits)
+        public static DataTypeInteger? GetUnsignedIntegerType(int sizeBits)
         {
             // Find a datatype that at least contains the specified bit size and is the closest match
             return _unsignedIntegerTypes
                 .Where(type => type.SizeBits >= sizeBits)
-                .Aggregate((closest, next) => Math.Abs(next.SizeBits - sizeBits) < Math.Abs(closest.SizeBits - sizeBits) ? next : closest);
+                .MinBy(type => type.SizeBits);
         }
         /// <summary>
         /// 33 bits gives double. Above 64 nothing qualifies, and it throws.

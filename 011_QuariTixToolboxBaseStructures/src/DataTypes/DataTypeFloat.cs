@@ -29,5 +29,13 @@ namespace QuariTix.Toolbox.BaseStructures.DataTypes
         public override IComparable MaximumValue { get; }
 
         #endregion
+        #region Constructors
+        internal DataTypeFloat(IEnumerable<string> names) : base(typeof(T), names)
+        {
+            Default = T.Zero;
+            MinimumValue = T.MinValue;
+            MaximumValue = T.MaxValue;
+        }
+        #endregion
     }
 }

@@ -36,7 +36,16 @@ namespace QuariTix.Toolbox.BaseStructures.DataTypes
 
         public override IComparable MinimumValue { get; }
         public override IComparable MaximumValue { get; }
-        #endregion 
+        #endregion
+        #region Constructors
+        internal DataTypeInteger(IEnumerable<string> names) : base(typeof(T), names)
+        {
+            Default = Zero = T.Zero;
+            One = T.One;
+            MinimumValue = T.MinValue;
+            MaximumValue = T.MaxValue;
+        }
+        #endregion
         #region Methods
         /// <summary>
         /// Both values must be boxed exactly as T, so a boxed int compared under the int64 type

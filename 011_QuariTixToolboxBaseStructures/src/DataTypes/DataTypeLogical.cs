@@ -20,6 +20,17 @@ namespace QuariTix.Toolbox.BaseStructures.DataTypes
         {
             // Booleans join no size-lookup list.
             Default = false;
+            // One byte in either byte order: 0 is false, anything else true.
+            SerializerLittleEndian = SerializerBigEndian = (bytes, value) =>
+            {
+                bytes[0] = (bool)value ? (byte)1 : (byte)0;
+                return 1;
+            };
+            DeserializerLittleEndian = DeserializerBigEndian = (ReadOnlySpan<byte> bytes, out object value) =>
+            {
+                value = bytes[0] != 0;
+                return 1;
+            };
         }
         #endregion
     }

@@ -106,6 +106,8 @@ public abstract class DataTypeNumeric : DataType
         {typeof(ulong), new BinaryDeserializerInternal[] {bytes => BinaryPrimitives.ReadUInt64LittleEndian(bytes), bytes => BinaryPrimitives.ReadUInt64BigEndian(bytes)}},
         {typeof(float), new BinaryDeserializerInternal[] {bytes => BinaryPrimitives.ReadSingleLittleEndian(bytes), bytes => BinaryPrimitives.ReadSingleBigEndian(bytes)}},
         {typeof(double), new BinaryDeserializerInternal[] {bytes => BinaryPrimitives.ReadDoubleLittleEndian(bytes), bytes => BinaryPrimitives.ReadDoubleBigEndian(bytes)}},
+        {typeof(Int128), new BinaryDeserializerInternal[] {bytes => BinaryPrimitives.ReadInt128LittleEndian(bytes), bytes => BinaryPrimitives.ReadInt128BigEndian(bytes)}},
+        {typeof(UInt128), new BinaryDeserializerInternal[] {bytes => BinaryPrimitives.ReadUInt128LittleEndian(bytes), bytes => BinaryPrimitives.ReadUInt128BigEndian(bytes)}},
     };
 
     /// <summary>
@@ -123,7 +125,9 @@ public abstract class DataTypeNumeric : DataType
             {typeof(uint), new BinarySerializerInternal[] {(bytes, value) => BinaryPrimitives.WriteUInt32LittleEndian(bytes, (uint)value), (bytes, value) => BinaryPrimitives.WriteUInt32BigEndian(bytes, (uint)value)}},
             {typeof(ulong), new BinarySerializerInternal[] {(bytes, value) => BinaryPrimitives.WriteUInt64LittleEndian(bytes, (ulong)value), (bytes, value) => BinaryPrimitives.WriteUInt64BigEndian(bytes, (ulong)value)}},
             {typeof(float), new BinarySerializerInternal[] {(bytes, value) => BinaryPrimitives.WriteSingleLittleEndian(bytes, (float)value), (bytes, value) => BinaryPrimitives.WriteSingleBigEndian(bytes, (float)value)}},
-            {typeof(double), new BinarySerializerInternal[] {(bytes, value) => BinaryPrimitives.WriteDoubleLittleEndian(bytes, (double)value), (bytes, value) => BinaryPrimitives.TryWriteDoubleBigEndian(bytes, (double)value)}}
+            {typeof(double), new BinarySerializerInternal[] {(bytes, value) => BinaryPrimitives.WriteDoubleLittleEndian(bytes, (double)value), (bytes, value) => BinaryPrimitives.TryWriteDoubleBigEndian(bytes, (double)value)}},
+            {typeof(Int128), new BinarySerializerInternal[] {(bytes, value) => BinaryPrimitives.WriteInt128LittleEndian(bytes, (Int128)value), (bytes, value) => BinaryPrimitives.WriteInt128BigEndian(bytes, (Int128)value)}},
+            {typeof(UInt128), new BinarySerializerInternal[] {(bytes, value) => BinaryPrimitives.WriteUInt128LittleEndian(bytes, (UInt128)value), (bytes, value) => BinaryPrimitives.WriteUInt128BigEndian(bytes, (UInt128)value)}}
         };
 
     /// <inheritdoc cref="DataType.SerializerLittleEndian" />

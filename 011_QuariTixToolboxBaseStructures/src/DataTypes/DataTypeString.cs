@@ -65,8 +65,7 @@ public sealed class DataTypeString : DataType
     /// compared!</param>
     internal DataTypeString(Encoding encodingLittleEndian, Encoding encodingBigEndian, IEnumerable<string> names) : base(typeof(char), names)
     {
-        // Either encoding may be null. The convenience constructor passes null for the big-endian
-        // one, which turns off big-endian support.
+        // Either encoding may be null; a null big-endian encoding turns off big-endian support.
         EncodingLittleEndian = encodingLittleEndian;
         EncodingBigEndian = encodingBigEndian;
         // Returns the number of bytes written, which varies with the encoding and the text. The
@@ -103,7 +102,7 @@ public sealed class DataTypeString : DataType
     /// <br/>
     /// IMPORTANT: Names MUST be uppercase because always the given name or the name <i>in uppercase</i> will be
     /// compared!</param>
-    internal DataTypeString(Encoding encoding, IEnumerable<string> names) : this(encoding, null, names)
+    internal DataTypeString(Encoding encoding, IEnumerable<string> names) : this(encoding, encoding, names)
     {
     }
     #endregion

@@ -7,7 +7,7 @@ namespace QuariTix.Toolbox
         public static bool IsLittleEndian(this ByteOrder byteOrder) =>
             byteOrder == ByteOrder.LittleEndian || (byteOrder == ByteOrder.Native && BitConverter.IsLittleEndian);
 
-        public static ByteOrder GetByteOrder(bool isBigEndian) =>
+        public static ByteOrder GetByteOrder(this bool isBigEndian) =>
             isBigEndian ? ByteOrder.BigEndian : ByteOrder.LittleEndian;
         /// <summary>
         /// True only when the requested order differs from the machine's, e.g. BigEndian on a

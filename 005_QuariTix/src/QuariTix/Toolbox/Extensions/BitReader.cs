@@ -1,4 +1,5 @@
 using System;
+using QuariTix.Toolbox.BaseStructures.MessengerUtilities;
 
 namespace QuariTix.Toolbox.Extensions
 {
@@ -6,7 +7,8 @@ namespace QuariTix.Toolbox.Extensions
     {
         public static int ReadBits(this Int32 number, Int32 offset, Int32 count)
         {
-            return 0;
+            // Bits offset..offset+count of the number, shifted down to bit 0.
+            return (int)BitCollection.MaskBits((uint)number, offset, new BitDef(string.Empty, count, offset).Mask);
         }
     }
 }
