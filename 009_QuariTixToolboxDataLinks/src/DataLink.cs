@@ -432,7 +432,7 @@ namespace QuariTix.Toolbox.DataLinks
         /// Tries to create instance from configuration. Because DataLink implementations are heterogeneous and
         /// currently do not implement a single constructor signature that accepts a config, the function attempts
         /// a sequence of safe fallbacks:
-        ///  1. Try invoking a constructor taking (config, null).
+        ///  1. Try invoking a constructor taking (name, config).
         ///  2. Try invoking a parameterless constructor and then calling Configure(config) on the created instance.
         /// Returns true and the created instance on success, false on failure.
         /// </summary>
@@ -443,11 +443,11 @@ namespace QuariTix.Toolbox.DataLinks
         private static bool TryCreateInstanceFromConfig<T>(DataLinkConfig config, out T instance)
             where T : DataLink
         {
-            // Preferred: attempt to construct using a (config, bufferLen) constructor
+            // Preferred: attempt to construct using a (name, config) constructor
             try
             {
-                // bufferLen defaulted to null; use default value for optional int
-                instance = (T)Activator.CreateInstance(typeof(T), config, null);
+                // The link only lives for the test, so it is named after its type.
+                instance = (T)Activator.CreateInstance(typeof(T), typeof(T).Name, config);
                 // Any constructor mismatch or constructor exception is swallowed here, and the
                 // next attempt is tried.
                 if (instance != null)
@@ -762,6 +762,11 @@ namespace QuariTix.Toolbox.DataLinks
 
             _cancelSource.Dispose();
             _readerTask.Dispose();
+
+            // The pumps end with the cancelled token; dropping them lets the next Start create
+            // live pumps for the pipes that stay registered.
+            _pumpChannels.Clear();
+            _pumpTasks.Clear();
         }
 
         /// <summary>

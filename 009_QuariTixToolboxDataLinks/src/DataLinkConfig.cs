@@ -135,6 +135,28 @@ namespace QuariTix.Toolbox.DataLinks
                 IsChanged = false;
             }
         }
+
+        /// <summary>
+        /// Stores a parameter value; a new value sets <see cref="IsChanged"/> and raises <see cref="PropertyChanged"/>.
+        /// </summary>
+        protected void Set<T>(ref T field, T value, PropertyChangedEventArgs e)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+                return;
+
+            field = value;
+            IsChanged = true;
+
+            OnPropertyChanged(e);
+        }
+
+        /// <summary>
+        /// Raises the <see cref="PropertyChanged"/> event.
+        /// </summary>
+        protected void OnPropertyChanged(PropertyChangedEventArgs e)
+        {
+            PropertyChanged?.Invoke(this, e);
+        }
     } // End of DataLinkConfig
 
     /// <summary>

@@ -1,8 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 
-using QuariTix.Toolbox.DataLinks;
 using QuariTix.Toolbox.DataLinks.ConfigurationParameters;
+
+namespace QuariTix.Toolbox.DataLinks;
 
 /// <summary>
 /// Defines a TCP data link.

@@ -12,12 +12,12 @@ namespace QuariTix.Toolbox.DataLinks
         private bool _disposed = false;
 
         public DatalinkUDP(string name)
-            : base(name)
+            : base(name, null, null)
         {
         }
 
         public DatalinkUDP(string name, string sendIp, string receiveIp, int portEth)
-            : base(name, new DataLinkConfigUdp(sendIp, receiveIp, portEth))
+            : base(name, new DataLinkConfigUdp(sendIp, receiveIp, portEth), null)
         { }
 
         public DatalinkUDP(string name, string sendIp, string receiveIp, int portEth, int bufferLen)
@@ -25,7 +25,7 @@ namespace QuariTix.Toolbox.DataLinks
         { }
 
         public DatalinkUDP(string name, DataLinkConfigUdp config)
-            : base(name, config)
+            : base(name, config, null)
         { }
 
         public DatalinkUDP(string name, DataLinkConfigUdp config, int bufferLen)
@@ -87,7 +87,8 @@ namespace QuariTix.Toolbox.DataLinks
                 // Both addresses are parsed before any socket exists, so a bad address fails
                 // without leaving a socket open.
                 SendIpAddress = IPAddress.Parse(cfg.SendIp);
-                ReceiveIpAddress = IPAddress.Parse(cfg.ReceiveIp);
+                // An empty receive IP falls back to the send IP.
+                ReceiveIpAddress = IPAddress.Parse(string.IsNullOrEmpty(cfg.ReceiveIp) ? cfg.SendIp : cfg.ReceiveIp);
             }
             catch (FormatException e)
             {

@@ -19,19 +19,19 @@ namespace QuariTix.Toolbox.DataLinks.ConfigurationParameters
       private int    receiveBufferSize;
 
       [DataLinkConfigParameter]
-      public string Ip { get => ip; set => Set(ref ip, value, PropertyArgs.Ip); }
+      public string Ip { get => ip; set => Set(ref ip, value, EventArgsCache.Ip); }
 
       [DataLinkConfigParameter]
-      public int SendPort { get => sendPort; set => Set(ref sendPort, value, PropertyArgs.SendPort); }
+      public int SendPort { get => sendPort; set => Set(ref sendPort, value, EventArgsCache.SendPort); }
 
       [DataLinkConfigParameter]
-      public int ReceivePort { get => receivePort; set => Set(ref receivePort, value, PropertyArgs.ReceivePort); }
+      public int ReceivePort { get => receivePort; set => Set(ref receivePort, value, EventArgsCache.ReceivePort); }
 
       [DataLinkConfigParameter]
-      public int SendBufferSize { get => sendBufferSize; set => Set(ref sendBufferSize, value, PropertyArgs.SendBufferSize); }
+      public int SendBufferSize { get => sendBufferSize; set => Set(ref sendBufferSize, value, EventArgsCache.SendBufferSize); }
 
       [DataLinkConfigParameter]
-      public int ReceiveBufferSize { get => receiveBufferSize; set => Set(ref receiveBufferSize, value, PropertyArgs.ReceiveBufferSize); }
+      public int ReceiveBufferSize { get => receiveBufferSize; set => Set(ref receiveBufferSize, value, EventArgsCache.ReceiveBufferSize); }
 
       /// <summary>
       /// Send and receive both use port 63630, with 4096-byte buffers.

@@ -50,19 +50,19 @@ namespace QuariTix.Toolbox.DataLinks.ConfigurationParameters
       private StopBits stopBits;
 
       [DataLinkConfigParameter]
-      public string PortName { get => portName; set => Set(ref portName, value, PropertyArgs.PortName); }
+      public string PortName { get => portName; set => Set(ref portName, value, EventArgsCache.PortName); }
 
       [DataLinkConfigParameter]
-      public int Baudrate { get => baudrate; set => Set(ref baudrate, value, PropertyArgs.Baudrate); }
+      public int Baudrate { get => baudrate; set => Set(ref baudrate, value, EventArgsCache.Baudrate); }
 
       [DataLinkConfigParameter]
-      public int DataBits { get => dataBits; set => Set(ref dataBits, value, PropertyArgs.DataBits); }
+      public int DataBits { get => dataBits; set => Set(ref dataBits, value, EventArgsCache.DataBits); }
 
       [DataLinkConfigParameter]
-      public Parity Parity { get => parity; set => Set(ref parity, value, PropertyArgs.Parity); }
+      public Parity Parity { get => parity; set => Set(ref parity, value, EventArgsCache.Parity); }
 
       [DataLinkConfigParameter]
-      public StopBits StopBits { get => stopBits; set => Set(ref stopBits, value, PropertyArgs.StopBits); }
+      public StopBits StopBits { get => stopBits; set => Set(ref stopBits, value, EventArgsCache.StopBits); }
 
       public DataLinkConfigSerial( string portName ) : this(portName, defaultBaudRate, defaultDataBits, defaultStopBits, defaultParity)
       {

@@ -1,5 +1,3 @@
-using DataLinks;
-
 namespace QuariTix.Toolbox.DataLinks.ConfigurationParameters;
 
 /// <summary>

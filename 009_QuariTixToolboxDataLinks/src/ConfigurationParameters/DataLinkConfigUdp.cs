@@ -1,6 +1,5 @@
 using System;
 using System.Net.Sockets;
-using DataLinks;
 
 namespace QuariTix.Toolbox.DataLinks.ConfigurationParameters;
 

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace DataLinks;
+namespace QuariTix.Toolbox.DataLinks;
 
 /// <summary>
 /// Each property name has one immutable args instance, shared by every configuration. Each field
