@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuariTix.Toolbox.BaseStructures;
+using MessengerUtilities = QuariTix.Toolbox.BaseStructures.MessengerUtilities;
 
 // ReSharper disable once CheckNamespace
 namespace QuariTix.Toolbox.PacketStructures;

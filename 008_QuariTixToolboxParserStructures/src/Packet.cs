@@ -61,12 +61,17 @@ public class Packet : HashSet<PacketUnit>
         return fragment.Slice(inFragRange, length);
     }
     /// <summary>
-    /// Offsets count across all fragments joined in order, and the end is exclusive.
+    /// Offsets count across all fragments joined in order, and the end is exclusive. A null start
+    /// or end stands for the packet's begin or end.
     /// </summary>
-    public ReadOnlyMemory<byte> GetRawInRange(StructureIndex start, StructureIndex end)
+    public ReadOnlyMemory<byte> GetRawInRange(StructureIndex? start, StructureIndex? end)
     {
+        var raw = ByteUtils.Flatten(_rawFragmentBytes);
+
         int startIndex;
-        if (start is StructureIndexAbsolute absoluteStart)
+        if (start is null)
+            startIndex = 0;
+        else if (start is StructureIndexAbsolute absoluteStart)
             startIndex = absoluteStart.Value;
         else if (start is StructureIndexRelative relativeStart)
         {
@@ -77,7 +82,9 @@ public class Packet : HashSet<PacketUnit>
         else throw new Exception("Packet Validator start index exception");
 
         int endIndex;
-        if (end is StructureIndexAbsolute absoluteEnd)
+        if (end is null)
+            endIndex = raw.Length;
+        else if (end is StructureIndexAbsolute absoluteEnd)
             endIndex = absoluteEnd.Value;
         else if (end is StructureIndexRelative relativeEnd)
         {
@@ -87,7 +94,7 @@ public class Packet : HashSet<PacketUnit>
         }
         else throw new Exception("Packet Validator end index exception");
 
-        return ByteUtils.Flatten(_rawFragmentBytes).Slice(startIndex, endIndex - startIndex);
+        return raw.Slice(startIndex, endIndex - startIndex);
     }
     /// <summary>
     /// Turns an in-fragment offset into a flat offset by adding the lengths of earlier fragments.

@@ -78,7 +78,7 @@ namespace QuariTix.Toolbox.PacketStructures.FieldBase
         {
             get
             {
-                return DataType.Default;
+                return DefaultValue ?? DataType.Default;
             }
             set
             {
@@ -114,6 +114,16 @@ namespace QuariTix.Toolbox.PacketStructures.FieldBase
         /// The index is padded to two digits, e.g. "03 SingleField::Flags".
         /// </summary>
         public override string ToString() => $"{Index:00} {GetType().Name}::{Name}";
+
+        /// <summary>
+        /// Writes one value of this field into a new buffer of its bytes.
+        /// </summary>
+        public abstract Span<byte> Serialize(object value);
+
+        /// <summary>
+        /// Reads one value of this field from its bytes.
+        /// </summary>
+        public abstract object Deserialize(ReadOnlySpan<byte> bytes);
 
         public virtual bool Verify(IEnumerable<byte[]> packetContent, out object deserialized)
         {

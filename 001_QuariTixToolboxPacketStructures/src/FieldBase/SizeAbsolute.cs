@@ -13,7 +13,7 @@ namespace QuariTix.Toolbox.PacketStructures.FieldBase
             AbsoluteValue = size;
         }
 
-        public SizeAbsolute(int size, IEnumerable<FieldBaseClass> shareholders)
+        public SizeAbsolute(int size, IEnumerable<FieldBaseClass> shareholders) : this(size)
         {
         }
 

@@ -4,7 +4,10 @@ namespace QuariTix.Toolbox.PacketStructures.FieldBase
 {
     public sealed class SizeRelative : FieldSize
     {
-        public override int Value { get; }
+        /// <summary>
+        /// The referenced field's size. It throws NullReferenceException until FieldBase is set.
+        /// </summary>
+        public override int Value => FieldBase.Size;
 
         private SizeRelative()
         {

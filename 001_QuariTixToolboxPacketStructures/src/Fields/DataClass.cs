@@ -12,15 +12,15 @@ namespace QuariTix.Toolbox.PacketStructures.Fields
         public Span<byte> Serialize(object value, ByteOrder byteOrder)
         {
             // The buffer is always exactly type.Size bytes. The serializer flag is true only for
-            // ByteOrder.BigLE, and the deserializer below uses the same test.
+            // ByteOrder.BigEndian, and the deserializer below uses the same test.
             Span<byte> bytes = new byte[type.Size];
-            type.GetSerializer(byteOrder == ByteOrder.BigLE).Invoke(bytes, value);
+            type.GetSerializer(byteOrder == ByteOrder.BigEndian).Invoke(bytes, value);
             return bytes;
         }
 
         public object Deserialize(ReadOnlySpan<byte> bytes, ByteOrder byteOrder)
         {
-            type.GetDeserializer(byteOrder == ByteOrder.BigLE).Invoke(bytes, out var result);
+            type.GetDeserializer(byteOrder == ByteOrder.BigEndian).Invoke(bytes, out var result);
             return result;
         }
 

@@ -1,5 +1,6 @@
 using System.Collections;
 using QuariTix.Toolbox.BaseStructures.DataTypes;
+using QuariTix.Toolbox.Extensions;
 using QuariTix.Toolbox.PacketStructures.FieldBase;
 
 namespace QuariTix.Toolbox.PacketStructures.Fields
@@ -20,14 +21,43 @@ namespace QuariTix.Toolbox.PacketStructures.Fields
             // conversion.
             Fields = _fields;
 
+            // Children are numbered from 0 in order, which is the column each reads in a row.
+            int index = 0;
             foreach (var item in Fields)
             {
+                item.Index = index++;
                 item.IsInFieldGroup = true;
                 item.ParentFieldGroup = this;
             }
 
             // initialize size property
             Size = new SizeAbsolute(Fields.Sum(f => f.Size * f.Length));
+        }
+
+        /// <summary>
+        /// Writes one row: an object[] whose element at each child's Index is that child's value.
+        /// </summary>
+        public override Span<byte> Serialize(object value)
+        {
+            object[] row = (object[])value;
+            return Fields.Select(f => f.Serialize(row[f.Index]).ToArray()).Combine();
+        }
+
+        /// <summary>
+        /// Reads one row into a dictionary keyed by child name, each child taking its Size times
+        /// Length bytes in order.
+        /// </summary>
+        public override object Deserialize(ReadOnlySpan<byte> bytes)
+        {
+            var row = new Dictionary<string, object?>(Count);
+            int offset = 0;
+            foreach (var field in Fields)
+            {
+                int size = field.Size * field.Length;
+                row.Add(field.Name, field.Deserialize(bytes.Slice(offset, size)));
+                offset += size;
+            }
+            return row;
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -19,7 +19,7 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         protected ICollection<PacketStructure> _negative;
 
         public int Constant { get; }
-        public virtual bool IsConstant => _positive.Any() || _negative.Any();
+        public virtual bool IsConstant => !_positive.Any() && !_negative.Any();
 
 
         public StructureExpression(
@@ -162,7 +162,7 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
     /// </summary>
     public class StructureExpressionSimple : StructureExpression
     {
-        public override bool IsConstant => _positive.Any();
+        public override bool IsConstant => !_positive.Any();
 
 
         public StructureExpressionSimple(

@@ -232,6 +232,11 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         protected override Type EqualityContract => typeof(StructureLengthRelative);
 
         /// <summary>
+        /// Never constant: the expression holds only a delta to the referenced field's value.
+        /// </summary>
+        public override bool IsConstant => false;
+
+        /// <summary>
         /// Gets the structure with which to compute the length.
         /// </summary>
         public PacketField Structure => _structure;

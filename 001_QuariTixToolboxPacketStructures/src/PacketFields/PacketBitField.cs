@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Numerics;
 using System.Text.RegularExpressions;
 
@@ -98,5 +99,62 @@ namespace QuariTix.Toolbox.PacketStructures.PacketFields
         public override DataType.BinarySerializer Serializer { get; }
         public override DataType.BinaryDeserializer Deserializer { get; }
         public override DataType.StringParser StringParser { get; }
+
+        /// <summary>
+        /// The bits sit in the data field's value: 3 bits at offset 4 of a byte give the mask 0x70
+        /// and the maximum value 7.
+        /// </summary>
+        public PacketBitField(
+            PacketDataField dataField,
+            string name,
+            int bitLength,
+            int bitOffset,
+            bool isBigEndian)
+            : base(dataField, name, bitLength, bitOffset, isBigEndian)
+        {
+            T maximum = T.AllBitsSet >>> (T.AllBitsSet.GetByteCount() * 8 - bitLength);
+            T mask = maximum << bitOffset;
+            MaximumValue = maximum;
+            Mask = mask;
+
+            var serializer = Type.GetSerializer(isBigEndian);
+            var deserializer = Type.GetDeserializer(isBigEndian);
+
+            // Writing keeps the other bits of the value already in the buffer.
+            Serializer = (bytes, value) =>
+            {
+                deserializer(bytes, out object current);
+                return serializer(bytes, ((T)current & ~mask) | (((T)value << bitOffset) & mask));
+            };
+            Deserializer = (ReadOnlySpan<byte> bytes, out object value) =>
+            {
+                int length = deserializer(bytes, out object current);
+                value = GetMaskedShiftedValue(current);
+                return length;
+            };
+            StringParser = text =>
+            {
+                Match match = RegexPatternBitfieldValue.Match(text);
+                if (!match.Success)
+                    throw new FormatException();
+
+                // Hexadecimal and decimal text go through the type's converter.
+                return match.Groups["binary"].Success
+                    ? T.Parse(text[2..], NumberStyles.BinaryNumber, CultureInfo.InvariantCulture)
+                    : Type.Parser(text);
+            };
+        }
+
+        public override object GetMaskedValue(
+            object value)
+        {
+            return (T)value & (T)Mask;
+        }
+
+        public override object GetMaskedShiftedValue(
+            object value)
+        {
+            return ((T)value & (T)Mask) >>> BitOffset;
+        }
     }
 }

@@ -57,10 +57,8 @@ namespace QuariTix.Toolbox.PacketStructures.PacketFields
         public PacketDataField Clone(
             StructureLengthValue? length = null)
         {
-            var clone = new PacketDataField(Name, Type, length ?? Length, default)
-            {
-                IsBigEndian = IsBigEndian
-            };
+            // The byte order goes to the constructor, which picks the serializers by it.
+            var clone = new PacketDataField(Name, Type, length ?? Length, IsBigEndian);
 
             clone.SetContainer(Container);
 

@@ -36,9 +36,9 @@ namespace QuariTix.Toolbox.PacketStructures.PacketFields
         public bool IsTypeIdentifier => Attributes.HasFlag(StructureAttributes.TypeIdentifier);
         public bool IsChannelIdentifier => Attributes.HasFlag(StructureAttributes.ChannelIdentifier);
         /// <summary>
-        /// Visible unless Hidden is set. With no attributes set, a field is visible.
+        /// Visible unless Invisible is set. With no attributes set, a field is visible.
         /// </summary>
-        public bool IsVisible => !Attributes.HasFlag(StructureAttributes.Hidden);
+        public bool IsVisible => !Attributes.HasFlag(StructureAttributes.Invisible);
         public bool IsValidator => Attributes.HasFlag(StructureAttributes.Validator);
 
 

@@ -68,5 +68,10 @@ public class PacketContainerSection : PacketSection
     /// <summary>
     /// Macro fields go in front of every registered field.
     /// </summary>
-    public void InsertMacroField(PacketField field) => _fields.Insert(0, field);
+    public void InsertMacroField(PacketField field)
+    {
+        field.SetContainer(this);
+
+        _fields.Insert(0, field);
+    }
 }

@@ -25,22 +25,29 @@ namespace QuariTix.Toolbox.ParserStructures.PacketParser
     {
         public PacketStructure Structure { get; }
         public PacketFieldValue Sync { get; }
+        public PacketBitField? BitField { get; }
 
         public PacketParserUnitValidatorSync(PacketStructure structure, PacketFieldValue syncValue)
         {
             Sync = syncValue;
 
-            // A sync on a bit field is stored against the bit field's DataField, not the bit field
-            // itself.
+            // A sync on a bit field is stored against the bit field's DataField, whose unit gives
+            // the value, and the bit field is kept to mask that value.
             if (structure is PacketBitField bitField)
             {
                 Structure = bitField.DataField;
+                BitField = bitField;
             }
             else
             {
                 Structure = structure;
             }
         }
+
+        /// <summary>
+        /// Checks the unit's value, reduced to the bit field's bits when the sync is on a bit field.
+        /// </summary>
+        public bool Check(object value) => Sync.Check(BitField is null ? value : BitField.GetMaskedShiftedValue(value));
     }
 
 
