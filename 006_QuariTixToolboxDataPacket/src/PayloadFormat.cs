@@ -18,7 +18,7 @@ namespace QuariTix.Toolbox.DataPacket
                 Name = name;
                 Type = type;
             }
-            public MessageTag(string name) : this(name, MessageType.None) { }
+            public MessageTag(string name) : this(name, MessageType.Null) { }
         }
         public ByteOrder PayloadByteOrder;
         public IEnumerable<MessageDef> MessageDefs;

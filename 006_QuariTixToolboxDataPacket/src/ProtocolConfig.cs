@@ -76,7 +76,7 @@ public class ProtocolConfig
             }
             ChannelIdentifier = channelIdentifierField;
             ChannelIdentifier.SetAttribute(StructureAttributes.ChannelIdentifier);
-            ChannelIdentifier.ClearAttribute(StructureAttributes.Checksum);
+            ChannelIdentifier.ClearAttribute(StructureAttributes.Validator);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Numerics;
 using QuariTix.Toolbox.BaseStructures.DataTypes;
-using QuariTix.Toolbox.BaseStructures.Traits;
 using QuariTix.Toolbox.Extensions;
 using QuariTix.Toolbox.PacketStructures;
 using QuariTix.Toolbox.PacketStructures.Metrics;

@@ -410,7 +410,8 @@ namespace QuariTix.Toolbox.DataPacket.PacketDefinition
         public PacketFormat End(PacketDefinitionParserSession session)
         {
             // End does not call ParseStructures itself. CreatePacketFormat sees only what the
-            // caller has already registered on the session.
+            // caller has already registered on the session, after the parser's own teardown.
+            EndParsing(session);
             return session.CreatePacketFormat();
         }
 

@@ -4,9 +4,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using QuariTix.Toolbox.BaseStructures;
 using QuariTix.Toolbox.BaseStructures.MessengerUtilities;
-using QuariTix.Toolbox.BaseStructures.VersionData;
 using QuariTix.Toolbox.ParserStructures.MessageStructures;
-using QuariTix.Toolbox.ParserStructures.StructureParser;
 using QuariTix.Toolbox.PacketStructures.Metrics;
 
 namespace QuariTix.Toolbox.DataPacket.ProtocolDefinition

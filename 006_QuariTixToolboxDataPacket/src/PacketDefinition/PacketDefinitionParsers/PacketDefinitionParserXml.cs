@@ -6,13 +6,10 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using QuariTix.Toolbox.BaseStructures;
 using QuariTix.Toolbox.BaseStructures.DataTypes;
-using QuariTix.Toolbox.BaseStructures.Streams;
-using QuariTix.Toolbox.BaseStructures.Utilities;
 using QuariTix.Toolbox.DataIntegrity;
 using QuariTix.Toolbox.DataIntegrity.CRC;
 using QuariTix.Toolbox.DataIntegrity.StandartChecksum;
 using QuariTix.Toolbox.DataPacket.PacketDefinition.PacketDefinitionValidators;
-using QuariTix.Toolbox.FileTypes.FileTypeUtilities;
 using QuariTix.Toolbox.PacketStructures;
 using QuariTix.Toolbox.PacketStructures.Metrics;
 using QuariTix.Toolbox.PacketStructures.PacketFields;
@@ -102,6 +99,13 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 		parameters.IsBigEndian = AttributeParseIsBigEndian(nodePacketFormat) ??
 		                         PacketFormatOptionsDefault.IsBigEndian;
 		return parameters;
+	}
+
+	protected override void EndParsing(PacketDefinitionParserSession session)
+	{
+		// Only XML sessions can be parsed by this parser. The whole document was read when the
+		// session opened, so nothing is left to tear down; the caller disposes the session.
+		if (!(session is PacketDefinitionParserSessionXml)) { throw new InvalidOperationException(); }
 	}
 
 	// Checksum algorithms
