@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using QuariTix.Toolbox.DataLinks;
 using QuariTix.Toolbox.DataPacket;
 using QuariTix.Toolbox.DataPacket.PacketDefinition;
-using QuariTix.Toolbox.DataPacket.PayloadFormat;
+using static QuariTix.Toolbox.DataPacket.PayloadFormat;
 using QuariTix.Toolbox.Extensions;
 using QuariTix.Toolbox.Messenger.PacketManager.Deserializers;
 using QuariTix.Toolbox.PacketStructures.PacketValidators;
@@ -228,7 +228,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                         // Defence in depth: a datagram another transport user pointed
                         // here, or an engine edge case, can defeat the bounds planted in
                         // the parsers — never let one datagram kill the receive loop.
-                        Stats.CountRejected(DeserializerError.Internal);
+                        Stats.CountRejected(DeserializerError.Invalid);
                     }
                 }
             }
@@ -321,14 +321,14 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                     // error before any slice is taken.
                     if (length < 0 || length > available - position)
                     {
-                        reason = DeserializerError.FramingError;
+                        reason = DeserializerError.Length;
                         return false;
                     }
                     var raw = new ReadOnlyMemory<byte>(data.GetSlice(start + position, length));
                     if (!session.ParseChunk(out var fragmentValue, chunk, raw, position,
                                             exact ? available : (int?)null))
                     {
-                        reason = DeserializerError.SyncError;
+                        reason = DeserializerError.Sync;
                         return false;
                     }
                     fragments.Add(new PacketFragment(fragmentValue, raw));
@@ -345,7 +345,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                 // OverflowException from any length arithmetic a hostile size source
                 // defeats, or an InvalidOperationException from the readers' empty-slice
                 // peeks.)
-                reason = DeserializerError.FramingError;
+                reason = DeserializerError.Length;
                 return false;
             }
             // The length check above catches regions that are too short; this one catches regions
@@ -353,7 +353,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
             // leaves position at 12, not 14, so the datagram is rejected whole.
             if (exact && position != available)
             {
-                reason = DeserializerError.FramingError;
+                reason = DeserializerError.Length;
                 return false;
             }
             packet = GetPacket(fragments, out reason, tapInvalid);
@@ -503,8 +503,8 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                             // parse level, misrouted: the rejection is an element of the
                             // classification — real malformed frames tap uniformly (09.J.5)
                             if (tapInvalid)
-                                pushInvalidFrame(packet, checksumValidator.Name, DeserializerError.FcsMismatch);
-                            reason = DeserializerError.FcsMismatch;
+                                pushInvalidFrame(packet, checksumValidator.Name, DeserializerError.Checksum);
+                            reason = DeserializerError.Checksum;
                             return null;
                         }
                         break;
@@ -513,8 +513,8 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                         if (!syncValidator.ValidateSync(packet[validator.Name])) // value null if MissingFields is true
                         {
                             if (tapInvalid)
-                                pushInvalidFrame(packet, syncValidator.Name, DeserializerError.SyncError);
-                            reason = DeserializerError.SyncError;
+                                pushInvalidFrame(packet, syncValidator.Name, DeserializerError.Sync);
+                            reason = DeserializerError.Sync;
                             return null;
                         }
                         break;
@@ -523,7 +523,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                     default:
                         // Engine defect, not bad bytes: an unknown validator class must not
                         // masquerade as a SyncError in the diagnostics (11.1).
-                        reason = DeserializerError.Internal;
+                        reason = DeserializerError.Invalid;
                         return null;
                 }
             }
@@ -573,7 +573,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
             string commandname = element.Name;
             if (registered_raw_data_queues.Keys.Contains(commandname))
             {
-                registered_raw_data_queues[commandname].Enqueue(commandname, DateTime.Now, CommandTypeEnum.APP_TO_CARD_RESPONSE, packetToSave.GetRaw());
+                registered_raw_data_queues[commandname].Enqueue(commandname, DateTime.Now, CommandTypeEnum.Response, packetToSave.GetRaw());
             }
         }
 
@@ -628,7 +628,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                 // SyncError frames may not carry a readable id; tap them unnamed.
             }
 
-            mainRawDataQueue.Enqueue(frameName, DateTime.Now, CommandTypeEnum.APP_TO_CARD_RESPONSE, packetToSave.GetRaw(),
+            mainRawDataQueue.Enqueue(frameName, DateTime.Now, CommandTypeEnum.Response, packetToSave.GetRaw(),
                                      validatorName, reason);
         }
 
@@ -642,7 +642,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
             if (TapInvalidFrames)
             {
                 // No validator failed for a foreign frame, so no validator name is passed.
-                pushInvalidFrame(packet, null, DeserializerError.UnknownMessage);
+                pushInvalidFrame(packet, null, DeserializerError.Unknown);
             }
         }
 
@@ -660,7 +660,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
             string commandname = element.Name;
             if (mainRawDataQueue != null)
             {
-                mainRawDataQueue.Enqueue(commandname, DateTime.Now, CommandTypeEnum.APP_TO_CARD_RESPONSE, packetToSave.GetRaw());
+                mainRawDataQueue.Enqueue(commandname, DateTime.Now, CommandTypeEnum.Response, packetToSave.GetRaw());
             }
 
         }

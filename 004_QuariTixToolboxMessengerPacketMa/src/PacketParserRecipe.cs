@@ -107,11 +107,10 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
                 }
                 else
                 {
-                    // PacketFormat.AddLengthMacro() adds __PACKETLENGTH__ macro field as packet section.
-
-                    packetFormat.AddLengthMacro();
-
-                    throw new NotImplementedException("START END PARSER'I burada bozuldu devam etme");
+                    // Start/end framing read from a definition file gets the __PACKETLENGTH__ macro
+                    // from its parser, and the built-in protocols add it themselves.
+                    throw new NotSupportedException(
+                        "The payload length must be absolute or relative to a field such as __PACKETLENGTH__.");
                 }
             }
             else if (packetSection is PacketContainerSection packetContainerSection)
@@ -124,8 +123,8 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
                         {
                             var packetLengthField = sectionLengthRelative.Structure;
 
-                            var sectionLengthStartField = packetContainerSection.GetFirstField();
-                            var sectionLengthEndField = packetContainerSection.GetLastField();
+                            PacketField sectionLengthStartField = packetContainerSection.GetFirstField();
+                            PacketField sectionLengthEndField = packetContainerSection.GetLastField();
 
                             // The range defaults to the whole section and is narrowed by a
                             // field-relative start or end.
@@ -206,8 +205,8 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
 
             var packetLengthMainField = packetLength.Structure;
 
-            var packetLengthStartField = packetFormat.GetFirstField();
-            var packetLengthEndField = packetFormat.GetLastField();
+            PacketField packetLengthStartField = packetFormat.GetFirstField();
+            PacketField packetLengthEndField = packetFormat.GetLastField();
 
             // The range defaults to the first and last fields of the whole format.
             if (packetLength.Start is StructureIndexRelative packetStartIndexRelative)
@@ -311,8 +310,8 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
                     {
                         // Bit field validation
                         validatorSync = new PacketParserUnitValidatorCollection(
-                            validatorOne: dataFieldValidator,
-                            validatorTwo: validatorSync);
+                            old: dataFieldValidator,
+                            validator: validatorSync);
                     }
                 }
 
@@ -330,7 +329,7 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
                     var preceedingParserUnitsLength = packetParserUnits
                         .TakeWhileAggregate(
                             seed: PacketParserUnitLength.Zero,
-                            accumulator: (sum, parserUnit) => sum + parserUnit.Length,
+                            func: (sum, parserUnit) => sum + parserUnit.Length,
                             predicate: sum => !sum.IsVariable && sum.Constant <= startIndexAbsolute.Value)
                         .Sum(parserUnit => parserUnit.Length.Constant);
 
@@ -339,7 +338,7 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
                         validationParserUnits = validationParserUnits
                             .Except(packetParserUnits.TakeWhileAggregate(
                                         seed: PacketParserUnitLength.Zero,
-                                        accumulator: (sum, parserUnit) => sum + parserUnit.Length,
+                                        func: (sum, parserUnit) => sum + parserUnit.Length,
                                         predicate: sum => !sum.IsVariable && sum.Constant <= startIndexAbsolute.Value));
 
                         validationStartIndex = new PacketParserUnitIndexRelative(validationParserUnits.First());
@@ -363,7 +362,7 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
                         .Where(parserUnit => !parserUnit.IsVariable)
                         .TakeWhileAggregate(
                             seed: PacketParserUnitLength.Zero, 
-                            accumulator: (sum, parserUnit) => sum + parserUnit.Length,
+                            func: (sum, parserUnit) => sum + parserUnit.Length,
                             predicate: sum => !sum.IsVariable && sum.Constant <= endIndexAbsolute.Value)
                         .Sum(parserUnit => parserUnit.Length.Constant);
 
@@ -374,7 +373,7 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
                                 .Where(parserUnit => !parserUnit.IsVariable)
                                 .TakeWhileAggregate(
                                     seed: PacketParserUnitLength.Zero,
-                                    accumulator: (sum, parserUnit) => sum + parserUnit.Length,
+                                    func: (sum, parserUnit) => sum + parserUnit.Length,
                                     predicate: sum => !sum.IsVariable && sum.Constant <= endIndexAbsolute.Value));
 
                         validationEndIndex = new PacketParserUnitIndexRelative(validationParserUnits.Last());
@@ -441,7 +440,7 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
                 yield return new PacketParserChunk(
                     chunkIndex,
                     parserUnitsForChunk,
-                    isFirst: chunkIndex == 0);
+                    firstChunk: chunkIndex == 0);
 
                 chunkIndex++;
                 parserUnitsForChunk.Clear();
@@ -455,7 +454,7 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
         yield return new PacketParserChunk(
             chunkIndex,
             parserUnitsForChunk,
-            isFirst: chunkIndex == 0
+            firstChunk: chunkIndex == 0
         );
     }
 

@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using QuariTix.Toolbox.DataPacket;
-using QuariTix.Toolbox.DataParser.PacketStructures;
 
 // ReSharper disable once CheckNamespace
 namespace QuariTix.Toolbox.Messenger.PacketManager;

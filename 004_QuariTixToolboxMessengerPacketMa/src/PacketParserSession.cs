@@ -162,7 +162,7 @@ public class PacketParserSession : IDisposable
                 return false;
             }
             // The offset advances by what the deserializer reports, not by unitLength.
-            unitOffset += unit.Deserializer(chunkData[unitAreaRange].Span, ref value);
+            unitOffset += unit.Deserializer(chunkData[unitAreaRange].Span, out value);
             _stopwatchUnit.Stop();
             _elapsedTimeDeserialization += _stopwatchUnit.Elapsed;
             if (!SyncValidatorUnitValueCheck(unit, value))
@@ -184,7 +184,7 @@ public class PacketParserSession : IDisposable
             if (parserUnit.Validator is PacketParserUnitValidatorSync syncValidator)
             {
                 // Validation
-                if (!syncValidator.Sync.Check(value))
+                if (!syncValidator.Check(value))
                 {
                     return false;
                 }
@@ -231,7 +231,7 @@ public class PacketParserSession : IDisposable
         }
     }
 
-    protected void AdvanceReader(in ReadOnlySequence<byte> buffer, long consumeToOffset, bool examineAll)
+    protected void AdvanceReader(in ReadOnlySequence<byte> buffer, long consumeToOffset, bool examineAll = false)
     {
         var consumedStart = _bytesConsumedTotal;
         var consumedEnd = consumedStart + buffer.Length;
@@ -257,14 +257,14 @@ public class PacketParserSession : IDisposable
         if (substrLen < 0)
         {
             debugflags.wrongpacketlengthcount++;
-            LastFailure = DeserializerError.PacketLengthNegative;
+            LastFailure = DeserializerError.Length;
             return null;
         }
         // The chunk must fit in what remains of MaxPacketLength. For example, a maximum of 256 at
         // offset 10 allows up to 246 bytes.
         if (substrLen > Recipe.MaxPacketLength - packetOffset)
         {
-            LastFailure = DeserializerError.PacketLengthTooLong;
+            LastFailure = DeserializerError.MaxLength;
             return null;
         }
         var chunklength = (int)substrLen + packetOffset;
@@ -298,7 +298,7 @@ public class PacketParserSession : IDisposable
             }
             catch (OperationCanceledException)
             {
-                LastFailure = DeserializerError.ReceiveParseTimeout;
+                LastFailure = DeserializerError.Timeout;
                 return null;
             }
             buffer = result.Buffer;
@@ -311,7 +311,7 @@ public class PacketParserSession : IDisposable
                 // timeout.
                 _currentPacketLastOffset = _currentPacketFirstOffset;
                 AdvanceReader(buffer, _currentPacketFirstOffset, false);
-                LastFailure = DeserializerError.ReceiveParseCancelled;
+                LastFailure = DeserializerError.Timeout;
                 return null;
             }
 
@@ -331,7 +331,7 @@ public class PacketParserSession : IDisposable
                 if (!ParseChunk(out var fragment, chunk, chunkMemory, packetOffset))
                 {
                     AdvanceReader(buffer, _bytesConsumedTotal, false);
-                    LastFailure = DeserializerError.ChunkParseFailed;
+                    LastFailure = DeserializerError.Sync;
                     return null;
                 }
 
@@ -346,7 +346,7 @@ public class PacketParserSession : IDisposable
             {
                 _currentPacketLastOffset = _currentPacketFirstOffset; // offset should point to the first byte of the packet
                 AdvanceReader(buffer, _bytesConsumedTotal, false);
-                LastFailure = DeserializerError.ReceiveParseTimeout;
+                LastFailure = DeserializerError.Timeout;
                 return null; // end of data
             }
             // Marking every buffered byte as examined makes the next ReadAsync wait for new data
@@ -438,7 +438,7 @@ public class PacketParserSession : IDisposable
 
         _packetStructureValues.Clear();
 
-        LastFailure = DeserializerError.Success;
+        LastFailure = DeserializerError.None;
         // Before any chunk arrives, AdvancePipeReaderFull consumes nothing, while
         // AdvancePipeReaderOne drops one byte.
         _currentPacketFirstOffset = _bytesConsumedTotal + 1; // offset should point to the first byte of the packet

@@ -59,7 +59,7 @@ public class PacketParserSessionStartEnd : PacketParserSession
 
                 if (!SyncValidatorUnitValueCheck(unit, deserializedData))
                 {
-                    LastFailure = DeserializerError.ValidatorNotMatch;
+                    LastFailure = DeserializerError.Sync;
                     return null;
                 }
 
@@ -71,10 +71,10 @@ public class PacketParserSessionStartEnd : PacketParserSession
         }
         catch
         {
-            // Keeps a failure already recorded, such as EndOfBuffer or TimeOut from an empty
+            // Keeps a failure already recorded, such as Cancelled or Timeout from an empty
             // packet, instead of overwriting it.
             if (LastFailure == DeserializerError.None)
-                LastFailure = DeserializerError.UnexpectedError;
+                LastFailure = DeserializerError.Unknown;
             return null;
         }
     }
@@ -104,7 +104,7 @@ public class PacketParserSessionStartEnd : PacketParserSession
                 }
                 catch (OperationCanceledException)
                 {
-                    LastFailure = DeserializerError.EndOfBuffer;
+                    LastFailure = DeserializerError.Cancelled;
                     return default;
                 }
 
@@ -115,7 +115,7 @@ public class PacketParserSessionStartEnd : PacketParserSession
                 {
                     _currentPacketLastOffset = _currentPacketFirstOffset;
                     AdvanceReader(in buffer, _currentPacketFirstOffset);
-                    LastFailure = DeserializerError.TimeOut;
+                    LastFailure = DeserializerError.Timeout;
                     return default;
                 }
 
@@ -166,7 +166,7 @@ public class PacketParserSessionStartEnd : PacketParserSession
                         _currentPacketLastOffset = _currentPacketFirstOffset;
                         // Marking everything examined makes the next read wait for new bytes
                         // instead of rescanning the same buffer.
-                        AdvanceReader(in buffer, _bytesConsumedTotal, examinedAll: true);
+                        AdvanceReader(in buffer, _bytesConsumedTotal, examineAll: true);
                     }
                     else
                     {
@@ -178,7 +178,7 @@ public class PacketParserSessionStartEnd : PacketParserSession
                         _currentPacketFirstOffset = _bytesConsumedTotal + 1;
                         _currentPacketLastOffset = _currentPacketFirstOffset;
 
-                        AdvanceReader(in buffer, keepBytes, examinedAll: true);
+                        AdvanceReader(in buffer, keepBytes, examineAll: true);
                     }
                 }
                 else
@@ -187,11 +187,11 @@ public class PacketParserSessionStartEnd : PacketParserSession
                     {
                         _currentPacketLastOffset = _currentPacketFirstOffset;
                         AdvanceReader(in buffer, _bytesConsumedTotal);
-                        LastFailure = DeserializerError.EndOfBuffer;
+                        LastFailure = DeserializerError.Cancelled;
                         return default;
                     }
 
-                    AdvanceReader(in buffer, _bytesConsumedTotal, examinedAll: true);
+                    AdvanceReader(in buffer, _bytesConsumedTotal, examineAll: true);
                 }
             }
         }

@@ -9,10 +9,8 @@ using QuariTix.Toolbox.Messenger.PacketManager.Deserializers;
 using QuariTix.Toolbox.PacketStructures;
 using QuariTix.Toolbox.PacketStructures.FieldBase;
 using QuariTix.Toolbox.PacketStructures.Fields;
-using QuariTix.Toolbox.PacketStructures.MessageFields;
 using QuariTix.Toolbox.PacketStructures.Sections;
 using QuariTix.Toolbox.ParserStructures.MessageStructures;
-using QuariTix.Toolbox.ParserStructures.PacketStructures;
 
 namespace QuariTix.Toolbox.Messenger.PacketManager
 {

@@ -28,13 +28,13 @@ namespace QuariTix.Toolbox.DataPacket
         /// </summary>
         public IDictionary<object, MessageTag> MessageTagMap = new Dictionary<object, MessageTag>();
         public IDictionary<string, MessageDef> MessageDefMap = new Dictionary<string, MessageDef>();
-        public PayloadFormat(DataPacket.PayloadDefinition.PayloadDefinitionParser payloadDefinitionParser, ref ProtocolConfig protocolConfig, ByteOrder payloadByteOrder)
+        public PayloadFormat(DataPacket.PayloadDefinition.PayloadDefinitionParser payloadDefinitionParser, ProtocolConfig protocolConfig, ByteOrder payloadByteOrder)
         {
             PayloadByteOrder = payloadByteOrder;
             MessageDefs = payloadDefinitionParser.GetMessageDefinitions(PayloadByteOrder, protocolConfig);
         }
 
-        public PayloadFormat(IEnumerable<MessageDef> messageDefs, ref ProtocolConfig protocolConfig, ByteOrder payloadByteOrder)
+        public PayloadFormat(IEnumerable<MessageDef> messageDefs, ProtocolConfig protocolConfig, ByteOrder payloadByteOrder)
         {
             PayloadByteOrder = payloadByteOrder;
             MessageDefs = messageDefs;

@@ -254,7 +254,7 @@ public abstract class Communicator {
         var deserializer = Protocol?.Deserializer;
         if (deserializer is null) {
             message = null!;
-            reason = DeserializerError.NoReceiver;
+            reason = DeserializerError.Failed;
             detail = "The channel has no receiver.";
             return false;
         }

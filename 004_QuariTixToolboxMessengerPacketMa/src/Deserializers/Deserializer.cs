@@ -5,7 +5,7 @@ using QuariTix.Toolbox.Messenger.PacketManager.Messages;
 using QuariTix.Toolbox.BaseStructures.MessengerUtilities;
 using QuariTix.Toolbox.DataLinks;
 using QuariTix.Toolbox.DataPacket;
-using QuariTix.Toolbox.DataPacket.PayloadFormat;
+using static QuariTix.Toolbox.DataPacket.PayloadFormat;
 using QuariTix.Toolbox.Messenger.PacketManager.Protocols;
 using QuariTix.Toolbox.ParserStructures;
 using QuariTix.Toolbox.ParserStructures.MessageStructures;
@@ -101,7 +101,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Deserializers
                     var val = packet.GetFieldValue(protocolConfig.ChannelIdentifier);
                     if (!parentChannel!.Identifier.Equals(val))
                     {
-                        PacketParser.Stats.CountRejected(DeserializerError.ForeignChannel);
+                        PacketParser.Stats.CountRejected(DeserializerError.Foreign);
                         PacketParser.PushForeignFrame(packet);
                         return Task.CompletedTask;
                     }
@@ -129,7 +129,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Deserializers
                 {// The packet is discarded, the communicating channel is not informed about that
                     // Every failure from CreateMessage is counted as UnknownMessageTag, including
                     // type resolution and payload errors.
-                    PacketParser.Stats.CountRejected(DeserializerError.UnknownMessageTag);
+                    PacketParser.Stats.CountRejected(DeserializerError.Unknown);
                     return Task.CompletedTask;
                 }
                 // if convertion raise no error, message is ready: accepted frame.
@@ -202,7 +202,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Deserializers
         /// </summary>
         public Message CreateMessage(
             Packet packet,
-            MessageType defaultMessageType = MessageType.NotSpecified)
+            MessageType defaultMessageType = MessageType.Null)
         {
             // Lookup order is field value, then tag, then definition. A missing tag or a missing
             // definition throws DeserializerException.
@@ -225,16 +225,16 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Deserializers
             {
                 var typeIndicatorValue = packet.GetRawDataWithName(protocolConfig.TypeIdentifier.Name);
                 messageType = Protocol.GetMessageType(typeIndicatorValue.ToArray());
-                if (messageType == MessageType.NotSpecified)
+                if (messageType == MessageType.Null)
                     throw new DeserializerException(
                         "There is no defined message type with identifier " +
                         BitConverter.ToString(typeIndicatorValue.ToArray()));
             }
-            else if (tag.Type != MessageType.NotSpecified)
+            else if (tag.Type != MessageType.Null)
             {
                 messageType = tag.Type;
             }
-            else if (defaultMessageType != MessageType.NotSpecified)
+            else if (defaultMessageType != MessageType.Null)
             {
                 messageType = defaultMessageType;
             }
@@ -367,7 +367,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Deserializers
         /// creation, returning the produced <see cref="Message"/>. Throws on an
         /// unparseable/invalid frame. Not used by the production RX path.
         /// </summary>
-        public Message ParseDirect(byte[] rawData, MessageType messageType = MessageType.NotSpecified)
+        public Message ParseDirect(byte[] rawData, MessageType messageType = MessageType.Null)
         {
             var packet = PacketParser.ParseDirect(rawData);
             return CreateMessage(packet, messageType);
@@ -378,7 +378,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Deserializers
         /// Failures are reported through the reason and detail instead of an exception.
         /// </summary>
         public bool TryParseDirect(byte[] rawData, out Message? message, out DeserializerError reason, out string? detail,
-            MessageType defaultMessageType = MessageType.NotSpecified)
+            MessageType defaultMessageType = MessageType.Null)
         {
             message = null;
             detail = null;
@@ -393,7 +393,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Deserializers
             }
             catch (Exception e)
             {
-                reason = DeserializerError.UnknownMessageTag;
+                reason = DeserializerError.Unknown;
                 detail = e.Message;
                 return false;
             }
@@ -428,22 +428,20 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Deserializers
         {
             switch (reason)
             {
-                case DeserializerError.SyncPatternNotFound:
-                case DeserializerError.StartPatternNotFound:
-                case DeserializerError.EndPatternNotFound:
+                case DeserializerError.Sync:
                     Interlocked.Increment(ref _sync); break;
-                case DeserializerError.ChecksumMismatch:
+                case DeserializerError.Checksum:
                     Interlocked.Increment(ref _checksum); break;
-                case DeserializerError.PacketLengthMismatch:
+                case DeserializerError.Length:
                     Interlocked.Increment(ref _length); break;
-                case DeserializerError.PacketReceiveTimeout:
+                case DeserializerError.Timeout:
                     Interlocked.Increment(ref _timeout); break;
-                case DeserializerError.MaxLengthReached:
+                case DeserializerError.MaxLength:
                     Interlocked.Increment(ref _maxLength); break;
-                case DeserializerError.ProcessorFailed:
-                case DeserializerError.UnknownMessageTag:
+                case DeserializerError.Unknown:
+                case DeserializerError.Invalid:
                     Interlocked.Increment(ref _unknown); break;
-                case DeserializerError.ForeignChannel:
+                case DeserializerError.Foreign:
                     Interlocked.Increment(ref _foreign); break;
             }
         }

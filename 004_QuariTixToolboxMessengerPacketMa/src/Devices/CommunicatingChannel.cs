@@ -50,7 +50,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
         protected ProtocolConfig ProtocolConfig => Protocol.ProtocolConfig;
 
 
-        private ChannelComStateEnum channelState = ChannelComStateEnum.OFF;
+        private ChannelComStateEnum channelState = ChannelComStateEnum.Disconnected;
 
         public ChannelComStateEnum GetStateEnum() => channelState;
 
@@ -105,12 +105,12 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
 
         /// <summary>
         /// The communicator is started before the worker, so the first ListenAny already has a
-        /// running link. The state is set to RUNNING before the worker launches.
+        /// running link. The state is set to Connected before the worker launches.
         /// </summary>
         public override void Start() {
             Communicator.Start();
 
-            channelState = ChannelComStateEnum.RUNNING;
+            channelState = ChannelComStateEnum.Connected;
             messageProcessor = Task.Factory.StartNew(MessageProcessorWorker, ChannelCancelSource.Token, TaskCreationOptions.PreferFairness | TaskCreationOptions.LongRunning, TaskScheduler.Default);
             base.Start();
         }
@@ -129,7 +129,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
                     throw ae.InnerException;
                 }
             } finally {
-                channelState = ChannelComStateEnum.OFF;
+                channelState = ChannelComStateEnum.Disconnected;
                 Communicator.Stop();
                 ChannelAgent.ResetExpectingStates();
             }
@@ -359,7 +359,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
         }
 
         /// <summary>
-        /// Stop runs before the event is raised, so handlers see the channel already OFF.
+        /// Stop runs before the event is raised, so handlers see the channel already Disconnected.
         /// </summary>
         private void CommunicatorClosedHandle() {
             Stop();

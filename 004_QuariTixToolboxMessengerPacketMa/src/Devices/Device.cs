@@ -799,7 +799,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
         /// <summary>
         /// Try to parse raw data (i.e., top) to message (i.e., middle) in direct channel.
         /// </summary>
-        public bool TryParseDirect(string channelName, byte[] rawData, out Message? message, out DeserializerError reason, out string detail, MessageType defaultMessageType = MessageType.Undefined)
+        public bool TryParseDirect(string channelName, byte[] rawData, out Message? message, out DeserializerError reason, out string detail, MessageType defaultMessageType = MessageType.Null)
         {
             // Despite the Try prefix, an unknown channel still throws ArgumentException. Only
             // parse failures come back through reason and detail.

@@ -2,7 +2,6 @@ using QuariTix.Toolbox.Messenger.PacketManager.Communication;
 using QuariTix.Toolbox.Messenger.PacketManager.MailBox;
 using QuariTix.Toolbox.Messenger.PacketManager.Messages;
 using QuariTix.Toolbox.BaseStructures.MessengerUtilities;
-using QuariTix.Toolbox.Messenger.PacketManager.PayloadParsers;
 using System.Collections.Concurrent;
 using QuariTix.Toolbox.PacketStructures.PacketUtilities;
 using QuariTix.Toolbox.DataPacket;
@@ -57,8 +56,8 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
                     // trials and timeout keep the values from the first channel that defined it.
                     if (!CommandIsExpectingDictionary.ContainsKey(command.Name))
                         CommandIsExpectingDictionary.Add(command.Name, new MessageRequestStatus(
-                            commandName: command.Name, maxTrials: command.Retry, timeout: command.Timeout,
-                            respondingChannelName: newChannel.Name));
+                            name: command.Name, maxTrial: command.Retry, timeout: command.Timeout,
+                            initializingChannel: newChannel.Name));
                     else CommandIsExpectingDictionary[command.Name].ParentChannelsList!.Add(newChannel.Name);
                 }
                 return true;

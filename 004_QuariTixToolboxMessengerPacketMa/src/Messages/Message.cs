@@ -5,10 +5,8 @@ using QuariTix.Toolbox.Messenger.PacketManager.Devices;
 using QuariTix.Toolbox.Messenger.PacketManager.Messages;
 using QuariTix.Toolbox.ParserStructures.MessageStructures;
 using QuariTix.Toolbox.ParserStructures;
-using static QuariTix.Toolbox.BaseStructures.MessengerUtilities.MessengerUtilities;
 using QuariTix.Toolbox.Messenger.PacketManager.Deserializers;
 using QuariTix.Toolbox.Messenger.PacketManager.Serializers;
-using static QuariTix.Toolbox.PacketStructures.PacketUtilities.UnitUtilities;
 using QuariTix.Toolbox.PacketStructures.FieldBase;
 
 namespace QuariTix.Toolbox.Messenger.PacketManager.Messages
@@ -123,7 +121,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Messages
         /// <param name="payload">Values of each payload fields of the message instance.</param>
         public Message(MessageDef definition, IEnumerable<KeyValuePair<string, object>> payload, IEnumerable<KeyValuePair<string, object>> packetData,
             ICommunicatingChannel ownerChannel, ref MessageProtocolInfo protocolInfoRef) :
-            this(definition, MessageType.Message, payload, packetData, ownerChannel, ref protocolInfoRef)
+            this(definition, MessageType.Regular, payload, packetData, ownerChannel, ref protocolInfoRef)
         {
 
         }
@@ -135,7 +133,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Messages
         /// <param name="payload">Values of each payload fields of the message instance.</param>
         public Message(MessageDef definition, IEnumerable<object> payload, IEnumerable<KeyValuePair<string, object>> packetData,
             ICommunicatingChannel ownerChannel, ref MessageProtocolInfo protocolInfoRef) :
-            this(definition, MessageType.Message, payload, packetData, ownerChannel, ref protocolInfoRef)
+            this(definition, MessageType.Regular, payload, packetData, ownerChannel, ref protocolInfoRef)
         {
 
         }
@@ -145,7 +143,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Messages
         /// </summary>
         /// <param name="definition">Definition of the message</param>
         public Message(MessageDef definition, ICommunicatingChannel ownerChannel, ref MessageProtocolInfo protocolInfoRef) :
-            this(definition, MessageType.Message, Enumerable.Empty<KeyValuePair<string, object>>(), Enumerable.Empty<KeyValuePair<string, object>>(),
+            this(definition, MessageType.Regular, Enumerable.Empty<KeyValuePair<string, object>>(), Enumerable.Empty<KeyValuePair<string, object>>(),
              ownerChannel, ref protocolInfoRef)
         {
 
@@ -170,7 +168,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Messages
             // validation. Enum values outside these three throw ArgumentException.
             return type switch
             {
-                MessageType.Message => new Message(definition, payload, packetData, ownerChannel, ref protocolInfoRef),
+                MessageType.Regular => new Message(definition, payload, packetData, ownerChannel, ref protocolInfoRef),
                 MessageType.Request => new Request(definition, payload, packetData, ownerChannel, ref protocolInfoRef),
                 MessageType.Response => new Response(definition, payload, packetData, ownerChannel, ref protocolInfoRef),
                 _ => throw new ArgumentException("Unexpected message type: " + type.ToString()),
@@ -188,7 +186,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Messages
         {
             return type switch
             {
-                MessageType.Message => new Message(definition, payload, packetData, ownerChannel, ref protocolInfoRef),
+                MessageType.Regular => new Message(definition, payload, packetData, ownerChannel, ref protocolInfoRef),
                 MessageType.Request => new Request(definition, payload, packetData, ownerChannel, ref protocolInfoRef),
                 MessageType.Response => new Response(definition, payload, packetData, ownerChannel, ref protocolInfoRef),
                 _ => throw new ArgumentException("Unexpected message type: " + type.ToString()),

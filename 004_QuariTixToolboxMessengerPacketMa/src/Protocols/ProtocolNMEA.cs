@@ -52,11 +52,11 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
         [
             // default Total packet length (without proper length = (frame header length + frame length)
             new PacketLength(
-                lengthName: "__PACKETLENGTH__",
-                dataType: typeof(ulong),
+                _name: "__PACKETLENGTH__",
+                _baseType: typeof(ulong),
                 serializer: null,
-                value: new StructureIndexReference(new StructureReference(_packetStructures.First().Name)),
-                delta: new StructureIndexReference(new StructureReference(_packetStructures.Last().Name))),
+                _start: new StructureIndexReference(new StructureReference(_packetStructures.First().Name)),
+                _end: new StructureIndexReference(new StructureReference(_packetStructures.Last().Name))),
         ];
 
         private static IList<PacketValidator> GetNMEAPacketValidators()
@@ -78,7 +78,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
                      new PacketFieldValueSingle(DataType.ASCII, new List<object>{"\n"})),
                  // 8 NMEA_Checksum_Field
                  new PacketValidatorChecksum("NMEA_Checksum_Field",
-                     DataType.UInt16.GetSerializer(byteSwapEndianness:true),
+                     DataType.UInt16.GetSerializer(isBigEndian: true),
                      new PacketChecksumAlgorithm("XOR_Checksum", new XorChecksumParameters<ushort>(typeof(XorChecksumAlgorithm_U16String), 16, 0x0000)),
                      new StructureIndexRelative(_packetSections.First(x => x is PacketPayloadSection)),
                      new StructureIndexRelative(_packetSections.First(x => x is PacketPayloadSection))),
@@ -126,7 +126,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
         {
             return _packetSections
                 .OfType<PacketContainerSection>()
-                .SelectMany(d => d.GetFields(root: false).Cast<PacketStructure>())
+                .SelectMany(d => d.GetFields(includeBitFields: false).Cast<PacketStructure>())
                 .ToList();
         }
 
@@ -149,33 +149,33 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
 
         {
             var message = new MessageDef(
-                typeName: "NMEA_Message",
-                typeIdentifier: "NMEA");
+                name: "NMEA_Message",
+                identifier: "NMEA");
 
             var mds = new List<QuariTix.Toolbox.PacketStructures.FieldBase.FieldBaseClass>()
             {
                 new QuariTix.Toolbox.PacketStructures.Fields.ArrayField(
-                    fieldName: "NMEA_Payload",
-                    byteOrder: ByteOrder.BigEndian,
-                    arrayElementType: DataType.ASCII,
-                    cntElementsInArray: -1),
+                    name: "NMEA_Payload",
+                    payloadByteOrder: ByteOrder.BigEndian,
+                    dataType: DataType.ASCII,
+                    length: -1),
             };
 
             // The same field list is registered for Control and Response, so both directions
             // decode a sentence as one ASCII payload array.
             message.RegisterType(
-                  typeIdentifier: "NMEA",
-                  messageType: QuariTix.Toolbox.BaseStructures.MessengerUtilities.MessageType.Control,
-                  fields: mds);
+                  identifier: "NMEA",
+                  messageType: QuariTix.Toolbox.BaseStructures.MessengerUtilities.MessageType.Request,
+                  structures: mds);
             message.RegisterType(
-                  typeIdentifier: "NMEA",
+                  identifier: "NMEA",
                   messageType: QuariTix.Toolbox.BaseStructures.MessengerUtilities.MessageType.Response,
-                  fields: mds);
+                  structures: mds);
 
             return new(
                 messageDefs: [message],
                 protocolConfig: nullProtocolConfig,
-                modulesOrder: ByteOrder.BigEndian);
+                payloadByteOrder: ByteOrder.BigEndian);
         }
     } // ProtocolNMEA
 } // Messenger.PacketManager.Protocols

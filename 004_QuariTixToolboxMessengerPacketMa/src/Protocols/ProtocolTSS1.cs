@@ -78,7 +78,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             };
 
             PacketContainerSection headerContainerSection =
-                new PacketContainerSection("Header", new StructureLengthAbsolute(1), header);
+                new PacketContainerSection("Header", new StructureLengthAbsolute(1), header, false);
 
             List<PacketField> footer = new List<PacketField>()
             {
@@ -87,7 +87,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             };
 
             PacketContainerSection footerContainerSection =
-                new PacketContainerSection("Footer", new StructureLengthAbsolute(5), footer);
+                new PacketContainerSection("Footer", new StructureLengthAbsolute(5), footer, false);
 
             // The offset -3 removes the three fixed characters: colon, CR and LF. Example:
             // ":ABC\r\n" spans 6 bytes from start to newline, and 6 - 3 = 3 payload bytes.
@@ -104,7 +104,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             list.Add(headerContainerSection);
 
             PacketPayloadSection _payloadSection =
-                new PacketPayloadSection("TSS1_Payload", lengthRelative);
+                new PacketPayloadSection("TSS1_Payload", lengthRelative, false);
 
             list.Add(_payloadSection);
 
@@ -158,7 +158,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
                 new ArrayField("TSS1_Payload", ByteOrder.BigEndian, DataType.ASCII, -1),
             };
             def.RegisterType("TSS1", MessageType.Response, tSS1);
-            def.RegisterType("TSS1", MessageType.RequestResponse, tSS1);
+            def.RegisterType("TSS1", MessageType.Request, tSS1);
 
             return new PayloadFormat(new List<MessageDef>() { def }, nullProtocolConfig, ByteOrder.BigEndian);
         }

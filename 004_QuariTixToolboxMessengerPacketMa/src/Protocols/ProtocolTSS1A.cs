@@ -81,7 +81,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             };
 
             PacketContainerSection headerContainerSection =
-                new PacketContainerSection("Header", new StructureLengthAbsolute(1), header);
+                new PacketContainerSection("Header", new StructureLengthAbsolute(1), header, false);
 
             List<PacketField> footer = new List<PacketField>()
             {
@@ -90,7 +90,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             };
 
             PacketContainerSection footerContainerSection =
-                new PacketContainerSection("Footer", new StructureLengthAbsolute(5), footer);
+                new PacketContainerSection("Footer", new StructureLengthAbsolute(5), footer, false);
 
             // The offset -4 removes the four fixed characters: colon, "A", CR and LF. Example:
             // ":A12\r\n" spans 6 bytes from start to newline, and 6 - 4 = 2 payload bytes.
@@ -108,7 +108,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             list.Add(headerContainerSection);
 
             PacketPayloadSection _payloadSection =
-                new PacketPayloadSection("TSS1A_Payload", lengthRelative);
+                new PacketPayloadSection("TSS1A_Payload", lengthRelative, false);
 
             list.Add(_payloadSection);
 
@@ -162,7 +162,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
                 new ArrayField("TSS1A_Payload", ByteOrder.BigEndian, DataType.ASCII, -1),
             };
             def.RegisterType("TSS1A", MessageType.Response, tSS1A);
-            def.RegisterType("TSS1A", MessageType.RequestResponse, tSS1A);
+            def.RegisterType("TSS1A", MessageType.Request, tSS1A);
 
             return new PayloadFormat(new List<MessageDef>() { def }, nullProtocolConfig, ByteOrder.BigEndian);
         }

@@ -1,18 +1,25 @@
-namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
+namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers;
+
+/// <summary>Структурный тип раздела <see cref="PacketPart"/> фрейма.</summary>
+public enum PacketPartKind
 {
     /// <summary>
-    /// For creating <see cref="PacketPart"/> type.
+    /// Field before the payload.
     /// </summary>
-    public enum PacketPartKind
-    {
-        /// <summary>
-        /// Data Field in the Packet
-        /// </summary>
-        Field,
+    Header,
 
-        /// <summary>
-        /// Data Section in the Packet
-        /// </summary>
-        Section,
-    }
+    /// <summary>
+    /// Data Section in the Packet
+    /// </summary>
+    Payload,
+
+    /// <summary>
+    /// Checksum field, wherever it sits.
+    /// </summary>
+    Checksum,
+
+    /// <summary>
+    /// Field after the payload.
+    /// </summary>
+    Trailer,
 }

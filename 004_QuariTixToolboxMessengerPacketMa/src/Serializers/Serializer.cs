@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using QuariTix.Toolbox.BaseStructures.Enums;
 using QuariTix.Toolbox.DataLinks;
 using QuariTix.Toolbox.DataPacket;
 using QuariTix.Toolbox.Extensions;
@@ -355,10 +354,10 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
                 registeredRawDataQueues[commandName].Enqueue(
                     commandName, 
                     receivedAt, 
-                    CommandTypeEnum.Send, 
+                    CommandTypeEnum.Request, 
                     packetRaw, 
                     null,
-                    DeserializerError.NoError);
+                    DeserializerError.None);
             }
         }
 
@@ -369,10 +368,10 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
                 this.MainRawDataQueue.Enqueue(
                     commandName, 
                     receivedAt, 
-                    CommandTypeEnum.Send, 
+                    CommandTypeEnum.Request, 
                     packetRaw, 
                     null,
-                    DeserializerError.NoError);
+                    DeserializerError.None);
             }
         }
 

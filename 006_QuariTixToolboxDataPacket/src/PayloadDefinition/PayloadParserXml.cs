@@ -163,7 +163,7 @@ public sealed class PayloadParserXml : PayloadDefinitionParser
 
     public override PayloadFormat CreatePayloadFormat(ByteOrder _payloadByteOrder, ProtocolConfig protocolConfig)
     {
-        return new PayloadFormat(this, ref protocolConfig, _payloadByteOrder);
+        return new PayloadFormat(this, protocolConfig, _payloadByteOrder);
     }
 
     protected override void CompleteReading()

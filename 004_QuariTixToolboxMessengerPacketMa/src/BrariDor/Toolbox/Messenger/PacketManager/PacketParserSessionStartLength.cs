@@ -49,14 +49,14 @@ public class PacketParserSessionStartLength : PacketParserSession
         // A negative result from Calculate marks a length that cannot be used.
         if (totalPacketLength < 0)
         {
-            LastFailure = DeserializerError.InvalidLengthCalculated;
+            LastFailure = DeserializerError.Length;
             return null;
         }
 
         // Check against the maximum limit
         if (totalPacketLength > Recipe.MaxPacketLength - packetOffset)
         {
-            LastFailure = DeserializerError.PacketLengthExceedsMaxLimit;
+            LastFailure = DeserializerError.MaxLength;
             return null;
         }
 
@@ -106,7 +106,7 @@ public class PacketParserSessionStartLength : PacketParserSession
                 catch (OperationCanceledException)
                 {
                     // Cancel by Level Cancellation (not timeout) usually caused by Pipe invoke CancelPendingRead()
-                    LastFailure = DeserializerError.PacketUnderflow;
+                    LastFailure = DeserializerError.Length;
                     return null;
                 }
 
@@ -119,8 +119,8 @@ public class PacketParserSessionStartLength : PacketParserSession
                     _currentPacketLastOffset = _currentPacketFirstOffset;
                     // Nothing past the packet start is consumed, so the buffered bytes stay
                     // available.
-                    AdvanceReader(readResult.Buffer, _currentPacketFirstOffset, examined: false);
-                    LastFailure = DeserializerError.CancelledByTimeout;
+                    AdvanceReader(readResult.Buffer, _currentPacketFirstOffset, examineAll: false);
+                    LastFailure = DeserializerError.Timeout;
                     return null;
                 }
 
@@ -136,13 +136,13 @@ public class PacketParserSessionStartLength : PacketParserSession
                         /* The End Stream was reached before the packet start sequence was found,
                          * so it returns a failure.
                          */
-                        AdvanceReader(buffer, _bytesConsumedTotal, examined: false);
-                        LastFailure = DeserializerError.PacketUnderflow;
+                        AdvanceReader(buffer, _bytesConsumedTotal, examineAll: false);
+                        LastFailure = DeserializerError.Length;
                         return null;
                     }
 
                     // Packet start sequence not found, continuing listening.
-                    AdvanceReader(buffer, _bytesConsumedTotal, examined: true);
+                    AdvanceReader(buffer, _bytesConsumedTotal, examineAll: true);
                     continue;
                 }
 
@@ -158,7 +158,7 @@ public class PacketParserSessionStartLength : PacketParserSession
                         // The start sequence has not been found.
 
                         // Continuing listening.
-                        AdvanceReader(buffer, _bytesConsumedTotal, examined: true);
+                        AdvanceReader(buffer, _bytesConsumedTotal, examineAll: true);
 
                         // Listening again...
                         continue;
@@ -217,15 +217,15 @@ public class PacketParserSessionStartLength : PacketParserSession
                     if (!ParseChunk(out var unitValues, chunk, packetMemory, packetOffset))
                     {
                         // A parse failure consumes nothing beyond what was already committed.
-                        AdvanceReader(readResult.Buffer, _bytesConsumedTotal, examined: false);
-                        LastFailure = DeserializerError.ParsingFailure;
+                        AdvanceReader(readResult.Buffer, _bytesConsumedTotal, examineAll: false);
+                        LastFailure = DeserializerError.Sync;
                         return null;
                     }
 
                     var packetFragment = new ParserStructures.PacketParser.PacketFragment(unitValues, packetMemory);
 
                     // Moving reader to the next position
-                    AdvanceReader(readResult.Buffer, bytesCommittedReader, examined: false);
+                    AdvanceReader(readResult.Buffer, bytesCommittedReader, examineAll: false);
 
                     return packetFragment;
                 }
@@ -237,13 +237,13 @@ public class PacketParserSessionStartLength : PacketParserSession
                      * so it returns a failure.
                      */
                     _currentPacketLastOffset = _currentPacketFirstOffset;
-                    AdvanceReader(readResult.Buffer, _bytesConsumedTotal, examined: false);
-                    LastFailure = DeserializerError.PacketUnderflow;
+                    AdvanceReader(readResult.Buffer, _bytesConsumedTotal, examineAll: false);
+                    LastFailure = DeserializerError.Length;
                     return null;
                 }
 
                 // Continuing listening.
-                AdvanceReader(buffer, _bytesConsumedTotal, examined: true);
+                AdvanceReader(buffer, _bytesConsumedTotal, examineAll: true);
             }
         }
         finally
