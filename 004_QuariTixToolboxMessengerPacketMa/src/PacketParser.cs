@@ -62,7 +62,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
             _parserCancelSource = new CancellationTokenSource();
             // The task is created unstarted so that constructing the parser reads nothing; Start
             // runs it.
-            _parserTask = new Task(ParserTask, _parserCancelSource.Token, TaskCreationOptions.LongRunning);
+            _parserTask = new Task<Task>(ParserTask, _parserCancelSource.Token, TaskCreationOptions.LongRunning);
             _packethandler = packethandler;
         }
 
@@ -87,9 +87,15 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
             {
                 _parserCancelSource.Dispose();
                 _parserCancelSource = new CancellationTokenSource();
-                _parserTask = new Task(ParserTask, _parserCancelSource.Token, TaskCreationOptions.LongRunning);
+                _parserTask = new Task<Task>(ParserTask, _parserCancelSource.Token, TaskCreationOptions.LongRunning);
             }
+            // A datagram link drops what it publishes while no reader is open, so the reader is
+            // opened here, before the caller starts the link, not later on the parser's thread.
+            _datagramReader = (DataLink as IDatagramDataLink)?.OpenDatagramReader();
             _parserTask.Start();
+            // The started task only launches the async loop; from here on _parserTask is the loop
+            // itself, so IsRunning stays true while it parses and a fault stays in the task.
+            _parserTask = ((Task<Task>)_parserTask).Unwrap();
         }
 
         public void Stop()
@@ -98,7 +104,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
             _parserCancelSource?.Cancel();
         }
 
-        private async void ParserTask()
+        private async Task ParserTask()
         {
             // Datagram encapsulations (fixed, one message per datagram — e.g. NTP) take
             // the datagram path: the link's own inbound reader is consumed directly, with
@@ -206,8 +212,8 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         private async Task DatagramParserTask(IDatagramDataLink link)
         {
             var cancel = _parserCancelSource.Token;
-            // Acquired through the DataLink contract, not the concrete type (07.L.3).
-            var reader = link.OpenDatagramReader();
+            // Acquired through the DataLink contract, not the concrete type (07.L.3), in Start.
+            var reader = _datagramReader!;
             // one frame-scoped session for the loop — same byte-identical decode output
             using var session = PacketParserSessionFactory.CreateSession(Recipe);
             try
@@ -725,5 +731,6 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
 
         private RawDataQueue mainRawDataQueue;
         private PacketParserSession _frameSession;  // session reused by the public TryParseFrame (10.5)
+        private System.Threading.Channels.ChannelReader<byte[]>? _datagramReader;
     }
 }

@@ -206,30 +206,26 @@ public class PacketParserSessionStartEnd : PacketParserSession
 
     public override async IAsyncEnumerable<PacketFragment> GetPacketFragments([EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        // Never completes. The caller stops it by cancelling or by leaving the enumeration.
-        while (true)
+        // One frame per enumeration: the caller consumes it (or one byte) and asks again.
+        // The first offset is 1-based. The last offset sitting below it means no packet bytes
+        // have been taken yet.
+        _currentPacketFirstOffset = _bytesConsumedTotal + 1;
+        _currentPacketLastOffset = _bytesConsumedTotal;
+        LastFailure = DeserializerError.None;
+
+        PacketFragment? fragment = null;
+
+        var packetBytes = await GetPacketBytes(cancellationToken);
+        _packetStructureValues.Clear();
+        var dataOffset = 0;
+        foreach (var chunk in Recipe)
         {
-            // The first offset is 1-based. The last offset sitting below it means no packet bytes
-            // have been taken yet.
-            _currentPacketFirstOffset = _bytesConsumedTotal + 1;
-            _currentPacketLastOffset = _bytesConsumedTotal;
-            LastFailure = DeserializerError.None;
-
-            PacketFragment? fragment = null;
-
-            var packetBytes = await GetPacketBytes(cancellationToken);
-            _packetStructureValues.Clear();
-            var dataOffset = 0;
-            foreach (var chunk in Recipe)
-            {
-                fragment = await GetNextFragment(chunk, dataOffset, packetBytes, cancellationToken);
-                // A null fragment is still yielded and LastFailure tells why. The offset stays
-                // put, and the remaining chunks are still attempted.
-                if(fragment is not null)
-                    dataOffset += fragment.Length;
-                yield return fragment;
-            }
+            fragment = await GetNextFragment(chunk, dataOffset, packetBytes, cancellationToken);
+            // A null fragment is still yielded and LastFailure tells why. The offset stays
+            // put, and the remaining chunks are still attempted.
+            if(fragment is not null)
+                dataOffset += fragment.Length;
+            yield return fragment;
         }
-        // ReSharper disable once IteratorNeverReturns
     }
 }

@@ -369,7 +369,9 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Deserializers
         /// </summary>
         public Message ParseDirect(byte[] rawData, MessageType messageType = MessageType.Null)
         {
-            var packet = PacketParser.ParseDirect(rawData);
+            // A frame a validator rejects gives no packet.
+            var packet = PacketParser.ParseDirect(rawData) ??
+                         throw new DeserializerException("The frame was rejected by a packet validator.");
             return CreateMessage(packet, messageType);
         }
 

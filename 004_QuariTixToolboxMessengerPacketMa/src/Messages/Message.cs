@@ -35,6 +35,10 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Messages
         public Packet UnderlyingPacket;
 
         public IReadOnlyDictionary<string, object>? PayloadValueDictionary { get; }
+        /// <summary>
+        /// The identifiers and, for a received message, the values of the packet's own fields.
+        /// </summary>
+        public IReadOnlyDictionary<string, object> PacketValueDictionary { get; }
         public DateTime ReceivedAt { get; }
 
         #region Constructors
@@ -77,6 +81,13 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Messages
             {
                 keys.Add(ProtocolInfo.TypeIdentifierName, TypeIdentifier);
             }
+
+            // The values of a received packet's own fields join the identifiers.
+            foreach (var pair in packetData)
+            {
+                keys[pair.Key] = pair.Value;
+            }
+            PacketValueDictionary = keys;
 
             OwnerChannel = ownerChannel;
         }

@@ -68,15 +68,16 @@ public sealed class DataTypeString : DataType
         // Either encoding may be null; a null big-endian encoding turns off big-endian support.
         EncodingLittleEndian = encodingLittleEndian;
         EncodingBigEndian = encodingBigEndian;
-        // Returns the number of bytes written, which varies with the encoding and the text. The
-        // encoding throws if the span is too small.
-        SerializerLittleEndian = (bytes, value) => EncodingLittleEndian.GetBytes((string)value, bytes);
+        // Returns the number of bytes written, which varies with the encoding and the text. A
+        // character or another object is written as its text. The encoding throws if the span is
+        // too small.
+        SerializerLittleEndian = (bytes, value) => EncodingLittleEndian.GetBytes(value.ToString(), bytes);
         SerializerBigEndian = (bytes, value) =>
         {
             // The null check runs on each call rather than at construction, so a type with only a
             // little-endian encoding can still be created and used.
             if (EncodingBigEndian == null) throw new NotSupportedException("Data type " + Name + " does not support big endian serialization.");
-            return EncodingBigEndian.GetBytes((string)value, bytes);
+            return EncodingBigEndian.GetBytes(value.ToString(), bytes);
         };
         // No length prefix or terminator is read. The whole span is decoded and reported as
         // consumed, so callers must slice the span to the string's length first.
