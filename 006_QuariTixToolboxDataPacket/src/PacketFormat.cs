@@ -179,14 +179,14 @@ public class PacketFormat : IPacketFieldContainer
             {
                 PacketSection reference = null;
                 if (!isEndRef)
-                    reference = _packetSections.SkipWhile(x => x.Name != name).Skip(1).FirstOrDefault();
+                    reference = _packetSections.SkipWhile(x => x != section).Skip(1).FirstOrDefault();
                 else
-                    reference = _packetSections.TakeWhile(x => x.Name != name).LastOrDefault();
+                    reference = _packetSections.TakeWhile(x => x != section).LastOrDefault();
 
                 if (reference == null)
                     return -1;
 
-                return GetReferencedStructureIndex(reference.Name, isEndRef);
+                return GetReferencedStructureIndex("@" + reference.Name, isEndRef);
             }
 
             // A start reference resolves to the container's first field, and an end reference to

@@ -28,15 +28,15 @@ namespace QuariTix.Toolbox.DataPacket
         /// </summary>
         public IDictionary<object, MessageTag> MessageTagMap = new Dictionary<object, MessageTag>();
         public IDictionary<string, MessageDef> MessageDefMap = new Dictionary<string, MessageDef>();
-        public PayloadFormat(DataPacket.PayloadDefinition.PayloadDefinitionParser payloadDefinitionParser, ref ProtocolConfig protocolConfig, ByteOrder payloadByteOrder)
+        public PayloadFormat(DataPacket.PayloadDefinition.PayloadDefinitionParser payloadDefinitionParser, ProtocolConfig protocolConfig, ByteOrder payloadByteOrder)
         {
             PayloadByteOrder = payloadByteOrder;
             MessageDefs = payloadDefinitionParser.GetMessageDefinitions(PayloadByteOrder, protocolConfig);
         }
 
-        public PayloadFormat(IEnumerable<MessageDef> messageDefs, ref ProtocolConfig protocolConfig, ByteOrder payloadByteOrder)
+        public PayloadFormat(IEnumerable<MessageDef> messageDefs, ProtocolConfig protocolConfig, ByteOrder modulesOrder)
         {
-            PayloadByteOrder = payloadByteOrder;
+            PayloadByteOrder = modulesOrder;
             MessageDefs = messageDefs;
         }
 
@@ -57,7 +57,7 @@ namespace QuariTix.Toolbox.DataPacket
                 if (!messageDef.IsAsymmetric)
                 {
                     // A symmetric message registers one tag under its own identifier, with
-                    // MessageType.None.
+                    // MessageType.Null.
                     MessageTagMap.Add((object)messageDef.Identifier, new MessageTag(messageDef.Name));
                 }
                 else

@@ -64,14 +64,15 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         }
 
         /// <summary>
-        /// Returns this when the expression is not constant or the instance is already absolute.
+        /// Returns this when the length is not constant (a relative length never is, whatever its
+        /// expression) or the instance is already absolute.
         /// Otherwise it wraps the constant in a new StructureLengthAbsolute. For example, if the
         /// sum of absolute 4 and absolute 6 yields a constant expression of 10, Simplify gives an
         /// absolute length with Value 10.
         /// </summary>
         public StructureLengthValue Simplify()
         {
-            if(!Expression.IsConstant || this is StructureLengthAbsolute)
+            if(!IsConstant || this is StructureLengthAbsolute)
                 return this;
 
             return new StructureLengthAbsolute(Expression.Constant);

@@ -337,8 +337,8 @@ public abstract class PacketDefinitionParserSession : IDisposable
             }
             else if (start is StructureIndexReference refstart)
             {
-                var reference = refstart.Reference;
-                startIndex = _packetStructures.IndexOf(GetField(reference.Name)!);
+                // A '@' reference names a section, resolved as the validators are later.
+                startIndex = _packetStructures.IndexOf(RealizeStructureIndex(refstart)!.Structure);
             }
             else
             {
@@ -355,8 +355,7 @@ public abstract class PacketDefinitionParserSession : IDisposable
             }
             else if (end is StructureIndexReference refEnd)
             {
-                var reference = refEnd.Reference;
-                endIndex = _packetStructures.IndexOf(GetField(reference.Name)!);
+                endIndex = _packetStructures.IndexOf(RealizeStructureIndex(refEnd, true)!.Structure);
             }
             else
             {
@@ -538,7 +537,7 @@ public abstract class PacketDefinitionParserSession : IDisposable
         // they rewrite the length or a field. A true value means the section is replaced by a
         // clone.
         var hasIndefiniteLength = section.Length != length2;
-        var fields = section2.GetFields(false).ToArray();
+        var fields = section2.GetFields(false).ToList();
 
         switch (length2)
         {
@@ -611,7 +610,7 @@ public abstract class PacketDefinitionParserSession : IDisposable
                     // elements, and a 4-byte type is rejected because 6 % 4 is 2.
                     var newLength = new StructureLengthAbsolute(variableLengthFieldByteLength / fieldType.Size);
 
-                    // Swaps within the array copy; the section gets the new fields only through
+                    // Swaps within the list copy; the section gets the new fields only through
                     // the clone below.
                     fields.Swap(variableLengthField, variableLengthField.Clone(newLength));
                     hasIndefiniteLength = true;

@@ -163,7 +163,7 @@ public sealed class PayloadParserXml : PayloadDefinitionParser
 
     public override PayloadFormat CreatePayloadFormat(ByteOrder _payloadByteOrder, ProtocolConfig protocolConfig)
     {
-        return new PayloadFormat(this, ref protocolConfig, _payloadByteOrder);
+        return new PayloadFormat(this, protocolConfig, _payloadByteOrder);
     }
 
     protected override void CompleteReading()
@@ -173,8 +173,7 @@ public sealed class PayloadParserXml : PayloadDefinitionParser
 
     private FieldBaseClass ParseSectionChild(XmlNode childNode, ByteOrder parentByteOrder)
     {
-        // Element names are matched case-insensitively. Any other name returns null, and that null
-        // is kept in the section's field list.
+        // Element names are matched case-insensitively. Any other name is a definition error.
         string childNodeName = childNode.Name.ToLower();
         switch (childNodeName)
         {
@@ -196,20 +195,25 @@ public sealed class PayloadParserXml : PayloadDefinitionParser
                 // Parse inner fields of group
                 var groupFields = childNode.ChildNodes
                     .Cast<XmlNode>()
-                    .Select((node, idx) => ParseField(node, groupByteOrder, node.Name.ToLower() == "arrayfield"))
+                    .Select(node => node.Name.ToLower() is "field" or "arrayfield"
+                        ? ParseField(node, groupByteOrder, node.Name.ToLower() == "arrayfield")
+                        : throw UnknownElement(node))
                     .Cast<FieldBaseClass>()
                     .ToList();
 
                 return new FieldGroup(fieldGroupName, parentByteOrder, groupFields);
             default:
-                return null;
+                throw UnknownElement(childNode);
         }
     }
+
+    private static PayloadParserException UnknownElement(XmlNode node)
+        => new($"The payload definition has an unknown element <{node.Name}> under <{node.ParentNode?.Name}>.");
 
     private FieldBaseClass ParseField(XmlNode fieldNode, ByteOrder parentByteOrder, bool _isArray = false)
     {
         var fieldName = fieldNode.Attributes["name"]?.InnerText;
-        // type defaults to "data". Any other type makes this method return null.
+        // type defaults to "data", the only type supported.
         var fieldType = fieldNode.Attributes["type"]?.InnerText.ToLower() ?? "data"; // default
         var fieldDataType = fieldNode.Attributes["dataType"]?.InnerText;
         var parsedBitFields = ParseBitFields(fieldNode);
@@ -229,6 +233,7 @@ public sealed class PayloadParserXml : PayloadDefinitionParser
                 parsedChildField = ParseSingleField(fieldNode, parentByteOrder);
             }
         }
+        else throw new PayloadParserException($"The field '{fieldName}' has an unsupported type '{fieldType}'.");
 
         return parsedChildField;
     }
@@ -242,7 +247,9 @@ public sealed class PayloadParserXml : PayloadDefinitionParser
         ByteOrder fieldByteOrder = isBigEndianAttr?.InnerText.ParseByteOrder() ?? parentByteOrder;
         string fieldDataType = fieldNode.Attributes["dataType"]?.InnerText;
         IEnumerable<BitDef> bitFields = ParseBitFields(fieldNode);
-        return new SingleField(fieldName, fieldByteOrder, DataType.GetDataType(fieldDataType)).AssignBitDefinations(bitFields);
+        DataType dataType = DataType.GetDataType(fieldDataType ?? "") ??
+                            throw new PayloadParserException($"The field '{fieldName}' has an unknown data type '{fieldDataType}'.");
+        return new SingleField(fieldName, fieldByteOrder, dataType).AssignBitDefinations(bitFields);
     }
 
     private FieldBaseClass ParseArrayField(XmlNode fieldNode, ByteOrder parentByteOrder)
@@ -252,7 +259,14 @@ public sealed class PayloadParserXml : PayloadDefinitionParser
         ByteOrder byteOrder = isBigEndianAttr?.InnerText.ParseByteOrder() ?? parentByteOrder;
         // dataType carries both the element type and the length. When no length is given, -1 is
         // passed to ArrayField.
-        var (type, length) = XmlUtils.ParseTypeandLength(fieldNode.Attributes["dataType"]?.InnerText, fieldName);
+        string fieldDataType = fieldNode.Attributes["dataType"]?.InnerText;
+        DataType type;
+        int? length;
+        try { (type, length) = XmlUtils.ParseTypeandLength(fieldDataType, fieldName); }
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
+        {
+            throw new PayloadParserException($"The field '{fieldName}' has an unknown data type '{fieldDataType}'.", ex);
+        }
         if (!length.HasValue)
         {
             length = -1;

@@ -169,10 +169,9 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 			                                  "The packet checksum definition is invalid.");
 
 		Type parametersType = typeof(XorChecksumParameters<>).MakeGenericType(structDataType.BaseType);
-		// The initial value is optional and defaults to zero when the attribute is absent.
-		object? init = AttributeParseString(nodeParameters, "init") is { } initStr
-			               ? structDataType.Converter.ConvertFromString(initStr)
-			               : 0;
+		// The initial value is optional and defaults to zero, of the width's type, when the
+		// attribute is absent.
+		object? init = structDataType.Converter.ConvertFromString(AttributeParseString(nodeParameters, "init") ?? "0");
 		object?[] parametersArguments =
 		{
 			width, init
@@ -202,9 +201,7 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 			                                  "The packet checksum definition is invalid.");
 
 		Type parametersType = typeof(SumChecksumParameters<>).MakeGenericType(structDataType.BaseType);
-		object? init = AttributeParseString(nodeParameters, "init") is { } initStr
-			               ? structDataType.Converter.ConvertFromString(initStr)
-			               : 0;
+		object? init = structDataType.Converter.ConvertFromString(AttributeParseString(nodeParameters, "init") ?? "0");
 		object?[] parametersArguments =
 		{
 			width, init
@@ -228,7 +225,8 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 		PacketDefinitionParserSession sessionBase)
 	{
 		PacketDefinitionParserSessionXml? session = sessionBase as PacketDefinitionParserSessionXml;
-		XmlNode                           nodes   = session!.NodeChecksumAlgorithms;
+		// The section is optional; without it there is nothing to extract.
+		if (session!.NodeChecksumAlgorithms is not { } nodes) yield break;
 
 		foreach (XmlNode checksumNode in nodes.ChildNodes.Cast<XmlNode>())
 		{
@@ -300,7 +298,7 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 					if (algorithmName!.Equals("XOR", StringComparison.OrdinalIgnoreCase) ||
 					    algorithmName.Equals("SUM", StringComparison.OrdinalIgnoreCase)) algorithm
 						= CreateBasicChecksumAlgorithm(algorithmName, validatorField);
-					else if (algorithmName.StartsWith('@')) algorithm = session.GetChecksumAlgorithm(algorithmName);
+					else if (algorithmName.StartsWith('@')) algorithm = session.GetChecksumAlgorithm(algorithmName[1..]);
 					else
 					{
 						IChecksumParameters? algorithmParameters =
@@ -373,7 +371,8 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 	protected override IEnumerable<PacketValidator> ExtractValidators(PacketDefinitionParserSession sessionBase)
 	{
 		PacketDefinitionParserSessionXml? session = sessionBase as PacketDefinitionParserSessionXml;
-		XmlNode                           nodes   = session!.NodePacketValidators;
+		// The section is optional; without it there is nothing to extract.
+		if (session!.NodePacketValidators is not { } nodes) yield break;
 
 		// Extract packet validators section node from the document
 		// Parse the nodes
@@ -417,7 +416,8 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 	protected override IEnumerable<PacketLength> ExtractLengths(PacketDefinitionParserSession sessionBase)
 	{
 		PacketDefinitionParserSessionXml? session = sessionBase as PacketDefinitionParserSessionXml;
-		XmlNode                           nodes   = session!.NodePacketLengths;
+		// The section is optional; without it there is nothing to extract.
+		if (session!.NodePacketLengths is not { } nodes) yield break;
 
 		// Extract packet lengths section node from the document
 		// Parse the nodes
