@@ -64,7 +64,7 @@ public class ProtocolConfig
 
     /// <summary>
     /// A null argument is ignored and the current channel field stays. The chosen field also never
-    /// keeps the Checksum attribute.
+    /// keeps the Validator attribute.
     /// </summary>
     public void SetChannelIdentifier(PacketField channelIdentifierField)
     {
