@@ -34,9 +34,9 @@ namespace QuariTix.Toolbox.DataPacket
             MessageDefs = payloadDefinitionParser.GetMessageDefinitions(PayloadByteOrder, protocolConfig);
         }
 
-        public PayloadFormat(IEnumerable<MessageDef> messageDefs, ProtocolConfig protocolConfig, ByteOrder payloadByteOrder)
+        public PayloadFormat(IEnumerable<MessageDef> messageDefs, ProtocolConfig protocolConfig, ByteOrder modulesOrder)
         {
-            PayloadByteOrder = payloadByteOrder;
+            PayloadByteOrder = modulesOrder;
             MessageDefs = messageDefs;
         }
 
@@ -57,7 +57,7 @@ namespace QuariTix.Toolbox.DataPacket
                 if (!messageDef.IsAsymmetric)
                 {
                     // A symmetric message registers one tag under its own identifier, with
-                    // MessageType.None.
+                    // MessageType.Null.
                     MessageTagMap.Add((object)messageDef.Identifier, new MessageTag(messageDef.Name));
                 }
                 else

@@ -175,7 +175,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             return new(
                 messageDefs: [message],
                 protocolConfig: nullProtocolConfig,
-                payloadByteOrder: ByteOrder.BigEndian);
+                modulesOrder: ByteOrder.BigEndian);
         }
     } // ProtocolNMEA
 } // Messenger.PacketManager.Protocols
