@@ -14,7 +14,7 @@ public class DataLinkTests
 {
     private static readonly TimeSpan Guard = TimeSpan.FromSeconds(15);
 
-    private static int[] FreeUdpPorts(int count)
+    internal static int[] FreeUdpPorts(int count)
     {
         var sockets = Enumerable.Range(0, count).Select(_ => new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)).ToList();
         sockets.ForEach(s => s.Bind(new IPEndPoint(IPAddress.Loopback, 0)));
@@ -240,34 +240,27 @@ public class DataLinkTests
         Assert.IsType<DataLinkConfigException>(e.InnerException);
     }
 
+    /// <summary>
+    /// RxGapLogger reads PROTOLITH_RXLOG once, when any test first receives a frame, so the switch
+    /// is set as the test assembly loads; the whole run then logs into its own temp folder.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void EnableRxGapLogging()
+    {
+        Environment.SetEnvironmentVariable("PROTOLITH_RXLOG", "1");
+        RxGapLogger.OutputDirectory = Directory.CreateTempSubdirectory("rxgaps-").FullName;
+    }
+
     [Fact]
     public void RxGapLogger_WritesSummaryPerChannel()
     {
-        var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        // Read once when the logger is first used, so it is set before.
-        Environment.SetEnvironmentVariable("PROTOLITH_RXLOG", "1");
-        try
-        {
-            RecordAndDump(dir);
-
-            var lines = File.ReadAllLines(Directory.GetFiles(dir, "rxgaps-summary-*.csv").Single());
-            Assert.Equal("window_end,channel,count,mean_ms,p50_ms,p95_ms,p99_ms,max_ms,peaks,peak_threshold_ms", lines[0]);
-            Assert.Equal(2, lines.Length - 1);
-            Assert.Contains(lines, l => l.Contains(",udp a,2,"));
-            Assert.Contains(lines, l => l.Contains(",\"tcp,b\",1,"));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void RecordAndDump(string dir)
-    {
-        RxGapLogger.OutputDirectory = dir;
         foreach (var channel in new[] { "udp a", "tcp,b", "udp a", "tcp,b", "udp a" })
             RxGapLogger.Record(channel);
         RxGapLogger.Dump();
+
+        var lines = File.ReadAllLines(Directory.GetFiles(RxGapLogger.OutputDirectory!, "rxgaps-summary-*.csv").Single());
+        Assert.Equal("window_end,channel,count,mean_ms,p50_ms,p95_ms,p99_ms,max_ms,peaks,peak_threshold_ms", lines[0]);
+        Assert.Single(lines, l => l.Contains(",udp a,2,"));
+        Assert.Single(lines, l => l.Contains(",\"tcp,b\",1,"));
     }
 }

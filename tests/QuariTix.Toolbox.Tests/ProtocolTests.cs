@@ -3,10 +3,14 @@ using System.Text;
 using QuariTix.Toolbox.BaseStructures.MessengerUtilities;
 using QuariTix.Toolbox.DataLinks;
 using QuariTix.Toolbox.DataLinks.ConfigurationParameters;
+using QuariTix.Toolbox.Messenger.PacketManager;
 using QuariTix.Toolbox.Messenger.PacketManager.Deserializers;
+using QuariTix.Toolbox.Messenger.PacketManager.Devices;
 using QuariTix.Toolbox.Messenger.PacketManager.Messages;
 using QuariTix.Toolbox.Messenger.PacketManager.Protocols;
 using QuariTix.Toolbox.Messenger.PacketManager.Replay;
+using QuariTix.Toolbox.Messenger.PacketManager.Serializers;
+using QuariTix.Toolbox.DataIntegrity;
 using QuariTix.Toolbox.PacketStructures;
 using Xunit;
 
@@ -15,6 +19,16 @@ namespace QuariTix.Toolbox.Tests;
 public class ProtocolTests
 {
     private static readonly TimeSpan Guard = TimeSpan.FromSeconds(15);
+
+    /// <summary>
+    /// A payload value as plain data: a single value, or the values of an array.
+    /// </summary>
+    internal static object Value(Message message, string field) => ((FieldDataRecord)message.PayloadValueDictionary![field]).DataValue switch
+    {
+        MessageDataRecord record => record.Value,
+        object[] items => items.Select(i => i is MessageDataRecord r ? r.Value : i).ToArray(),
+        var other => other,
+    };
 
     private static string Text(Message message, string field) =>
         string.Concat(((object[])((FieldDataRecord)message.PayloadValueDictionary![field]).DataValue)
@@ -113,5 +127,168 @@ public class ProtocolTests
         Assert.Equal("HEHDT,274.07,T", Next());
         protocol.Deserializer.Stop();
         link.Stop();
+    }
+
+    private static Protocol LoadXmlProtocol(string packetXml = null!, string payloadXml = null!)
+    {
+        var dir = Directory.CreateTempSubdirectory("qtx-proto-").FullName;
+        string Write(string name, string xml) { var path = Path.Combine(dir, name); File.WriteAllText(path, xml); return path; }
+        var protocol = new Device("loader").CreateProtocol("demo",
+            Write("packet.xml", packetXml ?? DefinitionTests.PacketXml.Replace(FlagsXml, "")),
+            Write("config.xml", DefinitionTests.ConfigXml), Write("payload.xml", payloadXml ?? DefinitionTests.PayloadXml));
+        Directory.Delete(dir, true);
+        return Init(protocol);
+    }
+
+    private const string FlagsXml = """
+              <Field name="Flags" dataType="uint8">
+                <BitField name="Ack" length="1" />
+                <BitField name="Priority" length="3" />
+              </Field>
+
+        """;
+
+    [Fact]
+    public void XmlProtocol_StartLengthCrc_SerializesAndParsesBack()
+    {
+        var protocol = LoadXmlProtocol();
+        var response = protocol.CreateMessage("GetVersion", MessageType.Response, [(byte)1, (byte)2, new byte[] { 3, 4, 5, 6 }]);
+        var frame = protocol.Serializer.BuildPacketBytes(response, out var parts);
+        Assert.Equal("AA55000C1002010203040506", Convert.ToHexString(frame, 0, 12));
+        var crc = ChecksumAlgorithmFactory.CreateAlgorithm("CRC-16/IBM-3740").Calculate(frame.AsSpan(2, 10));
+        Assert.Equal((ushort)((frame[12] << 8) | frame[13]), crc);
+        Assert.Equal(["Sync", "Length", "MessageId", "Type", "Payload", "Crc"], parts.Select(p => p.Name));
+        Assert.Equal([PacketPartKind.Header, PacketPartKind.Header, PacketPartKind.Header, PacketPartKind.Header, PacketPartKind.Payload, PacketPartKind.Checksum], parts.Select(p => p.Kind));
+        Assert.Equal((6, 6), (parts[4].Offset, parts[4].Length));
+
+        var parsed = protocol.Deserializer.ParseDirect(frame);
+        Assert.Equal(("GetVersion", MessageType.Response), (parsed.Name, parsed.Type));
+        Assert.Equal((byte)1, Value(parsed, "Major"));
+        Assert.Equal((byte)2, Value(parsed, "Minor"));
+        Assert.Equal(new object[] { (byte)3, (byte)4, (byte)5, (byte)6 }, Value(parsed, "Build"));
+        Assert.Equal((ushort)12, parsed.PacketValueDictionary["Length"]);
+    }
+
+    [Fact]
+    public void XmlProtocol_OverDatagrams_CountsRejectionsAndTapsInvalidFrames()
+    {
+        var protocol = LoadXmlProtocol();
+        var good = protocol.Serializer.BuildPacketBytes(protocol.CreateMessage("GetVersion", MessageType.Response, [(byte)1, (byte)2, new byte[] { 3, 4, 5, 6 }]));
+        var request = protocol.Serializer.BuildPacketBytes(protocol.CreateMessage("GetVersion", MessageType.Request));
+        byte[] badSync = [0xAB, .. good[1..]], badCrc = [.. good[..^1], (byte)~good[^1]];
+
+        var port = DataLinkTests.FreeUdpPorts(1)[0];
+        var link = new DatalinkUDPDatagram("udp", new DataLinkConfigUdp("127.0.0.1", null, port));
+        var output = new BlockingCollection<Message>();
+        var raw = new RawDataQueue();
+        protocol.InitDeserializer(link, output);
+        protocol.RegisterMainRawDataQueue(raw);
+        protocol.SetInvalidFrameTap(true);
+        protocol.Deserializer.Start();
+        link.Start();
+        foreach (var frame in new[] { good, badSync, badCrc, request })
+            link.Write(frame);
+
+        Assert.True(output.TryTake(out var first, Guard));
+        Assert.True(output.TryTake(out var second, Guard));
+        Assert.Equal([MessageType.Response, MessageType.Request], new[] { first!.Type, second!.Type });
+        protocol.Deserializer.Stop();
+        link.Stop();
+
+        var stats = protocol.FrameStats!.Snapshot();
+        Assert.Equal((2L, 1L, 1L, 2L), (stats.Accepted, stats.Sync, stats.Checksum, stats.Rejected));
+        var tapped = new List<RawDataRecord>();
+        while (raw.TryDequeue(out var record)) tapped.Add(record);
+        Assert.Equal([DeserializerError.None, DeserializerError.Checksum, DeserializerError.None], tapped.Select(r => r.FrameError));
+        Assert.Equal(badCrc, tapped[1].Data);
+        Assert.Equal(("GetVersion", "Crc"), (tapped[1].CommandName, tapped[1].ValidationError));
+    }
+
+    [Fact]
+    public void Recipe_PicksSessionByFraming_ScansAndTriesFrames()
+    {
+        var xml = LoadXmlProtocol();
+        var frame = xml.Serializer.BuildPacketBytes(xml.CreateMessage("GetVersion", MessageType.Response, [(byte)1, (byte)2, new byte[] { 3, 4, 5, 6 }]));
+        var parser = new PacketParser(PacketParserRecipeFactory.CreateRecipe(xml.PacketFormat), DatalinkVirtual.GetInstance(), _ => Task.CompletedTask);
+        Assert.IsType<BrariDor.Toolbox.Messenger.PacketManager.PacketParserSessionStartLength>(PacketParserSessionFactory.CreateSession(parser.Recipe));
+        Assert.IsType<PacketParserSessionStartEnd>(PacketParserSessionFactory.CreateSession(new ProtocolNMEA("n").PacketParserRecipe));
+        var unsynced = LoadXmlProtocol(DefinitionTests.PacketXml.Replace(FlagsXml, "").Replace("""<Validator name="Sync" type="Sync" expected="{0xAA, 0x55}" />""", ""));
+        Assert.Equal(typeof(PacketParserSession), PacketParserSessionFactory.CreateSession(unsynced.PacketParserRecipe).GetType());
+
+        byte[] capture = [0x00, 0xAA, .. frame, 0xAA, 0x55, 0x00, .. frame];
+        Assert.Equal([(2L, 14), (19L, 14)], parser.ScanFrames(capture));
+        Assert.True(parser.TryParseFrame(frame, out var packet, out _));
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, packet.GetPayload());
+        Assert.False(parser.TryParseFrame([.. frame[..^1], 0], out _, out var reason));
+        Assert.Equal(DeserializerError.Checksum, reason);
+        Assert.False(parser.TryParseFrame(frame[..^1], out _, out reason));
+        Assert.Equal(DeserializerError.Length, reason);
+    }
+
+    [Fact]
+    public async Task XmlProtocol_LiveStream_FindsFramesBetweenJunk()
+    {
+        var protocol = LoadXmlProtocol();
+        var output = new BlockingCollection<Message>();
+        var request = protocol.Serializer.BuildPacketBytes(protocol.CreateMessage("GetVersion", MessageType.Request));
+        var response = protocol.Serializer.BuildPacketBytes(protocol.CreateMessage("GetVersion", MessageType.Response, [(byte)1, (byte)2, new byte[] { 3, 4, 5, 6 }]));
+        var (send, link) = await StartLiveAsync(protocol, output, request);
+        send([0x01, 0xAA, .. response, 0xAA, 0x55, 0xFF, 0xFF, .. response]);
+        var received = new List<Message>();
+        while (received.Count < 2)
+        {
+            Assert.True(output.TryTake(out var message, Guard));
+            if (message!.Type == MessageType.Response) received.Add(message);
+        }
+        Assert.All(received, m => Assert.Equal((byte)2, Value(m, "Minor")));
+        protocol.Deserializer.Stop();
+        link.Stop();
+    }
+
+    [Fact]
+    public void PayloadParser_RoundTripsGroupAndVariableArray()
+    {
+        // A group takes every whole row left, so the variable array goes to a message of its own.
+        var parser = LoadXmlProtocol(payloadXml: DefinitionTests.PayloadXml
+            .Replace("""<ArrayField name="Log" dataType="uint8[]" />""", "")
+            .Replace("</Messages>", """
+                <Message name="Log" identifier="0x30">
+                  <Regular><Field name="Level" dataType="uint8" /><ArrayField name="Lines" dataType="uint8[]" /></Regular>
+                </Message>
+              </Messages>
+              """)).PayloadParser;
+        object Read(string name, byte[] bytes, string field) =>
+            ((FieldDataRecord)parser.DeserializePayload(name, MessageType.Regular, bytes).Single(p => p.Key == field).Value!).DataValue;
+
+        var status = parser.SerializePayload("Status", MessageType.Regular,
+            [(byte)0b01, new object[] { new object[] { (byte)1, (short)-2 }, new object[] { (byte)2, (short)300 } }]);
+        Assert.Equal("0101FFFE02012C", Convert.ToHexString(status));
+        var rows = ((object[])Read("Status", status, "Readings")).Cast<Dictionary<string, object?>>().ToList();
+        Assert.Equal([(byte)1, (byte)2], rows.Select(r => ((MessageDataRecord)r["Channel"]!).Value));
+        Assert.Equal([(short)-2, (short)300], rows.Select(r => ((MessageDataRecord)r["Value"]!).Value));
+
+        var log = parser.SerializePayload("Log", MessageType.Regular, [(byte)7, new byte[] { 9, 8, 7 }]);
+        Assert.Equal("07090807", Convert.ToHexString(log));
+        Assert.Equal(new object[] { (byte)9, (byte)8, (byte)7 }, ((object[])Read("Log", log, "Lines")).Cast<MessageDataRecord>().Select(r => r.Value));
+        Assert.Equal(("Log", MessageType.Null), (parser.GetMessageTag((byte)0x30)!.Name, parser.GetMessageTag((byte)0x30)!.Type));
+        Assert.Null(parser.GetMessageTag((byte)0x99));
+        Assert.Throws<Exception>(() => parser.DeserializePayload("Status", MessageType.Regular, [1, 1, 0]).ToList());
+    }
+
+    [Fact]
+    public void Protocol_CreatesMessagesOfEachTypeAndKnowsTheirLengths()
+    {
+        var protocol = LoadXmlProtocol();
+        Assert.IsType<Request>(protocol.CreateMessage("GetVersion", MessageType.Request));
+        Assert.IsType<Response>(protocol.CreateMessage("GetVersion", MessageType.Response));
+        Assert.Equal(typeof(Message), protocol.CreateMessage("Status", MessageType.Regular).GetType());
+        Assert.ThrowsAny<ArgumentException>(() => protocol.CreateMessage("Status", MessageType.Request));
+        Assert.Throws<ArgumentException>(() => protocol.CreateMessage("Nope", MessageType.Request));
+
+        Assert.Equal(MessageType.Request, protocol.GetMessageType([0x01]));
+        Assert.Equal(MessageType.Response, protocol.GetMessageType([0x02]));
+        Assert.Equal(MessageType.Null, protocol.GetMessageType([0x03]));
+        Assert.Equal(14, protocol.CalculateMessageLength("GetVersion", MessageType.Response));
+        Assert.Equal(8, protocol.CalculateMessageLength("GetVersion", MessageType.Request));
     }
 }

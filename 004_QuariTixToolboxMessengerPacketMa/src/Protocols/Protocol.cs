@@ -240,8 +240,8 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
         }
 
         /// <summary>
-        /// Header length is the sum of Length * Size over the packet fields. For example, fields
-        /// (Length 1, Size 2) and (Length 4, Size 1) give 2 + 4 = 6, and the payload length is
+        /// Header length is the sum of the byte Size (Length elements of the type) over the packet
+        /// fields. For example, a uint16 and a uint8[4] give 2 + 4 = 6, and the payload length is
         /// added to that. variableLength is passed on to the payload calculation.
         /// </summary>
         public int CalculateMessageLength(string messageName, MessageType type, int variableLength = 1)
@@ -252,7 +252,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
                 throw new ArgumentException("There is no message definition with given name.", nameof(messageName));
             }
 
-            var headerLength = this.PacketFormat.GetFields().Sum(structure => (int)structure.Length * structure.Size);
+            var headerLength = this.PacketFormat.GetFields().Sum(structure => structure.Size);
 
             var payloadLength = messageDef.CalculatePayloadLength(type, variableLength);
 
