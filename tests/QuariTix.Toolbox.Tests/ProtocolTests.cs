@@ -184,6 +184,10 @@ public class ProtocolTests
         protocol.InitDeserializer(link, output);
         protocol.RegisterMainRawDataQueue(raw);
         protocol.SetInvalidFrameTap(true);
+        var byName = new ParsedMessageQueue();
+        var periodic = new ParsedMessageQueue();
+        Assert.True(protocol.registerMessageQueue("GetVersion", byName));
+        Assert.True(protocol.registerListenPeriodicQueue("GetVersion", periodic));
         protocol.Deserializer.Start();
         link.Start();
         foreach (var frame in new[] { good, badSync, badCrc, request })
@@ -192,6 +196,11 @@ public class ProtocolTests
         Assert.True(output.TryTake(out var first, Guard));
         Assert.True(output.TryTake(out var second, Guard));
         Assert.Equal([MessageType.Response, MessageType.Request], new[] { first!.Type, second!.Type });
+        foreach (var queue in new[] { byName, periodic })
+        {
+            Assert.True(queue.TryDequeue(out var record, Guard));
+            Assert.Same(first, record.Message);
+        }
         protocol.Deserializer.Stop();
         link.Stop();
 
