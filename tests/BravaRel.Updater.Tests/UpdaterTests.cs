@@ -48,12 +48,15 @@ public sealed class UpdaterTests : IDisposable
 
     private string[] Backups() => Directory.GetDirectories(_root, "app.backup-*");
 
+    // The loggers of update runs stay open, as in the app: Progress reports still arrive on the
+    // thread pool after RunAsync returns.
+
     [Fact]
     public async Task RunAsync_InstallsUpdate_AndReportsPhasesInOrder()
     {
         InstallOld();
         var zip = MakeZip(("BravaRel/BravaRel.exe", "new"), ("BravaRel/lib/a.dll", "dll"));
-        using var log = new FileLogger(_root);
+        var log = new FileLogger(_root);
         var service = new UpdateService(Options(zip, " " + Sha(zip).ToLowerInvariant() + " "), log);
         var phases = new List<UpdatePhase>();
         service.Progress += p => { if (p.Percent is null) lock (phases) phases.Add(p.Phase); };
@@ -77,7 +80,7 @@ public sealed class UpdaterTests : IDisposable
     {
         InstallOld();
         var zip = MakeZip(("other.exe", "new"));
-        using var log = new FileLogger(_root);
+        var log = new FileLogger(_root);
         var service = new UpdateService(Options(zip), log);
         var phases = new List<UpdatePhase>();
         service.Progress += p => { lock (phases) phases.Add(p.Phase); };
@@ -96,7 +99,7 @@ public sealed class UpdaterTests : IDisposable
     {
         InstallOld();
         var zip = MakeZip(("BravaRel.exe", "new"));
-        using var log = new FileLogger(_root);
+        var log = new FileLogger(_root);
         var service = new UpdateService(Options(zip, new string('0', 64)), log);
 
         await Assert.ThrowsAsync<InvalidDataException>(() => service.RunAsync(CancellationToken.None));
