@@ -692,19 +692,23 @@ namespace QuariTix.Toolbox.DataLinks
         {
             // This is async void, so no caller can observe its exceptions. Every exception must be
             // caught inside this method.
+            // Stop does not wait for this loop, so a Start may replace _cancelSource while the loop
+            // is still ending; the loop keeps to the source of its own run.
+            var cancelSource = _cancelSource;
+            var cancellationToken = cancelSource.Token;
             try
             {
                 while (true)
                 {
                     // _receiveBuffer is shared by all reads. OnDataReceived copies the received
                     // bytes before the next read overwrites them.
-                    var bytesReceived = await ReadBytes(_receiveBuffer, _cancelSource.Token);
+                    var bytesReceived = await ReadBytes(_receiveBuffer, cancellationToken);
 
                     // A zero-length read is skipped and the loop calls ReadBytes again straight
                     // away.
                     if (bytesReceived == 0) continue;
 
-                    await OnDataReceived(_receiveBuffer.Slice(0, bytesReceived), _cancelSource.Token);
+                    await OnDataReceived(_receiveBuffer.Slice(0, bytesReceived), cancellationToken);
 
                     BrariDor.Toolbox.debugflags.udppacketcount++;
                 }
@@ -713,7 +717,7 @@ namespace QuariTix.Toolbox.DataLinks
             {
                 // If Stop cancelled the token, this is a normal shutdown. Otherwise the transport
                 // ended the read, and subscribers are notified.
-                if (!_cancelSource.IsCancellationRequested)
+                if (!cancelSource.IsCancellationRequested)
                 {
                     // Transport-initiated cancellation (for example, remote socket close
                     // surfaced as OperationCanceledException). Preserve the existing

@@ -140,7 +140,7 @@ public class ProtocolTests
         return Init(protocol);
     }
 
-    private const string FlagsXml = """
+    internal const string FlagsXml = """
               <Field name="Flags" dataType="uint8">
                 <BitField name="Ack" length="1" />
                 <BitField name="Priority" length="3" />

@@ -190,10 +190,13 @@ public abstract class Communicator {
         if (message is Response resp2) {
             // Replies the channel agent did not accept go to the device agent, if one is set.
             if ((!received) && this.ParentDeviceAgent != null)
-                this.ParentDeviceAgent.OnResponseReceived(resp2);
+                received = this.ParentDeviceAgent.OnResponseReceived(resp2);
         }
 
-        return;
+        // What no agent took (requests, regular messages, unexpected replies) goes to the
+        // channel's mailbox, from which the channel's worker dispatches it to its tasks.
+        if (!received)
+            msgChannel.MailBox.TryAdd(message.Name, message);
     }
 
     public void SendMessage(Message message) {

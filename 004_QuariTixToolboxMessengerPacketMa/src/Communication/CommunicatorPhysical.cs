@@ -19,13 +19,17 @@ public class CommunicatorPhysical : Communicator, IDisposable {
     }
 
     public override void Start() {
-        // Link.Start runs on every call, even when the base is already running.
-        Link.Start();
+        // The deserializer starts first, so a datagram link already has its reader when it
+        // publishes the first frame. Link.Start runs on every call, even when the base is already
+        // running.
         base.Start();
+        Link.Start();
     }
 
     public override void Stop() {
         base.Stop();
+        // A datagram link has no parser pipe whose removal would stop it.
+        Link.Stop();
     }
 
     public override void SendBytes(byte[] bytes) {

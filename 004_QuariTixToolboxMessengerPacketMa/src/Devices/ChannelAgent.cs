@@ -164,7 +164,18 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
 
       IsExpectingDictionary[requestedName].Trials++;
 
-      if (!ListenResponses.TryTake(out response, requestedName, _timeout, cancellationToken))
+      bool taken;
+      try
+      {
+        taken = ListenResponses.TryTake(out response, requestedName, _timeout, cancellationToken);
+      }
+      catch (OperationCanceledException)
+      {
+        // A cancelled listen is ended like a missed one before the cancellation goes on.
+        EndListening(requestedName);
+        throw;
+      }
+      if (!taken)
       {
         // StartListening left Trials 0 and MaxTrials 1, so after the increment this test always
         // holds.

@@ -105,14 +105,15 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
 
         /// <summary>
         /// The communicator is started before the worker, so the first ListenAny already has a
-        /// running link. The state is set to Connected before the worker launches.
+        /// running link. The state is set to Connected before the worker launches, and the base
+        /// Start, which renews a cancelled source, before the worker takes its token.
         /// </summary>
         public override void Start() {
             Communicator.Start();
 
             channelState = ChannelComStateEnum.Connected;
-            messageProcessor = Task.Factory.StartNew(MessageProcessorWorker, ChannelCancelSource.Token, TaskCreationOptions.PreferFairness | TaskCreationOptions.LongRunning, TaskScheduler.Default);
             base.Start();
+            messageProcessor = Task.Factory.StartNew(MessageProcessorWorker, ChannelCancelSource.Token, TaskCreationOptions.PreferFairness | TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         /// <summary>
@@ -222,11 +223,36 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
             if (retry != null) {
                 request.SetRetryCount((int)retry);
             }
-            return null;
 
+            // One request, then every reply of its name until the count (all, when null) is
+            // reached; a wait without a reply asks again, and the last trial ends the collection.
+            var received = new List<Response>();
+            ChannelAgent.StartCommunication(request);
+            try {
+                Communicator.SendMessage(request);
+                while (responses is null || received.Count < responses) {
+                    try {
+                        if (ChannelAgent.GetResponse(request.Name, out var response, CancellationToken.None)) {
+                            received.Add(response);
+                        } else {
+                            Communicator.SendMessage(request);
+                        }
+                    } catch (TimeoutException) {
+                        break;
+                    }
+                }
+            } finally {
+                ChannelAgent.EndCommunication(request);
+            }
+            return received;
         }
 
         public void Broadcast(string messageName, MessageType messageType, IEnumerable<object> payload) {
+            if (!Communicator.IsRunning) {
+                throw new InvalidOperationException("Communicator is not started.");
+            }
+            // Sent once to every node on the link; no reply is awaited.
+            Communicator.SendMessage(Protocol.CreateMessage(messageName, messageType, payload));
         }
 
 

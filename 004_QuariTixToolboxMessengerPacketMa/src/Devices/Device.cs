@@ -1268,8 +1268,15 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
             // StartListening, GetListenResponse and EndListening must run in this order. Listening
             // is registered before waiting and removed afterwards for this message name.
             DevAgent.StartListening(messageName, respondingChannels);
-            DevAgent.GetListenResponse(messageName, out message, timeout, cancellationToken);
-            DevAgent.EndListening(messageName);
+            try
+            {
+                DevAgent.GetListenResponse(messageName, out message, timeout, cancellationToken);
+            }
+            finally
+            {
+                // Also after a cancellation, so the name can be listened for again.
+                DevAgent.EndListening(messageName);
+            }
             // Success is judged only by whether a message came back. The return value of
             // GetListenResponse is not used.
             return message != null;

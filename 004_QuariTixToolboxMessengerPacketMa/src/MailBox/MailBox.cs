@@ -267,24 +267,18 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.MailBox
     /// <returns>
     /// <c>true</c> if an item has been taken from the specified slot successfully.
     /// </returns>
+    /// <exception cref="OperationCanceledException">The token is cancelled while waiting.</exception>
     public bool TryTake(out TValue mail, TKey mailboxSlot, int timeout, CancellationToken cancellationToken)
     {
       var Slot = GetMailBoxSlot(mailboxSlot);
-      try
+      if (Slot.TryTake(out mail, timeout, cancellationToken))
       {
-        if (Slot.TryTake(out mail, timeout, cancellationToken))
-        {
-          // The add value 0 covers a slot that has no counter yet.
-          Counters.AddOrUpdate(mailboxSlot, 0, (key, counter) => --counter);
-          // The event is cleared only when no slot still holds counted mail.
-          if (!Counters.Values.Any(counter => counter > 0))
-            mailAvailable.Reset();
-          return true;
-        }
-      }
-      catch (OperationCanceledException)
-      {
-        mail = default;
+        // The add value 0 covers a slot that has no counter yet.
+        Counters.AddOrUpdate(mailboxSlot, 0, (key, counter) => --counter);
+        // The event is cleared only when no slot still holds counted mail.
+        if (!Counters.Values.Any(counter => counter > 0))
+          mailAvailable.Reset();
+        return true;
       }
       return false;
     }
