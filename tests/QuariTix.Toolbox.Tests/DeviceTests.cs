@@ -117,6 +117,8 @@ public sealed class DeviceTests : IDisposable
         var channelResponse = client.GetChannelWithName("ch").Request("GetVersion", Array.Empty<object>());
         Assert.Equal(new object[] { (byte)3, (byte)4, (byte)5, (byte)6 }, ProtocolTests.Value(channelResponse, "Build"));
         Assert.Single(client.GetChannelWithName("ch").RequestMultiple("GetVersion", Array.Empty<object>(), 1, 2000, 0));
+        Assert.NotNull(client.Request("ch", "GetVersion", new Dictionary<string, object>()));
+        Assert.NotNull(client.Request("ch", "GetVersion", Array.Empty<object>(), 2000, 1, ["ch"]));
     }
 
     [Fact]
