@@ -24,7 +24,13 @@ public class Packet : HashSet<PacketUnit>
         ReceivedAt = DateTime.Now;
         // Structure names must be unique, since ToDictionary throws on a duplicate key; contents
         // is enumerated several times, so it must yield the same items each time.
-        _packetData = contents.ToDictionary((content) => content.Item1.Structure.Name, (content) => content.Item1.Value);
+        var packetData = contents.ToDictionary((content) => content.Item1.Structure.Name, (content) => content.Item1.Value);
+        // A bit field has no unit of its own; its value is read out of its data field's value.
+        foreach (var (unitValue, _) in contents)
+            if (unitValue.Structure is PacketDataField dataField && unitValue.Value is not null)
+                foreach (var bitField in dataField.GetBitFields())
+                    packetData[bitField.Name] = bitField.GetMaskedShiftedValue(unitValue.Value);
+        _packetData = packetData;
         // Each range is relative to its own fragment, and the paired int is the index of that
         // fragment in the fragment list.
         _packetRanges = contents.ToDictionary((content) => content.Item1.Structure.Name, (content) => (content.Item1.Range, content.Item2));

@@ -300,4 +300,23 @@ public class ProtocolTests
         Assert.Equal(14, protocol.CalculateMessageLength("GetVersion", MessageType.Response));
         Assert.Equal(8, protocol.CalculateMessageLength("GetVersion", MessageType.Request));
     }
+
+    [Fact]
+    public void SyncOnBitField_ChecksOnlyItsBits()
+    {
+        var protocol = LoadXmlProtocol(DefinitionTests.PacketXml.Replace("""<Validator name="Sync" type="Sync" expected="{0xAA, 0x55}" />""",
+            """<Validator name="Sync" type="Sync" expected="{0xAA, 0x55}" /><Validator name="Ack" type="Sync" expected="1" />"""));
+        var crc = ChecksumAlgorithmFactory.CreateAlgorithm("CRC-16/IBM-3740");
+        byte[] Frame(byte flags)
+        {
+            byte[] body = [0x00, 0x07, 0x10, 0x01, flags];
+            var sum = (ushort)crc.Calculate(body);
+            return [0xAA, 0x55, .. body, (byte)(sum >> 8), (byte)sum];
+        }
+
+        var message = protocol.Deserializer.ParseDirect(Frame(0b0111));
+        Assert.Equal(((byte)1, (byte)3), (message.PacketValueDictionary["Ack"], message.PacketValueDictionary["Priority"]));
+        Assert.False(protocol.Deserializer.TryParseDirect(Frame(0b0110), out _, out var reason, out _));
+        Assert.Equal(DeserializerError.Sync, reason);
+    }
 }
