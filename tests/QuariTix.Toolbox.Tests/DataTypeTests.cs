@@ -52,7 +52,7 @@ public class DataTypeTests
         { "u128", (UInt128)0x0102, "0201" + new string('0', 28), new string('0', 28) + "0102" },
         { "s128", (Int128)(-2), "FE" + new string('F', 30), new string('F', 30) + "FE" },
         { "f32", 1.0f, "0000803F", "3F800000" },
-        { "bool", true, "01", "01" },
+        { "bool", true, "01000000", "00000001" },
         { "utf8", "Hé", "48C3A9", "48C3A9" },
     };
 

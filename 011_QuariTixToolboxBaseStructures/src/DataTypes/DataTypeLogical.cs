@@ -20,17 +20,23 @@ namespace QuariTix.Toolbox.BaseStructures.DataTypes
         {
             // Booleans join no size-lookup list.
             Default = false;
-            // One byte in either byte order: 0 is false, anything else true.
-            SerializerLittleEndian = SerializerBigEndian = (bytes, value) =>
-            {
-                bytes[0] = (bool)value ? (byte)1 : (byte)0;
-                return 1;
-            };
+            // A bool takes Size bytes (4, its marshalled size) like the other fixed-size types:
+            // 0 or 1 as an integer in the given byte order; any set bit reads as true.
+            SerializerLittleEndian = (bytes, value) => Serialize(bytes, value, 0);
+            SerializerBigEndian = (bytes, value) => Serialize(bytes, value, Size - 1);
             DeserializerLittleEndian = DeserializerBigEndian = (ReadOnlySpan<byte> bytes, out object value) =>
             {
-                value = bytes[0] != 0;
-                return 1;
+                value = bytes[..Size].IndexOfAnyExcept((byte)0) >= 0;
+                return Size;
             };
+        }
+        #endregion
+        #region Methods
+        private int Serialize(Span<byte> bytes, object value, int index)
+        {
+            bytes[..Size].Clear();
+            bytes[index] = (bool)value ? (byte)1 : (byte)0;
+            return Size;
         }
         #endregion
     }
