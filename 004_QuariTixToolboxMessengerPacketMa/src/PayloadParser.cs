@@ -121,19 +121,16 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                             // you can create a new class that is derived from PayloadParser
                             // to implement SerializePayloadImplementation more flexible way.
                             
-                            foreach (var groupField in group)
-                            {
-                                // Rows are indexed by groupField.Index, so every row needs more
-                                // elements than the highest index in the group.
-                                var dataBytes = groupField.Serialize(row[groupField.Index]);
-                                System.Buffer.BlockCopy(
-                                    dataBytes.ToArray(),
-                                    0,
-                                    rowBuffer,
-                                    rowSliceIndex,
-                                    dataBytes.Length);
-                                rowSliceIndex += dataBytes.Length;
-                            }
+                            // The group reads the row by its fields' Index, so every row needs
+                            // more elements than the highest index in the group.
+                            var dataBytes = group.Serialize(row);
+                            System.Buffer.BlockCopy(
+                                dataBytes.ToArray(),
+                                0,
+                                rowBuffer,
+                                rowSliceIndex,
+                                dataBytes.Length);
+                            rowSliceIndex += dataBytes.Length;
                         }
 
                         bytes.Add(rowBuffer);
@@ -284,28 +281,14 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                         // over make the final length check throw.
                         sizeField = (payloadRaw.Length - payloadOffset) / (int)groupSize;
                         object[] recordValue = new object[sizeField];
-                        // Offset within the group's data. It is carried across rows rather than
-                        // reset, so row n starts at n × groupSize as long as each row's Size ×
-                        // Length values add up to groupSize.
-                        int iRowGroup = 0;
 
                         for (int iRow = 0; iRow < sizeField; iRow++)
                         {
-                            // Rows come back as dictionaries keyed by field name, while
-                            // serialization expects each row as an object[] indexed by
+                            // Row n starts at n × groupSize, the Size × Length of the group's
+                            // fields added up. Rows come back as dictionaries keyed by field name,
+                            // while serialization expects each row as an object[] indexed by
                             // field.Index.
-                            var row = new Dictionary<string, object?>(fieldGroup.Count);
-                            
-                            foreach (var singleField in fieldGroup)
-                            {
-                                int recordSize = (int)singleField.Size * singleField.Length;
-                                byte[] singleValues = payloadRaw.GetSlice(payloadOffset + iRowGroup, recordSize);
-                                row.Add(singleField.Name, singleField.Deserialize(singleValues));
-
-                                iRowGroup += recordSize;
-                            }
-
-                            recordValue[iRow] = row;
+                            recordValue[iRow] = fieldGroup.Deserialize(payloadRaw.AsSpan(payloadOffset + iRow * (int)groupSize, (int)groupSize));
                         }
 
                         yield return new KeyValuePair<string, object?>
