@@ -125,12 +125,19 @@ public abstract class Communicator {
     /// Ожидание ответа делегировано <see cref="ChannelAgent.GetResponse"/>;
     /// отмена идёт через <see cref="CancellationToken"/> (<paramref name="ct"/>), связанный
     /// с токеном остановки коммуникатора. При <see cref="TimeoutException"/> возвращается null.</summary>
-    public Response? Communicate(Request request, CancellationToken? ct = null) {
+    public Response? Communicate(Request request, CancellationToken? ct = null) =>
+        CommunicateMultiple(request, 1, ct).SingleOrDefault();
+
+    /// <summary>
+    /// Sends the request, then takes every reply of its name until the count (all, when null) is
+    /// reached; an empty list means none came before the last trial.
+    /// </summary>
+    public List<Response> CommunicateMultiple(Request request, int? responses, CancellationToken? ct = null) {
         // Blocks until the communicator is started and no other request is in flight.
         communicatorIdle.WaitOne();
 
         var parent = request.OwnerChannel!.ChannelAgent;
-        Response? res = null;
+        var received = new List<Response>();
 
         CancellationTokenSource? linkedCts = null;
         var started = false;
@@ -143,13 +150,15 @@ public abstract class Communicator {
                 : communicatorCancelSource.Token;
 
             // If GetResponse returns false without a reply, the request is sent again; only a
-            // TimeoutException ends the loop with a null result.
-            while (res == null) {
-                SendMessage(request);
+            // TimeoutException ends the loop before the count is reached.
+            var send = true;
+            while (responses is null || received.Count < responses) {
+                if (send)
+                    SendMessage(request);
                 try {
-                    if (parent.GetResponse(request.Name, out res, cancel, request.Timeout)) {
-                        var _ = request.Trials;
-                    }
+                    send = !parent.GetResponse(request.Name, out var res, cancel, request.Timeout);
+                    if (!send)
+                        received.Add(res);
                 } catch (TimeoutException) {
                     break;
                 }
@@ -164,7 +173,7 @@ public abstract class Communicator {
             communicatorIdle.Set();
         }
 
-        return res;
+        return received;
     }
 
 

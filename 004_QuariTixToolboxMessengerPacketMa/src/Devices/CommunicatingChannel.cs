@@ -188,11 +188,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
         }
 
         public void SendMessage(string messageName, IEnumerable<object> payload) {
-            if (!Communicator.IsRunning) {
-                throw new InvalidOperationException("Communicator is not started.");
-            }
-            Message message = Protocol.CreateMessage(messageName, MessageType.Request, payload);
-            Communicator.SendMessage(message);
+            Broadcast(messageName, MessageType.Request, payload);
         }
 
         public void SendRaw(byte[] rawData) {
@@ -223,28 +219,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
             if (retry != null) {
                 request.SetRetryCount((int)retry);
             }
-
-            // One request, then every reply of its name until the count (all, when null) is
-            // reached; a wait without a reply asks again, and the last trial ends the collection.
-            var received = new List<Response>();
-            ChannelAgent.StartCommunication(request);
-            try {
-                Communicator.SendMessage(request);
-                while (responses is null || received.Count < responses) {
-                    try {
-                        if (ChannelAgent.GetResponse(request.Name, out var response, CancellationToken.None)) {
-                            received.Add(response);
-                        } else {
-                            Communicator.SendMessage(request);
-                        }
-                    } catch (TimeoutException) {
-                        break;
-                    }
-                }
-            } finally {
-                ChannelAgent.EndCommunication(request);
-            }
-            return received;
+            return Communicator.CommunicateMultiple(request, responses);
         }
 
         public void Broadcast(string messageName, MessageType messageType, IEnumerable<object> payload) {
