@@ -7,17 +7,10 @@ internal static class CrcUtils
     /// <summary>
     /// Mirrors the low bitCount bits, so 0b0011 with bitCount 4 gives 0b1100.
     /// </summary>
-    public static ulong ReflectBitsU64(ulong word, int bitCount)
-    {
-        ulong res = 0;
-        for (int i = 0; i < bitCount; ++i)
-            if (((word >> i) & 1) == 1UL)
-                res |= (1UL << ((bitCount - 1) - i));
-        return res;
-    }
+    public static ulong ReflectBitsU64(ulong word, int bitCount) => ReflectBits(word, bitCount);
 
     /// <summary>
-    /// Same as <see cref="ReflectBitsU64"/> for any unsigned integer type, up to 128 bits.
+    /// Mirrors the low bitCount bits of any unsigned integer type, up to 128 bits.
     /// </summary>
     public static T ReflectBits<T>(T word, int bitCount) where T : IBinaryInteger<T>
     {
