@@ -36,7 +36,7 @@ public sealed class DeviceTests : IDisposable
     /// <summary>The demo definitions; with a channel field, frames carry the channel identifier.</summary>
     private string[] Definitions(bool channelField = false)
     {
-        var packet = DefinitionTests.PacketXml.Replace(ProtocolTests.FlagsXml, "");
+        var packet = ProtocolTests.PacketXml;
         var config = DefinitionTests.ConfigXml;
         if (channelField)
         {

@@ -134,7 +134,7 @@ public class ProtocolTests
         var dir = Directory.CreateTempSubdirectory("qtx-proto-").FullName;
         string Write(string name, string xml) { var path = Path.Combine(dir, name); File.WriteAllText(path, xml); return path; }
         var protocol = new Device("loader").CreateProtocol("demo",
-            Write("packet.xml", packetXml ?? DefinitionTests.PacketXml.Replace(FlagsXml, "")),
+            Write("packet.xml", packetXml ?? PacketXml),
             Write("config.xml", DefinitionTests.ConfigXml), Write("payload.xml", payloadXml ?? DefinitionTests.PayloadXml));
         Directory.Delete(dir, true);
         return Init(protocol);
@@ -147,6 +147,9 @@ public class ProtocolTests
               </Field>
 
         """;
+
+    /// <summary>The demo packet without its Flags field, which the serializer cannot fill.</summary>
+    internal static readonly string PacketXml = DefinitionTests.PacketXml.Replace(FlagsXml, "");
 
     [Fact]
     public void XmlProtocol_StartLengthCrc_SerializesAndParsesBack()
@@ -221,7 +224,7 @@ public class ProtocolTests
         var parser = new PacketParser(PacketParserRecipeFactory.CreateRecipe(xml.PacketFormat), DatalinkVirtual.GetInstance(), _ => Task.CompletedTask);
         Assert.IsType<BrariDor.Toolbox.Messenger.PacketManager.PacketParserSessionStartLength>(PacketParserSessionFactory.CreateSession(parser.Recipe));
         Assert.IsType<PacketParserSessionStartEnd>(PacketParserSessionFactory.CreateSession(new ProtocolNMEA("n").PacketParserRecipe));
-        var unsynced = LoadXmlProtocol(DefinitionTests.PacketXml.Replace(FlagsXml, "").Replace("""<Validator name="Sync" type="Sync" expected="{0xAA, 0x55}" />""", ""));
+        var unsynced = LoadXmlProtocol(PacketXml.Replace("""<Validator name="Sync" type="Sync" expected="{0xAA, 0x55}" />""", ""));
         Assert.Equal(typeof(PacketParserSession), PacketParserSessionFactory.CreateSession(unsynced.PacketParserRecipe).GetType());
 
         byte[] capture = [0x00, 0xAA, .. frame, 0xAA, 0x55, 0x00, .. frame];
