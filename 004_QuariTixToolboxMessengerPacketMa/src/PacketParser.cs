@@ -334,7 +334,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                     if (!session.ParseChunk(out var fragmentValue, chunk, raw, position,
                                             exact ? available : (int?)null))
                     {
-                        reason = DeserializerError.Sync;
+                        reason = session.LastFailure;
                         return false;
                     }
                     fragments.Add(new PacketFragment(fragmentValue, raw));

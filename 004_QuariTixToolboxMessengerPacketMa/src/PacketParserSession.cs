@@ -152,6 +152,7 @@ public class PacketParserSession : IDisposable
             var unitLength = Calculate(unit.Length);
             if (!GenericUtils.IsValidLength(unitLength))
             {
+                LastFailure = DeserializerError.Length;
                 return false;
             }
 
@@ -159,6 +160,7 @@ public class PacketParserSession : IDisposable
             _stopwatchUnit.Start();
             if (!GenericUtils.IsValidRange(chunkData, unitAreaRange))
             {
+                LastFailure = DeserializerError.Length;
                 return false;
             }
             // The offset advances by what the deserializer reports, not by unitLength.
@@ -167,6 +169,7 @@ public class PacketParserSession : IDisposable
             _elapsedTimeDeserialization += _stopwatchUnit.Elapsed;
             if (!SyncValidatorUnitValueCheck(unit, value))
             {
+                LastFailure = DeserializerError.Sync;
                 return false;
             }
             // Dictionary.Add throws on a repeated structure, so the values must be cleared between
@@ -331,7 +334,6 @@ public class PacketParserSession : IDisposable
                 if (!ParseChunk(out var fragment, chunk, chunkMemory, packetOffset))
                 {
                     AdvanceReader(buffer, _bytesConsumedTotal, false);
-                    LastFailure = DeserializerError.Sync;
                     return null;
                 }
 

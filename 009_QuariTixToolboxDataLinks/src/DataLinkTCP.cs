@@ -402,8 +402,16 @@ public class DatalinkTCP : DataLinkStreamBase, IDataLinkEthernet
         {
             // TCP may return fewer bytes than memory.Length. Each returned count is published as
             // one separate chunk.
-            return await Stream.ReadAsync(memory, cancellationToken)
-                               .ConfigureAwait(false);
+            var bytesRead = await Stream.ReadAsync(memory, cancellationToken)
+                                        .ConfigureAwait(false);
+            // Zero bytes into a non-empty buffer means the peer closed the connection normally,
+            // which ends the read as a lost connection too.
+            if (bytesRead == 0 && !memory.IsEmpty)
+            {
+                throw new OperationCanceledException("TCP connection closed by the remote end.");
+            }
+
+            return bytesRead;
         }
         catch (IOException iox) when (iox.InnerException is SocketException sx)
         {

@@ -65,10 +65,14 @@ public class DataLinkTests
         await server.WriteAsync(new byte[] { 4, 5 });
         Assert.Equal(new byte[] { 4, 5 }, await ReadAsync(toClient.Reader, 2));
 
-        client.UnRegisterOutput(toClient.Writer);
-        Assert.False(client.IsStarted);
+        // A server that closes normally is seen by its client as a lost connection.
+        var closed = new TaskCompletionSource();
+        client.DatalinkForciblyClosed += () => closed.TrySetResult();
         server.Stop();
         Assert.False(server.IsStarted);
+        await closed.Task.WaitAsync(Guard);
+        client.UnRegisterOutput(toClient.Writer);
+        Assert.False(client.IsStarted);
     }
 
     [Fact]

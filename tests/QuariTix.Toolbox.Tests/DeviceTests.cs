@@ -68,7 +68,7 @@ public sealed class DeviceTests : IDisposable
         var (a, b) = LinkPair();
         var server = NewDevice("server", a);
         var client = NewDevice("client", b);
-        if (answer) Answer(server, Version);
+        if (answer) Answer(server, _ => Version);
         Assert.True(server.StartAll(out var error), error);
         Assert.True(client.StartAll(out error), error);
         return (server, client);
@@ -88,11 +88,11 @@ public sealed class DeviceTests : IDisposable
         }
     }
 
-    /// <summary>Answers every GetVersion request on the device's channel.</summary>
-    private void Answer(Device device, params object[] payload)
+    /// <summary>Answers every request of the message on the device's channel.</summary>
+    private void Answer(Device device, Func<Request, object[]> reply, string message = "GetVersion")
     {
         var queue = new ParsedMessageQueue();
-        Assert.True(device.ConnectMessageQueue("ch", "GetVersion", queue));
+        Assert.True(device.ConnectMessageQueue("ch", message, queue));
         // A thread of its own: a blocked pool thread would slow every socket completion.
         Task.Factory.StartNew(() =>
         {
@@ -100,7 +100,7 @@ public sealed class DeviceTests : IDisposable
             {
                 try
                 {
-                    if (queue.Dequeue(_done.Token).Message is Request request) request.Response(payload);
+                    if (queue.Dequeue(_done.Token).Message is Request request) request.Response(reply(request));
                 }
                 catch (OperationCanceledException) { return; }
             }
@@ -306,7 +306,7 @@ public sealed class DeviceTests : IDisposable
         client.UpdateChannel("ch", "renamed", d[0], d[1], d[2], b);
         Assert.Same(b, client.GetChannelDataLink("renamed"));
         Assert.Equal("chProtocol", client.GetChannelProtocolName("renamed"));
-        Answer(server, Version);
+        Answer(server, _ => Version);
         Assert.True(server.StartAll(out var error) && client.StartAll(out error), error);
         Assert.NotNull(client.Request("renamed", "GetVersion", Array.Empty<object>()));
 
@@ -323,6 +323,28 @@ public sealed class DeviceTests : IDisposable
         Assert.False(client.TryRemoveChannel("renamed"));
         Assert.True(client.TryRemoveChannel("last"));
         Assert.Empty(client.GetChannelNames());
+    }
+
+    [Fact]
+    public void RunningChannel_TakesNewProtocol_AndEachRequestGetsItsOwnAnswer()
+    {
+        var (server, client) = StartedPair();
+        var d = Definitions();
+        var payload = Write("payload-status.xml", DefinitionTests.PayloadXml.Replace("</Messages>", """
+              <Message name="GetStatus" identifier="0x40" timeout="5000" retry="1">
+                <Request><Field name="N" dataType="uint8" /></Request>
+                <Response><Field name="N" dataType="uint8" /></Response>
+              </Message>
+            </Messages>
+            """));
+        server.UpdateChannelProtocol("ch", d[0], d[1], payload);
+        client.UpdateChannelProtocol("ch", d[0], d[1], payload);
+        Answer(server, request => [ProtocolTests.Value(request, "N")], "GetStatus");
+        Assert.Equal((byte)10, ProtocolTests.Value(client.Request("ch", "GetStatus", new object[] { (byte)10 }), "N"));
+
+        Assert.True(server.RestartAll() && client.RestartAll());
+        foreach (byte n in new byte[] { 20, 30, 40 })
+            Assert.Equal(n, ProtocolTests.Value(client.Request("ch", "GetStatus", new object[] { n }), "N"));
     }
 
     [Fact]

@@ -153,6 +153,9 @@ public class PacketStructureTests
         Assert.Equal((true, true, false), (range.Check((byte)1), range.Check((byte)10), range.Check((byte)11)));
         Assert.Throws<NotSupportedException>(() => range.GetValue(0));
 
+        Assert.True(new PacketFieldValueSingle(DataType.Single, [1.5f]).Check(1.5f));
+        Assert.True(new PacketFieldValueSingle(DataType.Boolean, [true]).Check(true));
+
         var text = new PacketFieldValueString(DataType.ASCII, ["$GP"]);
         Assert.True(text.Check("$GP"));
         Assert.False(text.Check("$GL"));

@@ -238,6 +238,42 @@ public class ProtocolTests
     }
 
     [Fact]
+    public void TextIdentifiers_NameTheirMessages()
+    {
+        var protocol = LoadXmlProtocol(PacketXml.Replace("""<Field name="MessageId" dataType="uint8" />""", """<Field name="MessageId" dataType="string[3]" />"""),
+            DefinitionTests.PayloadXml.Replace("\"0x10\"", "\"VER\"").Replace("\"0x20\"", "\"STA\""));
+        var frame = protocol.Serializer.BuildPacketBytes(protocol.CreateMessage("GetVersion", MessageType.Response, [(byte)1, (byte)2, new byte[] { 3, 4, 5, 6 }]));
+        Assert.Equal("VER"u8.ToArray(), frame[4..7]);
+        Assert.Equal("GetVersion", protocol.Deserializer.ParseDirect(frame).Name);
+    }
+
+    [Fact]
+    public void UnnamedProtocols_GetDifferentNames() => Assert.NotEqual(new ProtocolNMEA(null!).Name, new ProtocolNMEA(null!).Name);
+
+    [Fact]
+    public async Task TooShortLengthField_IsCountedAsLength()
+    {
+        // The length counts from MessageId, so a length of 1 cannot hold MessageId and Type.
+        var protocol = LoadXmlProtocol(PacketXml.Replace("""start="@Header" end="@Payload" />""", """start="MessageId" end="@Payload" />"""));
+        var request = protocol.Serializer.BuildPacketBytes(protocol.CreateMessage("GetVersion", MessageType.Request));
+        var response = protocol.Serializer.BuildPacketBytes(protocol.CreateMessage("GetVersion", MessageType.Response, [(byte)1, (byte)2, new byte[] { 3, 4, 5, 6 }]));
+        byte[] tooShort = [.. response[..3], 0x01, .. response[4..]];
+        var parser = new PacketParser(protocol.PacketParserRecipe, DatalinkVirtual.GetInstance(), _ => Task.CompletedTask);
+        Assert.False(parser.TryParseFrame(tooShort, out _, out var reason));
+        Assert.Equal(DeserializerError.Length, reason);
+
+        var output = new BlockingCollection<Message>();
+        var (send, link) = await StartLiveAsync(protocol, output, request);
+        send([.. tooShort, .. response]);
+        Message? message;
+        do Assert.True(output.TryTake(out message, Guard));
+        while (message!.Type != MessageType.Response);
+        protocol.Deserializer.Stop();
+        link.Stop();
+        Assert.Equal(1L, protocol.FrameStats!.Snapshot().Length);
+    }
+
+    [Fact]
     public async Task XmlProtocol_LiveStream_FindsFramesBetweenJunk()
     {
         var protocol = LoadXmlProtocol();

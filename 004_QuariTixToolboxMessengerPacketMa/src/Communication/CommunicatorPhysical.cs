@@ -47,12 +47,20 @@ public class CommunicatorPhysical : Communicator, IDisposable {
         // Fetched before Link is replaced, so a missing channel throws with the old link still in
         // place.
         var parent = this.RequireParentChannel();
+        // A running communicator stops the old link and deserializer before the swap and starts
+        // the new ones after it.
+        var running = IsRunning;
+        if (running)
+            Stop();
         this.Link = newLink;
+        this.Link.DatalinkForciblyClosed += DatalinkForciblyClosedHandle;
 
         this.Protocol.Serializer.ClearRegisteredQueues();
         this.Protocol.InitDeserializer(this.Link, MessageBuffer);
 
         this.ReattachParentChannel(parent);
+        if (running)
+            Start();
     }
 
     public override void ConfigureDataLink(DataLinkConfig newConfig) {
@@ -61,6 +69,10 @@ public class CommunicatorPhysical : Communicator, IDisposable {
 
     public override void UpdateProtocol(Protocol newProtocol) {
         var parent = this.RequireParentChannel();
+        // As in UpdateDataLink, the old deserializer stops and the new one starts when running.
+        var running = IsRunning;
+        if (running)
+            Stop();
 
         this.Protocol = newProtocol;
         // Messages parsed under the old protocol are dropped before the new deserializer starts
@@ -70,6 +82,8 @@ public class CommunicatorPhysical : Communicator, IDisposable {
         this.Protocol.InitDeserializer(this.Link, MessageBuffer);
 
         this.ReattachParentChannel(parent);
+        if (running)
+            Start();
     }
 
     private void DatalinkForciblyClosedHandle() {

@@ -200,10 +200,9 @@ namespace QuariTix.Toolbox.BaseStructures.DataTypes
         public static DataType OfType(Type type) => _registeredTypes.Single(rt => rt.BaseType == type);
         public static DataType OfType<T>() => OfType(typeof(T));
         /// <summary>
-        /// This is reference equality, so two separately boxed equal numbers compare unequal unless
-        /// a subclass overrides it.
+        /// Equal values compare equal, also when boxed separately.
         /// </summary>
-        public virtual bool CompareEquality(object value1, object value2) => value1 == value2;
+        public virtual bool CompareEquality(object value1, object value2) => object.Equals(value1, value2);
         /// <summary>
         /// Strings compare under the invariant culture. Values that implement no IComparable throw
         /// ArgumentException.

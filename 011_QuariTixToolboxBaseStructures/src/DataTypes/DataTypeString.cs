@@ -108,6 +108,11 @@ public sealed class DataTypeString : DataType
     }
     #endregion
 
+    /// <summary>
+    /// The text itself is the value, so parsing gives it back unchanged.
+    /// </summary>
+    public override StringParser Parser => text => text;
+
     /// <inheritdoc cref="DataType.CompareEquality"/>
     public override bool CompareEquality(object value1, object value2)
     {

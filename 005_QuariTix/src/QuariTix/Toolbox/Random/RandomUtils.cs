@@ -29,16 +29,15 @@ public static class RandomUtils
     public static string GenerateAlphanumericString(int length) => GenerateString(length, CharsetAlphanumeric);
 
     /// <summary>
-    /// Characters are taken in order from the shuffled charset, wrapping after its length. Within
-    /// one process, the same length always gives the same string, and 60 alphabetic characters
-    /// repeat after 52. A negative length throws OverflowException.
+    /// Each character is drawn at random from the charset. A negative length throws
+    /// OverflowException.
     /// </summary>
     static private string GenerateString(int length, string charset)
     {
         var str_build = new char[length];
 
         for (int i = 0; i < str_build.Length; i++)
-            str_build[i] = charset[i % charset.Length];
+            str_build[i] = charset[StaticRandom.Next(charset.Length)];
 
         return new string(str_build);
     }

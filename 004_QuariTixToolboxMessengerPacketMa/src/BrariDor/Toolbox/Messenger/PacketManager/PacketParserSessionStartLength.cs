@@ -218,7 +218,6 @@ public class PacketParserSessionStartLength : PacketParserSession
                     {
                         // A parse failure consumes nothing beyond what was already committed.
                         AdvanceReader(readResult.Buffer, _bytesConsumedTotal, examineAll: false);
-                        LastFailure = DeserializerError.Sync;
                         return null;
                     }
 
