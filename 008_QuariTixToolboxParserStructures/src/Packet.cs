@@ -104,12 +104,12 @@ public class Packet : HashSet<PacketUnit>
     }
     /// <summary>
     /// Turns an in-fragment offset into a flat offset by adding the lengths of earlier fragments.
-    /// With fragments of 4 and 6 bytes, offset 2 in fragment 1 gives 6. Index.Value is taken as
-    /// counted from the start.
+    /// With fragments of 4 and 6 bytes, offset 2 in fragment 1 gives 6. An index counted from the
+    /// end is counted from the end of its own fragment.
     /// </summary>
     private int FindIndex(Index _range, int _fragmentIndex)
     {
-        int index = _range.Value;
+        int index = _range.GetOffset(_rawFragmentBytes[_fragmentIndex].Length);
         for (int i = 0; i < _fragmentIndex; i++)
             index += _rawFragmentBytes[i].Length;
         return index;

@@ -54,6 +54,7 @@ public class ParserStructureTests
         var fixedChunk = new PacketParserChunk(0, [lengthUnit], true);
         Assert.Equal((false, 1), (fixedChunk.IsVariableLength, fixedChunk.Length.Constant));
         Assert.True(new PacketParserChunk(1, [lengthUnit, payloadUnit]).IsVariableLength);
+        Assert.Equal(.., (Range)PacketParserRange.All);
 
         var folded = (new PacketParserUnitLength(length, 2) - new PacketParserUnitLength(length, 1)).Simplify();
         Assert.Equal(1, Assert.IsType<PacketParserUnitLengthConstant>(folded).Constant);
@@ -105,5 +106,9 @@ public class ParserStructureTests
         Assert.Equal([0x41, 0x42, 0x7F], packet.GetRawInRange((StructureIndex)payload, null).ToArray());
         Assert.Equal([0x3A, 0x41, 0x42], packet.GetRawInRange(null, (StructureIndex)payload).ToArray());
         Assert.Equal([0x7F], packet.GetRawInRange((StructureIndex)crc, (StructureIndex)4).ToArray());
+
+        // An end counted from its fragment's end reaches as far as the same end counted from its start.
+        var fromEnd = new Packet([(new PacketParserUnitValue(payload, new byte[] { 0x41, 0x42 }, 1..^0), 0)], [new byte[] { 0x3A, 0x41, 0x42 }]);
+        Assert.Equal([0x3A, 0x41, 0x42], fromEnd.GetRawInRange(null, (StructureIndex)payload).ToArray());
     }
 }

@@ -15,12 +15,13 @@ public readonly struct PacketParserRange : IEquatable<PacketParserRange>
     public PacketParserRange(int start, int end) : this((PacketParserUnitIndex)start, (PacketParserUnitIndex)end) { }
     /// <summary>
     /// Only a fully absolute range can become a Range; any other range throws InvalidCastException.
+    /// An absolute end of -1 becomes the end of the data.
     /// </summary>
     public static explicit operator Range(PacketParserRange range)
     {
         return range.IsVariable
             ? throw new InvalidCastException()
-            : new Range((int)range.Start, (int)range.End);
+            : new Range((int)range.Start, range.End == PacketParserUnitIndex.End ? Index.End : (int)range.End);
     }
 
     /// <summary>
