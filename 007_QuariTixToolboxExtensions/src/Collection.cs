@@ -9,8 +9,8 @@ public static class Collection
         if (collection is IList<T> list)
         {
             int index = list.IndexOf(oldItem);
-            list.RemoveAt(index);
-            list.Insert(index, newItem);
+            if (index >= 0) list.RemoveAt(index);
+            list.Insert(index >= 0 ? index : list.Count, newItem);
         }
         else
         {

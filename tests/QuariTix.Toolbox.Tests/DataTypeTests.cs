@@ -80,6 +80,7 @@ public class DataTypeTests
         Assert.Equal("00010002", Convert.ToHexString(buffer, 0, 4));
         u16.GetArrayDeserializer(true)(buffer.AsSpan(0, 4), out var values);
         Assert.Equal(new object[] { (ushort)1, (ushort)2 }, (object[])values);
-        Assert.Throws<ArgumentException>(() => u16.GetArraySerializer(false)(buffer, new[] { 1, 2 }));
+        Assert.Equal(4, u16.GetArraySerializer(false)(buffer, new ushort[] { 1, 2 }));
+        Assert.Equal("01000200", Convert.ToHexString(buffer, 0, 4));
     }
 }

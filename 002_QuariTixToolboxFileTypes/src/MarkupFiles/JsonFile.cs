@@ -17,7 +17,7 @@ public sealed class JsonFile : FileType
         try
         {
             // Only JsonException maps to false. I/O errors propagate to the caller.
-            _ = JsonDocument.Parse(stream);
+            JsonDocument.Parse(stream).Dispose();
             return true;
         }
         catch (JsonException)

@@ -84,16 +84,16 @@ namespace QuariTix.Toolbox.BaseStructures.DataTypes
             // lowercase to be found.
             _searchKeywords = new HashSet<string>(names);
             _collectionSerializerGeneric = (serializerFunc, bytes, value, length) => {
-                // Covariance lets a string[] count as IEnumerable<object>, but not an int[], so
-                // value-type arrays fail this check.
-                if (value is not IEnumerable<object> enumerableValue)
+                // Any sequence is accepted; the items of a value-type array, such as an int[], are
+                // boxed one by one.
+                if (value is not System.Collections.IEnumerable enumerableValue)
                     throw new ArgumentException("Value must be enumerable.", nameof(value));
 
                 int n = 0;
                 // Without a length every item is written. With a length at most that many are
                 // written, fewer if the sequence is shorter.
                 var range = length.HasValue ? ..length.Value : ..;
-                foreach (var item in enumerableValue.Take(range))
+                foreach (var item in enumerableValue.Cast<object>().Take(range))
                     n += serializerFunc(bytes[n..], item);
                 return n;
             };
