@@ -89,6 +89,10 @@ public class PacketStructureTests
         var payload = new PacketPayloadSection("Payload", relative, false);
         Assert.False(payload.IsFixedLength);
         Assert.True(payload.IsArray);
+
+        // Separate instances, and null, compare by their members.
+        Assert.True(StructureLength.Parse("Len") == StructureLength.Parse("Len") && new StructureLengthIndefinite() == StructureLength.Null);
+        Assert.False(StructureLength.Zero == null || new StructureLengthAbsolute(4) == new StructureLengthAbsolute(5) || relative == null);
     }
 
     [Fact]
@@ -147,6 +151,7 @@ public class PacketStructureTests
         var array = new PacketFieldValueArray(DataType.UInt16, [new ushort[] { 1, 2 }]);
         Assert.True(array.Check(new object[] { (ushort)1, (ushort)2 }));
         Assert.False(array.Check(new object[] { (ushort)2, (ushort)1 }));
+        Assert.True(array.Check(new ushort[] { 1, 2 }));
         Assert.Equal([0, 1, 0, 2], array.GetValue(0, true));
 
         var range = new PacketFieldValueRange(DataType.UInt8, (byte)1, (byte)10);

@@ -68,7 +68,7 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         /// such as "payload" or "payload[hdr..tail]". The start may carry a leading @.
         /// </summary>
         protected static readonly Regex RegexPatternLength = new(
-            @"^(?:(?<absolute>0[xX][a-fA-F0-9]+|\d+)|(?:(?<relative>[a-zA-Z_][a-zA-Z0-9_]*)(?:\[(?<start>@?\w+)?..(?<end>\w+)?\])?))$");
+            @"^(?:(?<absolute>0[xX][a-fA-F0-9]+|\d+)|(?:(?<relative>[a-zA-Z_][a-zA-Z0-9_]*)(?:\[(?<start>@?\w+)?\.\.(?<end>\w+)?\])?))$");
 
         public abstract bool IsReference { get; }
         public abstract bool IsDefinite { get; }

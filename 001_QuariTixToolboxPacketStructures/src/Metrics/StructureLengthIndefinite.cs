@@ -39,7 +39,7 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         public override int GetHashCode() => base.GetHashCode();
 
         /// <inheritdoc/>
-        public bool Equals(StructureLengthIndefinite? other) => this == other || base.Equals(other);
+        public bool Equals(StructureLengthIndefinite? other) => (object)this == other || base.Equals(other);
 
         /// <remarks>
         /// Initializes a new instance of the <see cref="StructureLengthIndefinite"/> class.

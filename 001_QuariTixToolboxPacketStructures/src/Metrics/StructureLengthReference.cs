@@ -90,7 +90,7 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
 
         /// <inheritdoc/>
         public bool Equals(StructureLengthReference? other) =>
-            this == other || ((base.Equals(other) && System.Collections.Generic.EqualityComparer<StructureReference>.Default.Equals(_reference, other._reference)) && System.Collections.Generic.EqualityComparer<StructureIndex>.Default.Equals(_start, other._start)) && System.Collections.Generic.EqualityComparer<StructureIndex>.Default.Equals(_end, other._end);
+            (object)this == other || ((base.Equals(other) && System.Collections.Generic.EqualityComparer<StructureReference>.Default.Equals(_reference, other._reference)) && System.Collections.Generic.EqualityComparer<StructureIndex>.Default.Equals(_start, other._start)) && System.Collections.Generic.EqualityComparer<StructureIndex>.Default.Equals(_end, other._end);
 
         /// <remarks>
         /// Initializes a new instance of the <see cref="StructureLengthReference"/> class.

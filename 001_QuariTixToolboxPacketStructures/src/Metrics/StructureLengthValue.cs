@@ -132,7 +132,7 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         }
 
         /// <inheritdoc/>
-        public virtual bool Equals(StructureLengthValue? other) => this == other || (base.Equals(other) && System.Collections.Generic.EqualityComparer<StructureExpression>.Default.Equals(_expression, other._expression));
+        public virtual bool Equals(StructureLengthValue? other) => (object)this == other || (base.Equals(other) && System.Collections.Generic.EqualityComparer<StructureExpression>.Default.Equals(_expression, other._expression));
 
         /// <remarks>
         /// Initializes a new instance of the <see cref="StructureLengthValue"/> class.
@@ -205,7 +205,7 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         }
 
         /// <inheritdoc/>
-        public bool Equals(StructureLengthAbsolute? other) => this == other || (base.Equals(other) && System.Collections.Generic.EqualityComparer<int>.Default.Equals(_length, other.Value));
+        public bool Equals(StructureLengthAbsolute? other) => (object)this == other || (base.Equals(other) && System.Collections.Generic.EqualityComparer<int>.Default.Equals(_length, other.Value));
 
         /// <remarks>
         /// Initializes a new instance of the <see cref="StructureLengthAbsolute"/> class.
@@ -307,7 +307,7 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
 
         /// <inheritdoc/>
         public bool Equals(StructureLengthRelative? other) =>
-            this == other || ((base.Equals(other) && System.Collections.Generic.EqualityComparer<PacketField>.Default.Equals(_structure, other._structure)) && System.Collections.Generic.EqualityComparer<StructureIndex>.Default.Equals(_start, other._start)) && System.Collections.Generic.EqualityComparer<StructureIndex>.Default.Equals(_end, other._end);
+            (object)this == other || ((base.Equals(other) && System.Collections.Generic.EqualityComparer<PacketField>.Default.Equals(_structure, other._structure)) && System.Collections.Generic.EqualityComparer<StructureIndex>.Default.Equals(_start, other._start)) && System.Collections.Generic.EqualityComparer<StructureIndex>.Default.Equals(_end, other._end);
 
         /// <remarks>
         /// Initializes a new instance of the <see cref="StructureLengthRelative"/> class.

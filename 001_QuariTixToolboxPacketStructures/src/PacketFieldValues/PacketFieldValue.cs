@@ -85,7 +85,7 @@ public class PacketFieldValueArray : PacketFieldValue
     public override bool Check(
         [MaybeNullWhen(false)][NotNullWhen(true)] object value)
     {
-        if (value is not IEnumerable<object>)
+        if (value is not IEnumerable)
             return false;
 
         // The structural comparer compares element by element, so a different array instance
