@@ -7,6 +7,7 @@ using QuariTix.Toolbox.DataPacket.PayloadDefinition;
 using QuariTix.Toolbox.DataPacket.ProtocolDefinition;
 using QuariTix.Toolbox.PacketStructures.Fields;
 using QuariTix.Toolbox.PacketStructures.Metrics;
+using QuariTix.Toolbox.PacketStructures.PacketFieldValues;
 using QuariTix.Toolbox.PacketStructures.PacketFields;
 using QuariTix.Toolbox.PacketStructures.PacketValidators;
 using QuariTix.Toolbox.PacketStructures.Sections;
@@ -180,7 +181,7 @@ public class DefinitionTests : IDisposable
     [Fact]
     public void PacketDefinition_StartEndFramingGetsPacketLengthMacro()
     {
-        PacketFormat format = LoadPacket(Write("framed.xml", """
+        string xml = """
             <PacketDefinition>
               <PacketFormat>
                 <Section name="Start"><Field name="Colon" dataType="uint8" /></Section>
@@ -192,13 +193,19 @@ public class DefinitionTests : IDisposable
                 <Validator name="Lf" type="Sync" expected="0x0A" />
               </PacketValidators>
             </PacketDefinition>
-            """));
+            """;
+        PacketFormat format = LoadPacket(Write("framed.xml", xml));
 
         Assert.Equal(["__PACKETLENGTH__", "Colon", "Cr", "Lf"], format.GetFields().Select(f => f.Name));
         Assert.Equal("__PACKETLENGTH__", Assert.Single(format._packetLengths).Name);
         var text = Assert.IsType<StructureLengthRelative>(format.GetSections().ElementAt(1).Length);
         Assert.Equal(("__PACKETLENGTH__", -3), (text.Structure.Name, text.Expression.Constant));
         Assert.Equal(1, (int)format.GetSections().First().Length);
+
+        // A declared payload length is kept, and "[1-5]" is no "lower..upper" range.
+        PacketFormat fixedText = LoadPacket(Write("fixed.xml", xml.Replace("<Payload name=\"Text\" />", "<Payload name=\"Text\" length=\"4\" />").Replace("\"0x0A\"", "\"[1-5]\"")));
+        Assert.Equal(4, (int)fixedText.GetSections().ElementAt(1).Length);
+        Assert.IsNotType<PacketFieldValueRange>(((PacketValidatorSync)fixedText.GetValidator("Lf")).SyncValue);
     }
 
     [Fact]

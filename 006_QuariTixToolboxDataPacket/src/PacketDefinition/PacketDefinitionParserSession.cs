@@ -842,8 +842,8 @@ public abstract class PacketDefinitionParserSession : IDisposable
         _packetStructures.Insert(0, packetLengthField);
         payloadSize.InsertMacroField(packetLengthField);
 
-        // A payload length already found by FindPayloadLength is kept.
-        if (payload.Length is StructureLengthReference)
+        // A payload length declared in the definition or found by FindPayloadLength is kept.
+        if (payload.Length is not StructureLengthIndefinite)
         {
             return;
         }

@@ -138,7 +138,7 @@ namespace QuariTix.Toolbox.DataPacket.PacketDefinition
         /// </summary>
         /// <remarks>Example: [0x1000 .. 0x5500], [100 .. 500], [-200 .. 200].</remarks>
         protected static readonly Regex RegexPatternRange =
-            new Regex(@"(?<=^\[\s*)(?<lower>(?:0[xX][a-fA-F0-9]+|[\+|-]?\d+)?)(?:\s*..\s*)(?<upper>(?:0[xX][a-fA-F0-9]+|[\+|-]?\d+)?)(?=\s*\]$)",
+            new Regex(@"(?<=^\[\s*)(?<lower>(?:0[xX][a-fA-F0-9]+|[\+|-]?\d+)?)(?:\s*\.\.\s*)(?<upper>(?:0[xX][a-fA-F0-9]+|[\+|-]?\d+)?)(?=\s*\]$)",
                 RegexOptions.Compiled);
 
         /// <summary>

@@ -45,7 +45,8 @@ public sealed class PayloadParserXml : PayloadDefinitionParser
         
         xmlReader = XmlReader.Create(FileStream, xmlsettings);
         xmlDocument = new XmlDocument();
-        xmlDocument.Load(xmlReader);
+        try { xmlDocument.Load(xmlReader); }
+        catch { Dispose(); throw; }
         
         // The root's own retry and timeout attributes act as defaults for every message.
         nodeMessageDefs = xmlDocument.DocumentElement;
@@ -131,9 +132,9 @@ public sealed class PayloadParserXml : PayloadDefinitionParser
             foreach (XmlNode typeSection in msgDefNode.ChildNodes)
             {
                 object typeValue = null;
-                // An empty or absent section identifier leaves typeValue null, which registers an
-                // untyped section.
-                string typeString = typeSection.Attributes["identifier"]?.InnerText;
+                // An empty or absent section identifier, or one without a declared message
+                // identifier, leaves typeValue null, which registers an untyped section.
+                string typeString = isIdentifierDefined ? typeSection.Attributes["identifier"]?.InnerText : null;
                 if (!string.IsNullOrEmpty(typeString))
                 {
                     //we found the section identifier, this is a typed section

@@ -40,7 +40,8 @@ public sealed class ProtocolConfigParserXml : ProtocolConfigDefinitionParser
         // tree. The reader stays open until CompleteReading closes it.
         xmlReader = XmlReader.Create(FileStream, xmlsettings);
         xmlDocument = new XmlDocument();
-        xmlDocument.Load(xmlReader);
+        try { xmlDocument.Load(xmlReader); }
+        catch { Dispose(); throw; }
 
         //Collect key nodes
         nodeProtocolConfig = xmlDocument.DocumentElement.SelectSingleNode("/Protocol/Configuration");
