@@ -27,9 +27,25 @@ public class BaseUtilityTests
         Assert.Equal((ushort)255, u16.ParseString("0xFF"));
         Assert.Equal(1.5f, DataConverters.GetConverter(typeof(float)).ParseString("1.5"));
         Assert.Null(DataConverters.GetConverter(typeof(decimal)));
+        Assert.False(DataConverters.GetConverter(typeof(double)).TryParseString("x", out _));
+        Assert.False(DataConverters.GetConverter(typeof(int)).TryParseString("x", out _));
+        Assert.Equal("AB"u8.ToArray(), DataConverters.GetConverter(typeof(char[])).Serialize(new[] { 'A', 'B' }));
+        Assert.Single(new[] { new byte[] { 1, 2 }, [1, 2] }.Distinct(new ConverterBytes().GetComparer()));
+        Assert.True(DataConverters.GetConverter(typeof(byte[])).GetComparer().Equals(new byte[] { 1 }, new byte[] { 1 }));
+        Assert.Equal((byte)0, DataGenerator.Generate(typeof(byte), 1));
+        Assert.IsType<byte>(DataGenerator.Generate(typeof(byte)));
 
         Assert.Equal((ushort)0x1234, DataParser.FromByteArrayBigEndian<ushort>([0x12, 0x34]));
         Assert.Equal(new byte[] { 0, 0, 0, 2, 0, 0, 0, 1 }, DataParser.ToByteArrayBigEndian<ICollection<int>>(new List<int> { 1, 2 }));
+        Assert.Equal("AB"u8.ToArray(), DataParser.ToByteArray("AB"));
+        Assert.Equal(new byte[] { 1, 2 }, DataParser.ToByteArray(new byte[] { 1, 2 }));
+        Assert.Equal(new short[] { 1, 2 }, DataParser.FromByteArray<ICollection<short>>([9, 9, 1, 0, 2, 0], 2));
+        Assert.Equal(new[] { 'A', 'B' }, DataParser.FromByteArray<ICollection<char>>([0x41, 0, 0x42, 0]));
+        Assert.Equal(new short[] { 1, 2 }, ByteUtils.ConvertFromBytes(typeof(ICollection<short>), [9, 9, 1, 0, 2, 0], 2));
+        Assert.Equal(new[] { 'A', 'B' }, ByteUtils.ConvertFromBytes(typeof(ICollection<char>), [0x41, 0, 0x42, 0]));
+        Assert.Equal((ushort)0x1234, ByteUtils.ConvertFromBigEndianBytes(typeof(ushort), [0x12, 0x34, 0xBB]));
+        Assert.Equal('A', ByteUtils.ConvertFromBigEndianBytes(typeof(char), [0xBB, 0, 0x41], 1));
+        Assert.True(GenericUtils.IsValidRange(new byte[4], ^1..));
         Assert.Equal(12, StringParsers.Parse<int>("12"));
         Assert.Null(StringParsers.Parse<int>("x"));
         Assert.Equal(1.5, StringParsers.Parse("1,5", typeof(double)));
@@ -78,7 +94,7 @@ public class BaseUtilityTests
     }
 
     [Fact]
-    public void RandomNamesAndRawQueue()
+    public async Task RandomNamesAndRawQueue()
     {
         var word = RandomUtils.GenerateWord(60);
         Assert.Equal(60, word.Length);
@@ -91,6 +107,8 @@ public class BaseUtilityTests
         Assert.True(queue.TryDequeue(out var record));
         Assert.Equal((1UL, "ping", "0A\tFF", DeserializerError.Checksum), (record.Id, record.CommandName, record.DataAsString, record.FrameError));
         Assert.False(queue.TryDequeue(out _));
+        queue.Enqueue("pong", DateTime.Now, CommandTypeEnum.Response, [1]);
+        Assert.Equal("pong", (await queue.TryDequeueAsync(CancellationToken.None))?.CommandName);
     }
 
     [Fact]

@@ -6,8 +6,8 @@ public static class GenericUtils
 {
     public static bool IsValidRange(ReadOnlyMemory<byte> memory, Range range)
     {
-        var startOffset = range.Start.Value >= 0 ? range.Start.Value : memory.Length + range.Start.Value;
-        var endOffset = range.End.Value >= 0 ? range.End.Value: memory.Length + range.End.Value;
+        var startOffset = range.Start.GetOffset(memory.Length);
+        var endOffset = range.End.GetOffset(memory.Length);
         
         // An empty range, with start equal to end, is valid. Start past end, or end past Length,
         // is not.

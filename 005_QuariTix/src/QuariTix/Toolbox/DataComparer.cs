@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace QuariTix.Toolbox
 {
-    class DataComparer<T> : IEqualityComparer<T>
+    class DataComparer<T> : IEqualityComparer<T>, IEqualityComparer
     {
         public bool Equals(T x, T y)
         {
@@ -15,6 +15,9 @@ namespace QuariTix.Toolbox
             return x.Equals(y);
         }
 
-        public int GetHashCode(T obj) => obj.GetHashCode();
+        public int GetHashCode(T obj) => obj is IEnumerable enumerable ? enumerable.Cast<object>().Aggregate(0, (hash, item) => HashCode.Combine(hash, item)) : obj.GetHashCode();
+
+        bool IEqualityComparer.Equals(object? x, object? y) => Equals((T)x!, (T)y!);
+        int IEqualityComparer.GetHashCode(object obj) => GetHashCode((T)obj);
     }
 }

@@ -69,13 +69,14 @@ namespace QuariTix.Toolbox
 
         /// <summary>
         /// Convert.ChangeType lets callers pass any convertible value, e.g. an int to the ushort
-        /// converter; out-of-range values throw OverflowException.
+        /// converter; out-of-range values throw OverflowException. A char array is taken as its
+        /// string.
         /// </summary>
-        byte[] IDataConverter.Serialize(object value, ByteOrder encoding) => Serialize((T)Convert.ChangeType(value, typeof(T)), encoding);
+        byte[] IDataConverter.Serialize(object value, ByteOrder encoding) => Serialize((T)Convert.ChangeType(value is char[] chars ? new string(chars) : value, typeof(T)), encoding);
         /// <summary>
         /// Native order means no swap.
         /// </summary>
-        byte[] IDataConverter.Serialize(object value) => Serialize((T)Convert.ChangeType(value, typeof(T)), ByteOrder.Native);
+        byte[] IDataConverter.Serialize(object value) => Serialize((T)Convert.ChangeType(value is char[] chars ? new string(chars) : value, typeof(T)), ByteOrder.Native);
         object IDataConverter.Deserialize(byte[] buffer, ByteOrder encoding) => Deserialize(buffer, encoding);
         object IDataConverter.Deserialize(byte[] buffer) => Deserialize(buffer, ByteOrder.Native);
 
@@ -106,7 +107,7 @@ namespace QuariTix.Toolbox
 
             try
             {
-                Marshal.StructureToPtr(value, ptr, true);
+                Marshal.StructureToPtr(value, ptr, false);
                 Marshal.Copy(ptr, data, 0, dataSize);
             }
             finally
@@ -155,19 +156,20 @@ namespace QuariTix.Toolbox
             int numberBase = 10;
             if (text.IsHexadecimal()) numberBase = 16;
             // Out-of-range text throws OverflowException from Convert, e.g. "300" for a byte.
-            return (T)StringParser.Invoke(null, [text, numberBase]);
+            return (T)StringParser.Invoke(null, BindingFlags.DoNotWrapExceptions, null, [text, numberBase], null);
         }
 
         public bool TryParseString(string text, out T value)
         {
-            // Only null or empty text returns false. Malformed text reaches ParseString, which may
-            // throw.
+            // Null, empty or malformed text returns false. Out-of-range text reaches ParseString,
+            // which may throw.
             if (string.IsNullOrEmpty(text))
             {
                 value = default;
                 return false;
             }
-            value = ParseString(text);
+            try { value = ParseString(text); }
+            catch (FormatException) { value = default; return false; }
             return true;
         }
 
@@ -296,10 +298,10 @@ namespace QuariTix.Toolbox
                 return BitConverter.ToSingle(floatBytes, 0);
             }
 
-            // Unparseable decimal text yields 0 rather than throwing.
+            // Unparseable decimal text throws FormatException.
             if (!float.TryParse(text, System.Globalization.NumberStyles.Float, CustomCulture, out float result))
             {
-                result = 0;
+                throw new FormatException($"'{text}' is not a number.");
             }
             return result;
         }
@@ -329,7 +331,7 @@ namespace QuariTix.Toolbox
 
             if (!double.TryParse(text, System.Globalization.NumberStyles.Float, CustomCulture, out double result))
             {
-                result = 0;
+                throw new FormatException($"'{text}' is not a number.");
             }
             return result;
         }
@@ -462,10 +464,10 @@ namespace QuariTix.Toolbox
         private static int GenerateInteger(int min, int max) => Convert.ToInt32(Math.Floor((max - min) * StaticRandom.NextDouble())) + min;
 
         /// <summary>
-        /// min and max must both be boxed int values, because the unboxing cast rejects null and
-        /// other numeric types.
+        /// min and max must be boxed int values, because the unboxing cast rejects other numeric
+        /// types. A missing min is 0 and a missing max is 256.
         /// </summary>
-        private static object GenerateU8(object min, object max) => Convert.ToByte(GenerateInteger((int)min, (int)max));
+        private static object GenerateU8(object min, object max) => Convert.ToByte(GenerateInteger((int)(min ?? 0), (int)(max ?? 256)));
         private static object GenerateU16(object min, object max) => Convert.ToUInt16(GenerateInteger((int)min, (int)max));
     }
 
@@ -488,12 +490,12 @@ namespace QuariTix.Toolbox
 
             if (isArray)
             {
-                var length = Marshal.SizeOf(type);
-                // Element count is buffer.Length divided by the element size, so trailing bytes
-                // are dropped: 10 bytes of int give 2 items.
-                resultValue = Array.CreateInstance(type, buffer.Length / length);
+                var length = type == typeof(char) ? sizeof(char) : Marshal.SizeOf(type);
+                // Element count is the bytes after offset divided by the element size, so trailing
+                // bytes are dropped: 10 bytes of int give 2 items.
+                resultValue = Array.CreateInstance(type, (buffer.Length - offset) / length);
 
-                for (int i = 0; i < buffer.Length / length; i++)
+                for (int i = 0; i < (buffer.Length - offset) / length; i++)
                 {
                     var itemBuffer = new byte[length];
                     Buffer.BlockCopy(buffer, offset + length * i, itemBuffer, 0, length);
@@ -539,6 +541,9 @@ namespace QuariTix.Toolbox
 
         public static byte[] ToByteArray(Type type, object value)
         {
+            // string and byte[] are written whole, as FromByteArray reads them.
+            if (type == typeof(string)) return Encoding.ASCII.GetBytes((string)value);
+            if (type == typeof(byte[])) return [.. (byte[])value];
             var isArray = type.GetInterface(typeof(System.Collections.IEnumerable).FullName) != null;
             
             if (isArray)
@@ -573,7 +578,7 @@ namespace QuariTix.Toolbox
 
                 try
                 {
-                    Marshal.StructureToPtr(value, ptr, true);
+                    Marshal.StructureToPtr(value, ptr, false);
                     Marshal.Copy(ptr, data, 0, length);
                 }
                 finally

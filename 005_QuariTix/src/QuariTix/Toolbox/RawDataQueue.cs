@@ -46,21 +46,21 @@ public class RawDataQueue
     /// <summary>
     /// Kuyruktan asenkron veri okur. Eğer kuyrukta veri yoksa bekler ve veri eklenince işlem tamamlanır.
     /// </summary>
-    public async Task<bool> TryDequeueAsync(CancellationToken cancellationToken)
+    public async Task<RawDataRecord?> TryDequeueAsync(CancellationToken cancellationToken)
     {
-        // The taken item is discarded, and only whether one was removed is reported.
+        // The taken record is returned; null means none was taken.
         while (!cancellationToken.IsCancellationRequested)
         {
             // Waits up to 10 ms. A cancel during the wait throws OperationCanceledException
-            // instead of returning false.
-            if (_queue.TryTake(out _, 10, cancellationToken))
-                return true;
+            // instead of returning null.
+            if (_queue.TryTake(out var record, 10, cancellationToken))
+                return record;
 
             await Task.Delay(10, cancellationToken);
         }
 
         // Reached only when the token is already cancelled at the loop check.
-        return false;
+        return null;
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ public static class ByteUtils
 
         try
         {
-            Marshal.StructureToPtr(value, ptr, true);
+            Marshal.StructureToPtr(value, ptr, false);
             Marshal.Copy(ptr, payload, 0, byteSizeOfStructure);
         }
         finally
@@ -51,7 +51,8 @@ public static class ByteUtils
     /// <returns></returns>
     public static object? ConvertFromBytes(Type type, byte[] buffer, int offset = 0) => FromByteArray(type, buffer, offset);
 
-    public static object? ConvertFromBigEndianBytes(Type type, byte[] buffer, int offset = 0) => FromByteArray(type, buffer.Reverse().ToArray(), offset);
+    // Only the value's own bytes from offset are reversed; a collection runs to the buffer's end.
+    public static object? ConvertFromBigEndianBytes(Type type, byte[] buffer, int offset = 0) => FromByteArray(type, buffer.Skip(offset).Take(type.IsGenericType ? buffer.Length : type == typeof(char) ? sizeof(char) : Marshal.SizeOf(type)).Reverse().ToArray());
 
     private static object? FromByteArray(Type type, byte[] buffer, int offset = 0)
     {
@@ -73,9 +74,9 @@ public static class ByteUtils
 
         if (isArray)
         {
-            var size = Marshal.SizeOf(type);
-            payload = Array.CreateInstance(type, buffer.Length / size);
-            for (var i = 0; i < buffer.Length / size; i++)
+            var size = type == typeof(char) ? sizeof(char) : Marshal.SizeOf(type);
+            payload = Array.CreateInstance(type, (buffer.Length - offset) / size);
+            for (var i = 0; i < (buffer.Length - offset) / size; i++)
             {
                 var part = new byte[size];
                 Buffer.BlockCopy(buffer, offset + size * i, part, 0, size);
