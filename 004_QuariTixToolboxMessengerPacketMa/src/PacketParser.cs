@@ -106,6 +106,9 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
 
         private async Task ParserTask()
         {
+            // Taken before the first await, so after a Stop and a new Start this loop still sees
+            // its own cancelled token, not the new source.
+            var cancel = _parserCancelSource.Token;
             // Datagram encapsulations (fixed, one message per datagram — e.g. NTP) take
             // the datagram path: the link's own inbound reader is consumed directly, with
             // no Pipe, no synchronisation search and no framing-sequence search. The other
@@ -134,7 +137,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                 bool IsFragmentsOk = true;
                 // A null fragment is the session's signal that no complete region is available at
                 // the current position. The fragments gathered so far are then discarded.
-                await foreach (var fragment in session.GetPacketFragments(_parserCancelSource.Token))
+                await foreach (var fragment in session.GetPacketFragments(cancel))
                 {
                     if (fragment == null)
                     {
@@ -154,7 +157,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                     // the link by less than a character — self-heals with no reconnect.
                     // Cancellation is transport termination, not corruption (11.6): a
                     // shutdown ends the loop without discarding.
-                    if (_parserCancelSource.Token.IsCancellationRequested)
+                    if (cancel.IsCancellationRequested)
                         break;
                     // Cancellation was checked first so that a shutdown is not counted as rejected
                     // bytes.
@@ -193,7 +196,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
 
                 // GetPacketFragments also observes cancellation through the token; this check ends
                 // the loop after a delivered packet.
-                if (_parserCancelSource.Token.IsCancellationRequested)
+                if (cancel.IsCancellationRequested)
                 {
                     break;
                 }
@@ -386,7 +389,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         {
             var frames = new List<(long offset, int length)>();
 
-            var probe = PacketParserSessionFactory.CreateSession(Recipe);
+            using var probe = PacketParserSessionFactory.CreateSession(Recipe);
             // Only a start/end session requires a closing sequence. Otherwise regions are
             // delimited by size or count and are trialled against whatever bytes follow.
             bool hasEndSequence = probe is PacketParserSessionStartEnd;

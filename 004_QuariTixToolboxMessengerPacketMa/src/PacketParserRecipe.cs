@@ -69,10 +69,9 @@ public class PacketParserRecipe : IReadOnlyCollection<PacketParserChunk>
 
         _PacketValidators = packetFormat.GetValidators();
 
-        // Needs at least two sections, because ElementAt throws otherwise. True only when the
-        // second section's length refers to a structure other than the __PACKETLENGTH__ macro
-        // field.
-        isParsableLengthDefined = packetFormat._packetSections.ElementAt(1).Length as StructureLengthRelative is not null
+        // False with fewer than two sections. True only when the second section's length refers
+        // to a structure other than the __PACKETLENGTH__ macro field.
+        isParsableLengthDefined = packetFormat._packetSections.ElementAtOrDefault(1)?.Length as StructureLengthRelative is not null
             && (packetFormat._packetSections.ElementAt(1).Length as StructureLengthRelative).Structure.Name != "__PACKETLENGTH__";
     }
 

@@ -301,7 +301,7 @@ public class PacketParserSession : IDisposable
             }
             catch (OperationCanceledException)
             {
-                LastFailure = DeserializerError.Timeout;
+                LastFailure = DeserializerError.Cancelled;
                 return null;
             }
             buffer = result.Buffer;
@@ -378,14 +378,17 @@ public class PacketParserSession : IDisposable
 
     protected SequencePosition? FindByte(ReadOnlySequence<byte> buffer, byte value)
     {
+        // Bytes of the segments already searched, so a segment's index counts from the buffer start.
+        long segmentStart = 0;
         foreach (var memory in buffer)
         {
             var index = memory.Span.IndexOf(value);
             if (index != -1)
             {
-                SequencePosition position = buffer.GetPosition(index, buffer.Start);
+                SequencePosition position = buffer.GetPosition(segmentStart + index, buffer.Start);
                 return position;
             }
+            segmentStart += memory.Length;
         }
         return null;
     }

@@ -143,7 +143,8 @@ public class PacketParserSessionStartEnd : PacketParserSession
                         var dataBeforeFrame = bytesConsumedTotal - (buffer.Length - buffer.Slice(buffer.Start, startOffset.Value).Length);
                         _currentPacketFirstOffset = dataBeforeFrame + 1;
 
-                        var remainingBuffer = buffer.Slice(startOffset.Value);
+                        // The end is searched after the start marker, which may be the same bytes.
+                        var remainingBuffer = buffer.Slice(startOffset.Value).Slice(MessageStartSequence.Length);
                         var endOffset = FindNthSequence(remainingBuffer, MessageEndSequence);
                         if (endOffset is not null)
                         {

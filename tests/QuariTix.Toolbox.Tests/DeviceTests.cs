@@ -147,6 +147,10 @@ public sealed class DeviceTests : IDisposable
         Assert.True(listen.Result);
         Assert.Equal((MessageType.Response, (byte)1), (pushed!.Type, ProtocolTests.Value(pushed, "Major")));
         Assert.False(client.Listen(out _, "GetVersion", 30));
+        // A listen of the device's own takes a push after polls that timed out.
+        client.DevAgent.StartListening("GetVersion");
+        Until(() => client.DevAgent.GetListenResponse("GetVersion", out _, 30, default), Push);
+        client.DevAgent.EndListening("GetVersion");
 
         var stream = Task.Factory.StartNew(() => client.ListenPeriodic("GetVersion", _done.Token).Take(3).ToList(), TaskCreationOptions.LongRunning);
         Until(() => stream.IsCompleted, Push);
@@ -269,6 +273,21 @@ public sealed class DeviceTests : IDisposable
     }
 
     [Fact]
+    public async Task ChannelTask_RunAsync_EndsAfterEveryStep_AndStopsAtAFailedOne()
+    {
+        var steps = new ConcurrentQueue<string>();
+        var task = new ChannelTask(_ => { Thread.Sleep(100); steps.Enqueue("action"); }, _ => steps.Enqueue("setup"), _ => steps.Enqueue("follow-up"));
+        await task.RunAsync(null!);
+        Assert.Equal(["setup", "action", "follow-up"], steps);
+
+        var failing = new ChannelTask(_ => steps.Enqueue("action"), _ => throw new InvalidOperationException(), _ => steps.Enqueue("follow-up"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => failing.RunAsync(null!));
+        var failingAction = new ChannelTask(_ => throw new InvalidOperationException(), null!, _ => steps.Enqueue("follow-up"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => failingAction.RunAsync(null!));
+        Assert.Equal(3, steps.Count);
+    }
+
+    [Fact]
     public void Channel_ParsesRawBytesOffline_AndCountsFrames()
     {
         var (server, client) = StartedPair();
@@ -302,13 +321,18 @@ public sealed class DeviceTests : IDisposable
         var d = Definitions();
         var (a, b) = LinkPair();
         Assert.True(server.StopAll(out _) && client.StopAll(out _));
+        var oldLink = server.GetChannelDataLink("ch");
         server.UpdateChannelDatalink("ch", a);
-        client.UpdateChannel("ch", "renamed", d[0], d[1], d[2], b);
+        client.UpdateChannel("ch", "renamed", d[0], d[1], d[2], b, 7);
         Assert.Same(b, client.GetChannelDataLink("renamed"));
+        Assert.Equal(7, client.GetChannelIdentifier("renamed"));
         Assert.Equal("chProtocol", client.GetChannelProtocolName("renamed"));
         Answer(server, _ => Version);
         Assert.True(server.StartAll(out var error) && client.StartAll(out error), error);
         Assert.NotNull(client.Request("renamed", "GetVersion", Array.Empty<object>()));
+        // The replaced link no longer reports a forced close to the channel.
+        oldLink.DatalinkForciblyClosed?.Invoke();
+        Assert.True(server.ChannelIsStarted("ch"));
 
         // A new configuration of the link in use: both ends move to fresh ports.
         var ports = DataLinkTests.FreeUdpPorts(2);

@@ -1,5 +1,7 @@
+using System.Buffers;
 using System.Collections.Concurrent;
 using System.Text;
+using QuariTix.Toolbox.BaseStructures.DataTypes;
 using QuariTix.Toolbox.BaseStructures.MessengerUtilities;
 using QuariTix.Toolbox.DataLinks;
 using QuariTix.Toolbox.DataLinks.ConfigurationParameters;
@@ -11,7 +13,11 @@ using QuariTix.Toolbox.Messenger.PacketManager.Protocols;
 using QuariTix.Toolbox.Messenger.PacketManager.Replay;
 using QuariTix.Toolbox.Messenger.PacketManager.Serializers;
 using QuariTix.Toolbox.DataIntegrity;
+using QuariTix.Toolbox.DataPacket;
 using QuariTix.Toolbox.PacketStructures;
+using QuariTix.Toolbox.PacketStructures.Metrics;
+using QuariTix.Toolbox.PacketStructures.PacketFields;
+using QuariTix.Toolbox.PacketStructures.Sections;
 using Xunit;
 
 namespace QuariTix.Toolbox.Tests;
@@ -235,6 +241,62 @@ public class ProtocolTests
         Assert.Equal(DeserializerError.Checksum, reason);
         Assert.False(parser.TryParseFrame(frame[..^1], out _, out reason));
         Assert.Equal(DeserializerError.Length, reason);
+
+        // A format of one section has no second section to hold a length.
+        PacketSection[] one = [new PacketContainerSection("Only", new StructureLengthAbsolute(1), [new PacketDataField("Id", DataType.UInt8, new StructureLengthAbsolute(1), false)], false)];
+        Assert.False(new PacketParserRecipe(new PacketFormat(new PacketFormatParameters(), one, [], [], [])).isParsableLengthDefined);
+    }
+
+    private sealed class Segment : ReadOnlySequenceSegment<byte>
+    {
+        public Segment(byte[] bytes, Segment? previous = null)
+        {
+            Memory = bytes;
+            if (previous is null) return;
+            RunningIndex = previous.RunningIndex + previous.Memory.Length;
+            previous.Next = this;
+        }
+    }
+
+    private sealed class ByteFinder() : PacketParserSession(new ProtocolNMEA("n").PacketParserRecipe)
+    {
+        public long? IndexOf(ReadOnlySequence<byte> buffer, byte value) => FindByte(buffer, value) is { } at ? buffer.Slice(0, at).Length : null;
+    }
+
+    [Fact]
+    public void FindByte_InALaterSegment_CountsFromTheBufferStart()
+    {
+        var first = new Segment([1, 2, 3]);
+        var last = new Segment([4, 5], first);
+        Assert.Equal(4L, new ByteFinder().IndexOf(new ReadOnlySequence<byte>(first, 0, last, 2), 5));
+    }
+
+    [Fact]
+    public async Task SameStartAndEndMarker_FramesWholePackets()
+    {
+        var protocol = LoadXmlProtocol("""
+            <?xml version="1.0" encoding="utf-8"?>
+            <PacketDefinition>
+              <PacketFormat isBigEndian="true">
+                <Section name="Header"><Field name="Start" dataType="uint8" /><Field name="MessageId" dataType="uint8" /><Field name="Type" dataType="uint8" /></Section>
+                <Payload name="Payload" />
+                <Section name="Footer"><Field name="End" dataType="uint8" /></Section>
+              </PacketFormat>
+              <PacketValidators>
+                <Validator name="Start" type="Sync" expected="0x7E" />
+                <Validator name="End" type="Sync" expected="0x7E" />
+              </PacketValidators>
+            </PacketDefinition>
+            """);
+        var output = new BlockingCollection<Message>();
+        var (send, link) = await StartLiveAsync(protocol, output, protocol.Serializer.BuildPacketBytes(protocol.CreateMessage("GetVersion", MessageType.Request)));
+        send(protocol.Serializer.BuildPacketBytes(protocol.CreateMessage("GetVersion", MessageType.Response, [(byte)1, (byte)2, new byte[] { 3, 4, 5, 6 }])));
+        Message? message;
+        do Assert.True(output.TryTake(out message, Guard));
+        while (message!.Type != MessageType.Response);
+        Assert.Equal((byte)2, Value(message, "Minor"));
+        protocol.Deserializer.Stop();
+        link.Stop();
     }
 
     [Fact]

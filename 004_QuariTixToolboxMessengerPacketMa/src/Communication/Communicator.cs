@@ -169,8 +169,9 @@ public abstract class Communicator {
             if (started)
                 parent.EndCommunication(request);
             // The idle gate reopens even on exceptions, otherwise every later Communicate would
-            // block forever.
-            communicatorIdle.Set();
+            // block forever; after a Stop it stays closed until Start opens it.
+            if (IsRunning)
+                communicatorIdle.Set();
         }
 
         return received;

@@ -52,6 +52,7 @@ public class CommunicatorPhysical : Communicator, IDisposable {
         var running = IsRunning;
         if (running)
             Stop();
+        this.Link.DatalinkForciblyClosed -= DatalinkForciblyClosedHandle;
         this.Link = newLink;
         this.Link.DatalinkForciblyClosed += DatalinkForciblyClosedHandle;
 

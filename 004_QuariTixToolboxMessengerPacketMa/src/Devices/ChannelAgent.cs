@@ -203,9 +203,10 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
     /// <param name="request"></param>
     public void EndCommunication(Request request)
     {
-      // Returns quietly for unknown or idle names, so a second call does nothing. Mail already
-      // queued in the slot stays there for a later take.
-      if (!CheckIsExpected(request.Name) && !CheckIsListening(request.Name))
+      // Returns quietly unless a request of the name is pending, so a second call, or one for a
+      // name being listened for, does nothing. Mail already queued in the slot stays there for a
+      // later take.
+      if (!CheckIsExpected(request.Name))
         return;
       WaitingResponses.ResetExpectingMail(request.Name);
       IsExpectingDictionary[request.Name].State = RequestState.NotExpecting;

@@ -41,36 +41,36 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
         }
 
         /// <summary>
-        /// The returned task covers only the first stage. The continuations are not returned, so
-        /// awaiting the result does not wait for the action or follow-up.
+        /// The returned task covers every stage: it ends after the last step, and a failed or
+        /// cancelled step faults it and skips the steps after it.
         /// </summary>
         public Task RunAsync(Message message) {
             Task t = null;
+            Task last = null;
             if (PreAction == null) {
-                t = new Task(() => Action(message), ActionCancel.Token, TaskCreationOptions.LongRunning);
+                t = last = new Task(() => Action(message), ActionCancel.Token, TaskCreationOptions.LongRunning);
             } else {
                 t = new Task(() => PreAction(message), ActionCancel.Token, TaskCreationOptions.LongRunning);
-                // The main action runs as a continuation once setup has finished.
-                t.ContinueWith((firstStage) => {
-                    if (firstStage.IsCompleted) {
-                        Action(message);
-                    }
+                // The main action runs as a continuation once setup has succeeded; GetResult
+                // rethrows a failed or cancelled setup instead.
+                last = t.ContinueWith((firstStage) => {
+                    firstStage.GetAwaiter().GetResult();
+                    Action(message);
                 });
             }
 
             if (PostAction != null) {
-                // Attached to the first-stage task, so the follow-up can run alongside the main
-                // action.
-                t.ContinueWith((action) => {
-                    if (action.IsCompleted) {
-                        PostAction(message);
-                    }
+                // Attached to the main action, so the follow-up runs after it and only when it
+                // succeeded.
+                last = last.ContinueWith((action) => {
+                    action.GetAwaiter().GetResult();
+                    PostAction(message);
                 });
             }
 
 
             t.Start(TaskScheduler.Default);
-            return t;
+            return last;
         }
     }
 }

@@ -345,6 +345,9 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
             // definition file therefore leaves the channel on its old protocol.
             Protocol updatedProtocol = this.CreateProtocol(newProtocolName, newPacketFormatXmlPath, newProtocolConfigXmlPath, newPayloadFormatXmlPath);
             channel.Communicator.UpdateProtocol(updatedProtocol);
+            // A given identifier is stored as given, as in UpdateChannelIdentifier.
+            if (newIdentifier != null)
+                channel.Identifier = newIdentifier;
             // DevAgent is notified only after the communicator has switched, so it sees the
             // channel with its new protocol.
             this.DevAgent.OnChannelProtocolUpdated(channel);

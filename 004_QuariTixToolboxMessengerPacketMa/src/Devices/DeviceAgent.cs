@@ -247,10 +247,9 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
             SetRespondingChannels(commandName, respondingChannels);
             // Trial Handling is hold by COmmunicator
             requestStatus.Trials = 0;
-            // With MaxTrials at 1, the first failed GetListenResponse marks the listen mail as
-            // timed out. From then on OnResponseReceived discards pushes for this name until it is
-            // reset.
-            requestStatus.MaxTrials = 1;
+            // A listen takes pushes until EndListening, so no number of polls that time out marks
+            // the listen mail as timed out.
+            requestStatus.MaxTrials = int.MaxValue;
             // The messagebox state is set to Listening state (messageMailBoxState will be set to Expecting state)
             ListenResponses.SetExpectingMail(commandName);
         }

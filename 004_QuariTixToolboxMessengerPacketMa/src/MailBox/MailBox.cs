@@ -178,9 +178,12 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.MailBox
         if (Slot.TryAdd(mail, timeout, cancellationToken))
         {
           // The counter rises before the event is set, so a taker woken by the event finds a
-          // positive counter.
-          Counters.AddOrUpdate(slotId, 1, (key, counter) => ++counter);
-          mailAvailable.Set();
+          // positive counter. The lock keeps a taker's check and reset from falling between them.
+          lock (SyncRoot)
+          {
+            Counters.AddOrUpdate(slotId, 1, (key, counter) => ++counter);
+            mailAvailable.Set();
+          }
           // Statistics is a field, so the increment changes the slot's own value rather than a
           // copy.
           Slot.Statistics.Received++;
@@ -276,8 +279,9 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.MailBox
         // The add value 0 covers a slot that has no counter yet.
         Counters.AddOrUpdate(mailboxSlot, 0, (key, counter) => --counter);
         // The event is cleared only when no slot still holds counted mail.
-        if (!Counters.Values.Any(counter => counter > 0))
-          mailAvailable.Reset();
+        lock (SyncRoot)
+          if (!Counters.Values.Any(counter => counter > 0))
+            mailAvailable.Reset();
         return true;
       }
       return false;

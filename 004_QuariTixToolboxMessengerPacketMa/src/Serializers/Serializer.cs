@@ -68,6 +68,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
             {
                 this.pushRawDataToExpectedQueues(message.Name, DateTime.Now, sendPacket);
             }
+            PacketSent?.Invoke(message.Name, sendPacket);
             
             return sendPacket;
         }
