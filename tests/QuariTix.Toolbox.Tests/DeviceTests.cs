@@ -147,8 +147,10 @@ public sealed class DeviceTests : IDisposable
         Assert.True(listen.Result);
         Assert.Equal((MessageType.Response, (byte)1), (pushed!.Type, ProtocolTests.Value(pushed, "Major")));
         Assert.False(client.Listen(out _, "GetVersion", 30));
-        // A listen of the device's own takes a push after polls that timed out.
+        // A listen of the device's own takes a push after polls that timed out; the first loop
+        // takes pushes still queued from the listens above.
         client.DevAgent.StartListening("GetVersion");
+        while (client.DevAgent.GetListenResponse("GetVersion", out _, 0, default)) { }
         Until(() => client.DevAgent.GetListenResponse("GetVersion", out _, 30, default), Push);
         client.DevAgent.EndListening("GetVersion");
 
