@@ -146,7 +146,9 @@ public sealed class DeviceTests : IDisposable
         Until(() => listen.IsCompleted, Push);
         Assert.True(listen.Result);
         Assert.Equal((MessageType.Response, (byte)1), (pushed!.Type, ProtocolTests.Value(pushed, "Major")));
-        Assert.False(client.Listen(out _, "GetVersion", 30));
+        // Pushes queued beyond the one taken stay for later listens; once they are taken, a
+        // listen with no push times out.
+        while (client.Listen(out _, "GetVersion", 30)) { }
         // A listen of the device's own takes a push after polls that timed out; the first loop
         // takes pushes still queued from the listens above.
         client.DevAgent.StartListening("GetVersion");
