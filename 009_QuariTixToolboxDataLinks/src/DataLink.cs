@@ -356,9 +356,11 @@ namespace QuariTix.Toolbox.DataLinks
 
                 // The reader's token is cancelled before FinalizeResources closes the transport. A
                 // read that fails because of the close therefore sees cancellation already
-                // requested, and is not reported as DatalinkForciblyClosed.
-                FinalizeInternals();
+                // requested, and is not reported as DatalinkForciblyClosed. FinalizeInternals waits
+                // for the reader after the close, which also ends a read that ignores the token.
+                _cancelSource.Cancel();
                 FinalizeResources();
+                FinalizeInternals();
 
                 // Cleared last, so IsStarted stays true until both teardown steps have returned.
                 IsStarted = false;
@@ -679,8 +681,9 @@ namespace QuariTix.Toolbox.DataLinks
         /// </summary>
         protected void OnDataExhausted()
         {
-            // The statistics passed to handlers are always DataLinkStats.Empty.
-            Exhausted?.Invoke(this, new DataLinkExhaustedEventArgs(DataLinkStats.Empty));
+            // The statistics passed to handlers are always DataLinkStats.Empty. Raised off the read
+            // loop, so a handler may stop the link, which waits for that loop.
+            _ = Task.Run(() => Exhausted?.Invoke(this, new DataLinkExhaustedEventArgs(DataLinkStats.Empty)));
         }
 
         /// <summary>
@@ -688,17 +691,15 @@ namespace QuariTix.Toolbox.DataLinks
         ///
         /// Transport-specific disconnect behavior belongs in the overriding DataLink implementation.
         /// </summary>
-        protected async void ReadWorker()
+        protected async Task ReadWorker()
         {
-            // This is async void, so no caller can observe its exceptions. Every exception must be
-            // caught inside this method.
-            // Stop does not wait for this loop, so a Start may replace _cancelSource while the loop
-            // is still ending; the loop keeps to the source of its own run.
+            // Stop waits for this task, so every exception is caught inside this method.
+            // The loop keeps to the source of its own run, which Start replaces on each run.
             var cancelSource = _cancelSource;
             var cancellationToken = cancelSource.Token;
             try
             {
-                while (true)
+                while (!cancellationToken.IsCancellationRequested)
                 {
                     // _receiveBuffer is shared by all reads. OnDataReceived copies the received
                     // bytes before the next read overwrites them.
@@ -713,27 +714,24 @@ namespace QuariTix.Toolbox.DataLinks
                     BrariDor.Toolbox.debugflags.udppacketcount++;
                 }
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
                 // If Stop cancelled the token, this is a normal shutdown. Otherwise the transport
                 // ended the read, and subscribers are notified.
                 if (!cancelSource.IsCancellationRequested)
                 {
-                    // Transport-initiated cancellation (for example, remote socket close
-                    // surfaced as OperationCanceledException). Preserve the existing
-                    // "datalink closed" user event behavior for those cases.
+                    // Transport-initiated cancellation or I/O error (for example, remote socket
+                    // close surfaced as OperationCanceledException). Raised off this loop, so a
+                    // handler may stop the link, which waits for this loop.
                     try
                     {
-                        DatalinkForciblyClosed?.Invoke();
+                        _ = Task.Run(() => DatalinkForciblyClosed?.Invoke());
                     }
                     catch (Exception)
                     {
                         // Ignore our reporting object getting destroyed early – this is OK.
                     }
                 }
-            }
-            catch (Exception)
-            {
             }
         }
 
@@ -746,12 +744,12 @@ namespace QuariTix.Toolbox.DataLinks
             // previous one.
             _cancelSource = new CancellationTokenSource();
 
-            // The token is passed to StartNew as well, so a source that is already cancelled
-            // prevents ReadWorker from being scheduled at all.
+            // ReadWorker always runs, even after an early Stop, so the task Stop waits on ends with
+            // the loop and never as cancelled.
             _readerTask = Task.Factory.StartNew(() => ReadWorker(),
-                                               _cancelSource.Token,
+                                               CancellationToken.None,
                                                TaskCreationOptions.LongRunning,
-                                               TaskScheduler.Default);
+                                               TaskScheduler.Default).Unwrap();
         }
 
         /// <summary>
@@ -803,7 +801,9 @@ namespace QuariTix.Toolbox.DataLinks
         /// </summary>
         void IDisposable.Dispose()
         {
-            // Do not change this code. Put cleanup code in Dispose(bool disposing) above.
+            // A started link is stopped first, before any subclass releases its transport or the
+            // receive buffer. Put other cleanup code in Dispose(bool disposing) above.
+            Stop();
             Dispose(true);
             GC.SuppressFinalize(this);
         }

@@ -308,10 +308,11 @@ public class DatalinkTCP : DataLinkStreamBase, IDataLinkEthernet
 
         // Assign Configuration Parameters.
         Ip = ethernetConfig.Ip;
-        // The ports are copied on every start, so a new configuration takes effect after the
-        // restart that Configure performs.
+        // The ports and the TCP mode are copied on every start, so a new configuration takes
+        // effect after the restart that Configure performs.
         SendPort = ethernetConfig.SendPort;
         ReceivePort = ethernetConfig.ReceivePort;
+        IsServer = (ethernetConfig as DataLinkConfigTcp)?.IsTcpServer ?? IsServer;
 
         try
         {
@@ -396,8 +397,8 @@ public class DatalinkTCP : DataLinkStreamBase, IDataLinkEthernet
         }
 
         // A socket failure wrapped in IOException is rethrown as OperationCanceledException.
-        // ReadWorker raises DatalinkForciblyClosed only for that exception type, and only while
-        // Stop has not cancelled its token. Any other exception type ends the loop silently.
+        // ReadWorker raises DatalinkForciblyClosed for any exception that ends the read, but only
+        // while Stop has not cancelled its token.
         try
         {
             // TCP may return fewer bytes than memory.Length. Each returned count is published as

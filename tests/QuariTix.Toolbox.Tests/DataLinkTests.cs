@@ -44,7 +44,9 @@ public class DataLinkTests
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        var server = new DatalinkTCP("server", new DataLinkConfigTcp("127.0.0.1", port, true));
+        // A link made with its name alone listens once configured as a server.
+        var server = new DatalinkTCP("server");
+        server.Configure(new DataLinkConfigTcp("127.0.0.1", port, true));
         var client = new DatalinkTCP("client", new DataLinkConfigTcp("127.0.0.1", port));
         var toServer = new Pipe();
         var toClient = new Pipe();
@@ -140,6 +142,43 @@ public class DataLinkTests
 
         Assert.Equal(data[100..], await ReadAsync(pipe.Reader, data.Length - 100));
         link.Stop();
+
+        // Stop waits for a read in progress, also straight after Start; Dispose stops a started
+        // link; a failed read is reported as a lost link.
+        var stream = new TestStream();
+        var held = new DataLinkStream("held", stream);
+        held.Start();
+        await stream.Reading.Task.WaitAsync(Guard);
+        held.Stop();
+        Assert.Equal(0, stream.Active);
+        for (int i = 0; i < 20; i++) { held.Start(); held.Stop(); }
+        held.Start();
+        ((IDisposable)held).Dispose();
+        Assert.False(held.IsStarted);
+
+        var closed = new TaskCompletionSource();
+        var broken = new DataLinkStream("broken", new TestStream { Broken = true });
+        broken.DatalinkForciblyClosed += () => closed.TrySetResult();
+        broken.Start();
+        await closed.Task.WaitAsync(Guard);
+        broken.Stop();
+    }
+
+    /// <summary>A read fails at once when Broken, else ends only when cancelled, on another thread.</summary>
+    private sealed class TestStream : MemoryStream
+    {
+        public bool Broken;
+        public int Active;
+        public readonly TaskCompletionSource Reading = new();
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
+        {
+            if (Broken) throw new IOException("Device lost.");
+            Interlocked.Increment(ref Active);
+            Reading.TrySetResult();
+            try { await Task.Delay(Timeout.Infinite, ct); return 0; }
+            finally { await Task.Yield(); Interlocked.Decrement(ref Active); }
+        }
     }
 
     [Fact]

@@ -117,10 +117,10 @@ namespace QuariTix.Toolbox.DataLinks.ConfigurationParameters
             if (!allowedDataBits.Contains(DataBits))
                 throw new DataLinkConfigException($"The given data bits value of {DataBits} is not supported.");
             // Rejects integers cast to the enum that name no defined member; the stop bits check
-            // below does the same.
+            // below does the same, and also rejects None, which a serial port cannot open with.
             if (!Enum.IsDefined(typeof(Parity), Parity))
                 throw new DataLinkConfigException($"The given parity value of {Parity} is not supported.");
-            if (!Enum.IsDefined(typeof(StopBits), StopBits))
+            if (!Enum.IsDefined(typeof(StopBits), StopBits) || StopBits == StopBits.None)
                 throw new DataLinkConfigException($"The given stop bits of {StopBits} is not supported.");
       }
 

@@ -140,7 +140,7 @@ namespace QuariTix.Toolbox.DataLinks.Replay
         /// the reading task releases exactly one frame then and reports it via
         /// <see cref="Sent"/>.
         /// </summary>
-        public bool IsStepping => _paused;
+        public bool IsStepping => _paused && Volatile.Read(ref _stepsRequested) > 0;
 
         /// <summary>
         /// Waits for the next signal (step/resume/speed/restart), at most
