@@ -169,7 +169,7 @@ public class DataLinkTests
     {
         public bool Broken;
         public int Active;
-        public readonly TaskCompletionSource Reading = new();
+        public readonly TaskCompletionSource Reading = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
         {
