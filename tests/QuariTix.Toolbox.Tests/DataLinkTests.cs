@@ -151,7 +151,7 @@ public class DataLinkTests
         await stream.Reading.Task.WaitAsync(Guard);
         held.Stop();
         Assert.Equal(0, stream.Active);
-        for (int i = 0; i < 20; i++) { held.Start(); held.Stop(); }
+        for (int i = 0; i < 1000; i++) { held.Start(); held.Stop(); }
         held.Start();
         ((IDisposable)held).Dispose();
         Assert.False(held.IsStarted);
