@@ -313,6 +313,8 @@ public sealed class DeviceTests : IDisposable
         Assert.Equal((DeserializerError.Checksum, "Crc"), (tapped.FrameError, tapped.ValidationError));
 
         Assert.NotNull(client.Request("ch", "GetVersion", Array.Empty<object>()));
+        // The reply is counted as sent once its send has returned, which may be after the client has it.
+        Assert.True(SpinWait.SpinUntil(() => server.GetChannelFrameStats("ch").Snapshot().Sent >= 1, Guard));
         var stats = server.GetChannelFrameStats("ch").Snapshot();
         Assert.Equal(1L, stats.Checksum);
         Assert.True(stats.Accepted >= 1 && stats.Sent == stats.Accepted);
