@@ -722,15 +722,9 @@ namespace QuariTix.Toolbox.DataLinks
                 {
                     // Transport-initiated cancellation or I/O error (for example, remote socket
                     // close surfaced as OperationCanceledException). Raised off this loop, so a
-                    // handler may stop the link, which waits for this loop.
-                    try
-                    {
-                        _ = Task.Run(() => DatalinkForciblyClosed?.Invoke());
-                    }
-                    catch (Exception)
-                    {
-                        // Ignore our reporting object getting destroyed early – this is OK.
-                    }
+                    // handler may stop the link, which waits for this loop. A handler's exception
+                    // stays in that task and is ignored.
+                    _ = Task.Run(() => DatalinkForciblyClosed?.Invoke());
                 }
             }
         }

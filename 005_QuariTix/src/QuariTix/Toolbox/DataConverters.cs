@@ -490,7 +490,7 @@ namespace QuariTix.Toolbox
 
             if (isArray)
             {
-                var length = type == typeof(char) ? sizeof(char) : Marshal.SizeOf(type);
+                var length = Utilities.ByteUtils.SizeOf(type);
                 // Element count is the bytes after offset divided by the element size, so trailing
                 // bytes are dropped: 10 bytes of int give 2 items.
                 resultValue = Array.CreateInstance(type, (buffer.Length - offset) / length);

@@ -52,7 +52,10 @@ public static class ByteUtils
     public static object? ConvertFromBytes(Type type, byte[] buffer, int offset = 0) => FromByteArray(type, buffer, offset);
 
     // Only the value's own bytes from offset are reversed; a collection runs to the buffer's end.
-    public static object? ConvertFromBigEndianBytes(Type type, byte[] buffer, int offset = 0) => FromByteArray(type, buffer.Skip(offset).Take(type.IsGenericType ? buffer.Length : type == typeof(char) ? sizeof(char) : Marshal.SizeOf(type)).Reverse().ToArray());
+    public static object? ConvertFromBigEndianBytes(Type type, byte[] buffer, int offset = 0) => FromByteArray(type, buffer.Skip(offset).Take(type.IsGenericType ? buffer.Length : SizeOf(type)).Reverse().ToArray());
+
+    // The size of one value in bytes; a char takes two, as BitConverter reads it, not its marshalled one.
+    internal static int SizeOf(Type type) => type == typeof(char) ? sizeof(char) : Marshal.SizeOf(type);
 
     private static object? FromByteArray(Type type, byte[] buffer, int offset = 0)
     {
@@ -74,7 +77,7 @@ public static class ByteUtils
 
         if (isArray)
         {
-            var size = type == typeof(char) ? sizeof(char) : Marshal.SizeOf(type);
+            var size = SizeOf(type);
             payload = Array.CreateInstance(type, (buffer.Length - offset) / size);
             for (var i = 0; i < (buffer.Length - offset) / size; i++)
             {
