@@ -27,5 +27,5 @@ public record MessageDataRecord(string _name, Type _dataType, object _value)
 
     public Dictionary<MessengerUtilities.BitDef, object> bits;
 
-    private bool hasBits => bits.Any<KeyValuePair<MessengerUtilities.BitDef, object>>();
+    private bool hasBits => bits.Any();
 }

@@ -70,7 +70,7 @@ namespace QuariTix.Toolbox.PacketStructures.FieldBase
                     return -1;
                 }
 
-                return Length * (int)Size;
+                return Length * Size;
             }
         }
 

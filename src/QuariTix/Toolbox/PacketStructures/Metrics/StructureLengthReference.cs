@@ -69,9 +69,9 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
                 builder.Append(", ");
             builder.Append("Reference = "); builder.Append(Reference.ToString());
             builder.Append(", ");
-            builder.Append("Start = "); builder.Append((object)Start);
+            builder.Append("Start = "); builder.Append(Start);
             builder.Append(", ");
-            builder.Append("End = "); builder.Append((object)End);
+            builder.Append("End = "); builder.Append(End);
             return true;
         }
 

@@ -6,7 +6,7 @@ namespace QuariTix.Toolbox.PacketStructures.Sections;
 /// A payload section without any known structure.
 /// </summary>
 public sealed class PacketPayloadSection(string name, StructureLength length, bool isBigEndian) 
-    : PacketSection(string.IsNullOrEmpty(name) ? $"{nameof(PacketPayloadSection)}" : name, length, isBigEndian)
+    : PacketSection(string.IsNullOrEmpty(name) ? nameof(PacketPayloadSection) : name, length, isBigEndian)
 {
     /// <summary>
     /// A payload's bytes have no structure, so it never has fields. An empty name falls back to the
