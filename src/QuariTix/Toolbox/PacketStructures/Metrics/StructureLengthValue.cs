@@ -115,9 +115,8 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         {
             if(base.PrintMembers(builder))
                 builder.Append(", ");
-            // Casting to object selects the Append(object) overload, which writes the expression's
-            // ToString.
-            builder.Append("Expression = "); builder.Append((object)Expression);
+            // The Append(object) overload writes the expression's ToString.
+            builder.Append("Expression = "); builder.Append(Expression);
             return true;
         }
 
@@ -286,11 +285,11 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
             if(base.PrintMembers(builder))
                 builder.Append(", ");
             // The structure is printed through its own ToString.
-            builder.Append("Structure = "); builder.Append((object)Structure);
+            builder.Append("Structure = "); builder.Append(Structure);
             builder.Append(", ");
-            builder.Append("Start = "); builder.Append((object)Start);
+            builder.Append("Start = "); builder.Append(Start);
             builder.Append(", ");
-            builder.Append("End = "); builder.Append((object)End);
+            builder.Append("End = "); builder.Append(End);
             return true;
         }
 
