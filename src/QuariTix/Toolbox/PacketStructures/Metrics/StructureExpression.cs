@@ -32,7 +32,6 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
             _positive = positive.Except(negative).ToArray();
             _negative = negative.Except(positive).ToArray();
 
-            var _ = IsConstant;
             Constant = constant;
         }
 
