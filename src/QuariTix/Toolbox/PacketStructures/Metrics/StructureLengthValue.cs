@@ -46,8 +46,8 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         /// The result is never a StructureLengthAbsolute, even when both operands are. Call
         /// Simplify to fold a constant result back.
         /// </summary>
-        public static StructureLengthValue operator + (StructureLengthValue index) => new StructureLengthValue(+index.Expression);
-        public static StructureLengthValue operator - (StructureLengthValue index) => new StructureLengthValue(-index.Expression);
+        public static StructureLengthValue operator + (StructureLengthValue length) => new StructureLengthValue(+length.Expression);
+        public static StructureLengthValue operator - (StructureLengthValue length) => new StructureLengthValue(-length.Expression);
         public static StructureLengthValue operator + (StructureLengthValue left, StructureLengthValue right) => new StructureLengthValue(left.Expression + right.Expression);
         public static StructureLengthValue operator - (StructureLengthValue left, StructureLengthValue right) => new StructureLengthValue(left.Expression - right.Expression);
         #endregion
