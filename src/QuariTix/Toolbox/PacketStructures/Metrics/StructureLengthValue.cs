@@ -46,8 +46,8 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         /// The result is never a StructureLengthAbsolute, even when both operands are. Call
         /// Simplify to fold a constant result back.
         /// </summary>
-        public static StructureLengthValue operator + (StructureLengthValue index) => new StructureLengthValue(+index.Expression);
-        public static StructureLengthValue operator - (StructureLengthValue index) => new StructureLengthValue(-index.Expression);
+        public static StructureLengthValue operator + (StructureLengthValue length) => new StructureLengthValue(+length.Expression);
+        public static StructureLengthValue operator - (StructureLengthValue length) => new StructureLengthValue(-length.Expression);
         public static StructureLengthValue operator + (StructureLengthValue left, StructureLengthValue right) => new StructureLengthValue(left.Expression + right.Expression);
         public static StructureLengthValue operator - (StructureLengthValue left, StructureLengthValue right) => new StructureLengthValue(left.Expression - right.Expression);
         #endregion
@@ -115,9 +115,8 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
         {
             if(base.PrintMembers(builder))
                 builder.Append(", ");
-            // Casting to object selects the Append(object) overload, which writes the expression's
-            // ToString.
-            builder.Append("Expression = "); builder.Append((object)Expression);
+            // The Append(object) overload writes the expression's ToString.
+            builder.Append("Expression = "); builder.Append(Expression);
             return true;
         }
 
@@ -286,11 +285,11 @@ namespace QuariTix.Toolbox.PacketStructures.Metrics
             if(base.PrintMembers(builder))
                 builder.Append(", ");
             // The structure is printed through its own ToString.
-            builder.Append("Structure = "); builder.Append((object)Structure);
+            builder.Append("Structure = "); builder.Append(Structure);
             builder.Append(", ");
-            builder.Append("Start = "); builder.Append((object)Start);
+            builder.Append("Start = "); builder.Append(Start);
             builder.Append(", ");
-            builder.Append("End = "); builder.Append((object)End);
+            builder.Append("End = "); builder.Append(End);
             return true;
         }
 
