@@ -22,9 +22,9 @@ public abstract class FileType
     /// </summary>
     private static readonly IDictionary<Type, HashSet<string>> _fileExtensions
         = _fileTypes
-        .Select(static fileType => (fileType, type: CreateInstance(fileType)))
-        .Where(static pair => pair.type is not null)
-        .ToDictionary(static pair => pair.fileType, static pair => new HashSet<string>(pair.type!.SupportedExtensions));
+        .Select(static fileType => (fileType, instance: CreateInstance(fileType)))
+        .Where(static pair => pair.instance is not null)
+        .ToDictionary(static pair => pair.fileType, static pair => new HashSet<string>(pair.instance!.SupportedExtensions));
 
     public abstract string Extension { get; }
     public abstract IEnumerable<string> SupportedExtensions { get; }
