@@ -23,13 +23,13 @@ public partial class SumChecksumAlgorithm<T>(IChecksumParameters<T> parameters, 
     /// Holds the running value between Update calls. Until Initialize runs it is default(T), which
     /// is zero, so a calculation started without Initialize ignores InitialValue.
     /// </summary>
-    private T _crcState;
+    private T _sumState;
     /// <inheritdoc cref="ChecksumAlgorithm{T}.Initialize(T)"/>
-    public override void Initialize(T seed) => _crcState = seed;
+    public override void Initialize(T seed) => _sumState = seed;
     /// <inheritdoc cref="ChecksumAlgorithm{T}.Update(ReadOnlySpan{byte})"/>
-    public override void Update(ReadOnlySpan<byte> buffer) => _crcState = CalculateImplementation(_crcState, buffer);
+    public override void Update(ReadOnlySpan<byte> buffer) => _sumState = CalculateImplementation(_sumState, buffer);
     /// <inheritdoc cref="ChecksumAlgorithm{T}.GetResult()"/>
-    public override T GetResult() => Parameters is SumChecksumParameters<T> p ? _crcState & p.Mask : _crcState;
+    public override T GetResult() => Parameters is SumChecksumParameters<T> p ? _sumState & p.Mask : _sumState;
     /// <summary>
     /// Returns <paramref name="seed"/> plus each byte of <paramref name="buffer"/>.
     /// </summary>
