@@ -16,13 +16,13 @@ public partial class XorChecksumAlgorithm<T>(IChecksumParameters<T> parameters, 
     /// Holds the running value between Update calls. It stays default(T), which is zero, until
     /// Initialize runs.
     /// </summary>
-    private T _crcState;
+    private T _xorState;
     /// <inheritdoc cref="ChecksumAlgorithm{T}.Initialize(T)"/>
-    public override void Initialize(T seed) => _crcState = seed;
+    public override void Initialize(T seed) => _xorState = seed;
     /// <inheritdoc cref="ChecksumAlgorithm{T}.Update(ReadOnlySpan{byte})"/>
-    public override void Update(ReadOnlySpan<byte> buffer) => _crcState = CalculateImplementation(_crcState, buffer);
+    public override void Update(ReadOnlySpan<byte> buffer) => _xorState = CalculateImplementation(_xorState, buffer);
     /// <inheritdoc cref="ChecksumAlgorithm{T}.GetResult()"/>
-    public override T GetResult() => Parameters is XorChecksumParameters<T> p ? _crcState & p.Mask : _crcState;
+    public override T GetResult() => Parameters is XorChecksumParameters<T> p ? _xorState & p.Mask : _xorState;
     /// <summary>
     /// Returns <paramref name="seed"/> XOR-ed with each byte of <paramref name="buffer"/>.
     /// </summary>
@@ -50,10 +50,10 @@ public class XorChecksumAlgorithm_U16String : XorChecksumAlgorithm<ushort>
     protected override ushort CalculateImplementation(ushort seed, ReadOnlySpan<byte> buffer)
     {
         // Only the low byte of the XOR result is kept.
-        var ret = (byte)(base.CalculateImplementation(seed, buffer) & 0xFF);
+        var lowByte = (byte)(base.CalculateImplementation(seed, buffer) & 0xFF);
 
         // Formats as uppercase two-digit hex, so a low byte of 0x3A becomes "3A".
-        var hexString = ret.ToString("X2");
+        var hexString = lowByte.ToString("X2");
         var highChar = (byte)hexString[0];
         var lowChar = (byte)hexString[1];
 
