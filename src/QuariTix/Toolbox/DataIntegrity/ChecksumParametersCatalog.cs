@@ -19,11 +19,11 @@ public static class ChecksumParametersCatalog
         _parametersCatalog = [];
         // Only assemblies already loaded at first use are scanned, and within them only public
         // non-interface types that implement IChecksumParametersCatatalog.
-        foreach (var p in AppDomain.CurrentDomain.GetAssemblies().SelectMany(domainAssembly => domainAssembly.GetExportedTypes(), (domainAssembly, assemblyType) => new { domainAssembly, assemblyType }).Where(b => typeof(IChecksumParametersCatatalog).IsAssignableFrom(b.assemblyType) && !b.assemblyType.IsInterface).Select(b => b.assemblyType))
+        foreach (var catalogType in AppDomain.CurrentDomain.GetAssemblies().SelectMany(domainAssembly => domainAssembly.GetExportedTypes(), (domainAssembly, assemblyType) => new { domainAssembly, assemblyType }).Where(pair => typeof(IChecksumParametersCatatalog).IsAssignableFrom(pair.assemblyType) && !pair.assemblyType.IsInterface).Select(pair => pair.assemblyType))
         {
             // Open generic types are closed over byte only to reach the static reader. Each entry
             // carries its own value type.
-            Type parametersType = p.IsGenericType ? p.MakeGenericType(typeof(byte)) : p;
+            Type parametersType = catalogType.IsGenericType ? catalogType.MakeGenericType(typeof(byte)) : catalogType;
             System.Reflection.MethodInfo? readMethod = parametersType.GetMethod(nameof(IChecksumParametersCatatalog.ReadPredefinedParameters));
             if (readMethod is not { IsAbstract: false }) continue;
 
