@@ -26,7 +26,7 @@ public static class ZipExtractor
 
         // Uncompressed sizes; clamped to 1 so an empty archive does not divide by zero. Example: 3
         // MB written of 4 MB gives 0.75.
-        var totalBytes = archive.Entries.Sum(e => (long)e.Length);
+        var totalBytes = archive.Entries.Sum(e => e.Length);
         long writtenBytes = 0;
         if (totalBytes <= 0)
         {
