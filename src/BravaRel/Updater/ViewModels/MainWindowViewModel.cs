@@ -78,8 +78,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         // Invoke is synchronous, so the service thread waits until the UI has applied each update.
         // When Current is null the update is dropped.
-        var d = WpfApplication.Current?.Dispatcher;
-        d?.Invoke(() =>
+        WpfApplication.Current?.Dispatcher?.Invoke(() =>
         {
             PhaseTitle = HumanizePhase(p.Phase);
             StatusMessage = p.Message;
@@ -120,8 +119,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private void SetFailure(string message, string? details)
     {
-        var d = WpfApplication.Current?.Dispatcher;
-        d?.Invoke(() =>
+        WpfApplication.Current?.Dispatcher?.Invoke(() =>
         {
             IsFailure = true;
             IsFinished = true;
