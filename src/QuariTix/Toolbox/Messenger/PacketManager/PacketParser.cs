@@ -46,8 +46,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
 
         /// <summary>
         /// Cumulative diagnostics for malformed bytes this parser has dropped while
-        /// resynchronising (errata E1 — see implementation_plan/01 &#167;7). Counts per
-        /// failure category plus the resync-waste figures.
+        /// resynchronising. Counts per failure category plus the resync-waste figures.
         /// </summary>
         public DeserializerStats Stats { get; } = new DeserializerStats();
 
@@ -112,8 +111,8 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
             // Datagram encapsulations (fixed, one message per datagram — e.g. NTP) take
             // the datagram path: the link's own inbound reader is consumed directly, with
             // no Pipe, no synchronisation search and no framing-sequence search. The other
-            // half of the dual path (10.5) is the Pipe-fed loop below, which serves every
-            // stream link and the variable-length datagrams (D-5). Docs/10-generic-framing.md §4-5.
+            // half of the dual path is the Pipe-fed loop below, which serves every
+            // stream link and the variable-length datagrams.
             if (DataLink is IDatagramDataLink datagramLink)
             {
                 await DatagramParserTask(datagramLink);
@@ -122,8 +121,8 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
 
             // The session's state machine drives the whole cycle: register the region,
             // decode it field by field (pulling exactly the bytes each one needs), assemble
-            // — validators and all — then commit or abort. Promoted out of the method into
-            // 09.J.0 so the RX, TX and replay paths all drive one mechanism.
+            // — validators and all — then commit or abort. Promoted out of the method
+            // so the RX, TX and replay paths all drive one mechanism.
             using var session = PacketParserSessionFactory.CreateSession(Recipe, DataLink);
 
             while (true)
@@ -132,8 +131,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
 
                 // Decode the region field by field — pulling exactly the bytes each field
                 // needs — so a variable group's count can be read and the run it governs
-                // pulled before the run is decoded (07.I.2 — Docs/07-variable-length-
-                // fields.md).
+                // pulled before the run is decoded.
                 bool IsFragmentsOk = true;
                 // A null fragment is the session's signal that no complete region is available at
                 // the current position. The fragments gathered so far are then discarded.
@@ -149,13 +147,13 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
 
                 if (!IsFragmentsOk)
                 {
-                    // Synchronisation search (09.J.0): no complete region at the parse
+                    // Synchronisation search: no complete region at the parse
                     // position can be found — discard exactly one byte and continue from the
                     // new position. Each discard is bounded by transport ingest; memory stays
-                    // constant. Below the attached transport model (11.2–11.4, 11.7) this
+                    // constant. Below the attached transport model this
                     // shifts by one byte at a time, so an UART framing error — which desyncs
                     // the link by less than a character — self-heals with no reconnect.
-                    // Cancellation is transport termination, not corruption (11.6): a
+                    // Cancellation is transport termination, not corruption: a
                     // shutdown ends the loop without discarding.
                     if (cancel.IsCancellationRequested)
                         break;
@@ -204,18 +202,18 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         }
 
         /// <summary>
-        /// The datagram receive path (10.5): each transport datagram carries exactly one
+        /// The datagram receive path: each transport datagram carries exactly one
         /// complete message, so the bytes are handed to the <b>existing</b> deserializer —
         /// <see cref="TryParseFrame(byte[], out Packet, out DeserializerError)"/> — directly. No Pipe feeds it, and neither the
         /// synchronisation search nor the framing-sequence search runs; an undecodable
         /// datagram is dropped whole and its rejection counted — there is no stream to
         /// resynchronise on. Repeat datagrams produce identical
-        /// packet streams (D-9). Docs/10-generic-framing.md §4-5.
+        /// packet streams.
         /// </summary>
         private async Task DatagramParserTask(IDatagramDataLink link)
         {
             var cancel = _parserCancelSource.Token;
-            // Acquired through the DataLink contract, not the concrete type (07.L.3), in Start.
+            // Acquired through the DataLink contract, not the concrete type, in Start.
             var reader = _datagramReader!;
             // one frame-scoped session for the loop — same byte-identical decode output
             using var session = PacketParserSessionFactory.CreateSession(Recipe);
@@ -257,7 +255,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         /// Decodes one received datagram — a complete frame — into a packet. Returns <c>false</c>
         /// (with a typed <paramref name="reason"/>) when the frame is structurally invalid.
         /// Public so a consumer's own link layer
-        /// (e.g. a UDP <c>IDataLink</c>) can hand each datagram to the parser; Chunk 09.J — D-5.
+        /// (e.g. a UDP <c>IDataLink</c>) can hand each datagram to the parser.
         /// <para>This entry takes no session, so the region state machine reaches its
         /// documented decode seam through a frame session created on first use and reused
         /// afterwards. The IDatagramDataLink loop above drives a per-task session through
@@ -273,7 +271,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         }
 
         /// <summary>
-        /// The per-datagram decode against a loop-scoped session (10.5): the datagram
+        /// The per-datagram decode against a loop-scoped session: the datagram
         /// receive path reuses one session for the whole loop instead of allocating one
         /// per datagram. TryParseAt resets it before use, so sharing it across sequential
         /// datagrams is safe — the single-threaded receive loop is the only caller.
@@ -305,7 +303,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         /// caller can measure a trial before committing the pipe. <paramref name="tapInvalid"/>
         /// is <c>false</c> for the tail-aware pipe scan, where a trial-rejected candidate is
         /// the expected, non-malicious case and tapping it would flood the malicious-activity
-        /// tap (errata E6).</para>
+        /// tap.</para>
         /// </summary>
         private bool TryParseAt(PacketParserSession session, byte[] data, int start, int available, bool exact,
                                 out Packet packet, out int consumed, out DeserializerError reason,
@@ -349,7 +347,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                   or InvalidOperationException or IndexOutOfRangeException or NullReferenceException)
             {
                 // A malformed or junk region must never escape and kill a receive loop —
-                // untrusted datagrams arrive on the datagram paths and, since 10.8,
+                // untrusted datagrams arrive on the datagram paths and
                 // foreign datagrams on fixed ports. (Short regions surface as an
                 // OverflowException from any length arithmetic a hostile size source
                 // defeats, or an InvalidOperationException from the readers' empty-slice
@@ -373,7 +371,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         }
 
         /// <summary>
-        /// Tail-aware scan of a captured buffer (09.J.5 — errata E6): walks the framing
+        /// Tail-aware scan of a captured buffer: walks the framing
         /// sequences in <paramref name="data"/>, and for each candidate trials the
         /// region decode with the <b>same</b> session engine core and acceptance gates the
         /// live receive path uses (<see cref="TryParseAt"/> → <see cref="GetPacket(List{PacketFragment}, out DeserializerError, bool)"/>).
@@ -478,7 +476,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         }
 
         /// <summary>
-        /// Assembles and validates a packet from already-read fragments (Chunk 09.J.0 — the
+        /// Assembles and validates a packet from already-read fragments (the
         /// data pull, validation and error discard now run in the state machine; this is the
         /// region's whole-frame invariant check, separated from per-frame state so it can
         /// run at additional points of a frame's lifecycle). A failing validator taps the
@@ -510,7 +508,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                         if (!checksumValidator.ValidateChecksum(range, checksum))
                         {
                             // parse level, misrouted: the rejection is an element of the
-                            // classification — real malformed frames tap uniformly (09.J.5)
+                            // classification — real malformed frames tap uniformly
                             if (tapInvalid)
                                 pushInvalidFrame(packet, checksumValidator.Name, DeserializerError.Checksum);
                             reason = DeserializerError.Checksum;
@@ -518,7 +516,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                         }
                         break;
                     case PacketValidatorSync syncValidator:
-                        // validator registry lookup (07.M.3)
+                        // validator registry lookup
                         if (!syncValidator.ValidateSync(packet[validator.Name])) // value null if MissingFields is true
                         {
                             if (tapInvalid)
@@ -531,7 +529,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                     // were not shown to be bad.
                     default:
                         // Engine defect, not bad bytes: an unknown validator class must not
-                        // masquerade as a SyncError in the diagnostics (11.1).
+                        // masquerade as a SyncError in the diagnostics.
                         reason = DeserializerError.Invalid;
                         return null;
                 }
@@ -607,7 +605,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         /// <summary>
         /// Detect and Send the malformed frames captured to the Core, for malicious traffic analysis.
         /// Taps frames whose validation fails, BEFORE they are discarded in the process, as
-        /// events on the main raw queue (10.0.6.1).
+        /// events on the main raw queue.
         /// </summary>
         public bool TapInvalidFrames { get; set; }
 
@@ -623,7 +621,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
             string frameName = "?";
             try
             {
-                // The engine never hard-codes message identifiers (validator registry, 07.M.3),
+                // The engine never hard-codes message identifiers (validator registry),
                 // so the tap works for protocols addressing their messages by numeric id too.
                 var messageTag = packetToSave.GetFieldValue(ProtocolConfig.MessageIdentifier);
                 MessageTag element = PayloadParser.GetMessageTag(messageTag);
@@ -643,7 +641,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
 
         /// <summary>
         /// For SniffProtect in client application: taps frames whose message-identifier
-        /// matched no known spec (09.J.0) — a foreign or corrupted message cannot be
+        /// matched no known spec — a foreign or corrupted message cannot be
         /// named, but still elements of classification and tapped uniformly.
         /// </summary>
         public void PushForeignFrame(Packet packet)
@@ -733,7 +731,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         }
 
         private RawDataQueue mainRawDataQueue;
-        private PacketParserSession _frameSession;  // session reused by the public TryParseFrame (10.5)
+        private PacketParserSession _frameSession;  // session reused by the public TryParseFrame
         private System.Threading.Channels.ChannelReader<byte[]>? _datagramReader;
     }
 }
