@@ -263,11 +263,10 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         /// </summary>
         public bool TryParseFrame(byte[] frame, out Packet packet, out DeserializerError reason)
         {
-            int consumed;
             // One lazily created session serves every call of this overload, and TryParseAt resets
             // it at the start of each call.
             return TryParseAt(_frameSession ??= PacketParserSessionFactory.CreateSession(Recipe),
-                               frame, 0, frame.Length, exact: true, out packet, out consumed, out reason);
+                               frame, 0, frame.Length, exact: true, out packet, out _, out reason);
         }
 
         /// <summary>
@@ -278,10 +277,9 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
         /// </summary>
         private bool TryParseFrame(PacketParserSession session, byte[] frame, out Packet packet, out DeserializerError reason)
         {
-            int consumed;
             // The datagram loop taps invalid frames; the public overload above leaves tapInvalid
             // at its default of false.
-            return TryParseAt(session, frame, 0, frame.Length, exact: true, out packet, out consumed, out reason,
+            return TryParseAt(session, frame, 0, frame.Length, exact: true, out packet, out _, out reason,
                               tapInvalid: true);
         }
 

@@ -199,10 +199,9 @@ public class PacketParserSession : IDisposable
     internal PacketValidatorSync CheckIfSyncValidator(string name)
     {
         // Null when no sync validator has this name; duplicate names throw.
-        var validatorOpt = Recipe._PacketValidators
+        return Recipe._PacketValidators
             .OfType<PacketValidatorSync>()
             .SingleOrDefault(x => x.Name == name);
-        return validatorOpt;
     }
 
     public void AdvancePipeReaderOne()
@@ -229,8 +228,7 @@ public class PacketParserSession : IDisposable
         _dataLinkPipeReader.CancelPendingRead();
         if (_dataLinkPipeReader.TryRead(out var readResult))
         {
-            var buffer = readResult.Buffer;
-            AdvanceReader(buffer, consumeToOffset, false);
+            AdvanceReader(readResult.Buffer, consumeToOffset, false);
         }
     }
 
@@ -385,8 +383,7 @@ public class PacketParserSession : IDisposable
             var index = memory.Span.IndexOf(value);
             if (index != -1)
             {
-                SequencePosition position = buffer.GetPosition(segmentStart + index, buffer.Start);
-                return position;
+                return buffer.GetPosition(segmentStart + index, buffer.Start);
             }
             segmentStart += memory.Length;
         }
@@ -400,8 +397,7 @@ public class PacketParserSession : IDisposable
         var index = IndexNthOfSequence(buffArr, sequence, skipCount);
         if (index >= 0)
         {
-            SequencePosition position = buffer.GetPosition(index, buffer.Start);
-            return position;
+            return buffer.GetPosition(index, buffer.Start);
         }
         return null;
     }

@@ -241,8 +241,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager
                             // bytes leaves 14 bytes for this array.
                             int sizeDefinedField = structures.Where(s => s != arrayField).Sum(s =>
                             {
-                                var childField = (FieldBaseClass)s;
-                                return (int)childField.Size * childField.Length;
+                                return (int)s.Size * s.Length;
                             });
 
                             sizeField = payloadRaw.Length - sizeDefinedField;

@@ -148,9 +148,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             {
                 throw new ArgumentException($"There is no defined message having the name {name}");
             }
-            var message = Message.Create(messageDef, type, payload, Enumerable.Empty<KeyValuePair<string, object>>(), ParentChannel, ref ProtocolInfo);
-
-            return message;
+            return Message.Create(messageDef, type, payload, Enumerable.Empty<KeyValuePair<string, object>>(), ParentChannel, ref ProtocolInfo);
         }
         public Message CreateMessage(string name, MessageType type, IEnumerable<object> payload)
         {
@@ -159,9 +157,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             {
                 throw new ArgumentException($"There is no defined message having the name {name}");
             }
-            var message = Message.Create(messageDef, type, payload, Enumerable.Empty<KeyValuePair<string, object>>(), ParentChannel, ref ProtocolInfo);
-
-            return message;
+            return Message.Create(messageDef, type, payload, Enumerable.Empty<KeyValuePair<string, object>>(), ParentChannel, ref ProtocolInfo);
         }
         public Message CreateMessage(string name, MessageType type)
         {
@@ -256,9 +252,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
 
             var payloadLength = messageDef.CalculatePayloadLength(type, variableLength);
 
-            var totalLength = headerLength + payloadLength;
-
-            return totalLength;
+            return headerLength + payloadLength;
         }
 
         /// <summary>
