@@ -105,7 +105,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
             // Store the name/kind of each part so that callers can use indices
             // to report byte ranges. Only allocated when parts is requested.
             var partInfo = parts == null ? null : new List<(string, PacketPartKind)>();
-            var keepPartialSum = false; // True once the payload has been added, so later fields belong to the trailer
+            var afterPayload = false; // True once the payload has been added, so later fields belong to the trailer
 
             // Pass 1 lays out every part. Length and checksum fields go in as zero-filled
             // placeholders of their declared size and are overwritten in place afterwards.
@@ -121,7 +121,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
                                 message.PayloadValueDictionary.Values));
                                     // serialize aggregated payload
                         partInfo?.Add(("Payload", PacketPartKind.Payload));
-                        keepPartialSum = true;
+                        afterPayload = true;
                         continue;
                     
                     case PacketContainerSection contSection:
@@ -200,7 +200,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
                             partInfo?.Add((
                                 packetField.Name,
                                 PacketFormat._packetValidators.Any(v => v is PacketValidatorChecksum && v.Name.Equals(packetField.Name)) ? PacketPartKind.Checksum :
-                                keepPartialSum ? PacketPartKind.Trailer :
+                                afterPayload ? PacketPartKind.Trailer :
                                 PacketPartKind.Header
                             ));
                         }
@@ -229,11 +229,11 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
                         var startRef = packetLength.Start as StructureIndexReference;
                         var endRef = packetLength.End as StructureIndexReference;
 
-                        string structureA = startRef.Reference.Name;
-                        string structureB = endRef.Reference.Name;
+                        string startName = startRef.Reference.Name;
+                        string endName = endRef.Reference.Name;
 
-                        int startIndex = this.PacketFormat.GetReferencedStructureIndex(structureA, false);
-                        int endIndex = this.PacketFormat.GetReferencedStructureIndex(structureB, true);
+                        int startIndex = this.PacketFormat.GetReferencedStructureIndex(startName, false);
+                        int endIndex = this.PacketFormat.GetReferencedStructureIndex(endName, true);
                         
                         // Compute total length of fields in packetPartList among the range of startIndex and endIndex
 
@@ -276,7 +276,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
                         
                         // These are positions in packetPartList. The dictionary indexer throws
                         // KeyNotFoundException for a name that is not in the structure.
-                        var startValidator = PacketFormat._packetStructureDict[packetValidatorChecksum.Name];
+                        var checksumIndex = PacketFormat._packetStructureDict[packetValidatorChecksum.Name];
                         var startIndex = PacketFormat._packetStructureDict[validatorStartRef.Structure.Name];
                         var endIndex = PacketFormat._packetStructureDict[validatorEndRef.Structure.Name];
 
@@ -288,9 +288,9 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
                         // and 3 joined together.
                         var checksumData = new List<byte>();
 
-                        foreach (var checksum in checksumRange)
+                        foreach (var part in checksumRange)
                         {
-                            checksumData.AddRange(checksum);
+                            checksumData.AddRange(part);
                         }
                         
                         var checksumSpan = (ReadOnlySpan<byte>)(checksumData.ToArray());
@@ -300,7 +300,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Serializers
                         // The hash is written into the zeroed placeholder array from pass 1. The
                         // list holds that same array, so the change reaches the combined packet.
                         packetValidatorChecksum.ChecksumSerializer(
-                            packetPartList[startValidator],
+                            packetPartList[checksumIndex],
                             checksumHash);
                     }
                     else
