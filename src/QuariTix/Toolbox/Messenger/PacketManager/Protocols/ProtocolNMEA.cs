@@ -152,7 +152,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
                 name: "NMEA_Message",
                 identifier: "NMEA");
 
-            var mds = new List<QuariTix.Toolbox.PacketStructures.FieldBase.FieldBaseClass>()
+            var payloadFields = new List<QuariTix.Toolbox.PacketStructures.FieldBase.FieldBaseClass>()
             {
                 new QuariTix.Toolbox.PacketStructures.Fields.ArrayField(
                     name: "NMEA_Payload",
@@ -166,11 +166,11 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
             message.RegisterType(
                   identifier: "NMEA",
                   messageType: QuariTix.Toolbox.BaseStructures.MessengerUtilities.MessageType.Request,
-                  structures: mds);
+                  structures: payloadFields);
             message.RegisterType(
                   identifier: "NMEA",
                   messageType: QuariTix.Toolbox.BaseStructures.MessengerUtilities.MessageType.Response,
-                  structures: mds);
+                  structures: payloadFields);
 
             return new(
                 messageDefs: [message],

@@ -153,12 +153,12 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
         private static PayloadFormat GenereateTSS1PayloadFormat(ProtocolConfig nullProtocolConfig)
         {
             MessageDef def = new MessageDef("TSS1_Message", "TSS1");
-            List<FieldBaseClass> tSS1 = new List<FieldBaseClass>()
+            List<FieldBaseClass> payloadFields = new List<FieldBaseClass>()
             {
                 new ArrayField("TSS1_Payload", ByteOrder.BigEndian, DataType.ASCII, -1),
             };
-            def.RegisterType("TSS1", MessageType.Response, tSS1);
-            def.RegisterType("TSS1", MessageType.Request, tSS1);
+            def.RegisterType("TSS1", MessageType.Response, payloadFields);
+            def.RegisterType("TSS1", MessageType.Request, payloadFields);
 
             return new PayloadFormat(new List<MessageDef>() { def }, nullProtocolConfig, ByteOrder.BigEndian);
         }

@@ -157,12 +157,12 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Protocols
         private static PayloadFormat GenereateTSS1APayloadFormat(ProtocolConfig nullProtocolConfig)
         {
             MessageDef def = new MessageDef("TSS1A_Message", "TSS1A");
-            List<FieldBaseClass> tSS1A = new List<FieldBaseClass>()
+            List<FieldBaseClass> payloadFields = new List<FieldBaseClass>()
             {
                 new ArrayField("TSS1A_Payload", ByteOrder.BigEndian, DataType.ASCII, -1),
             };
-            def.RegisterType("TSS1A", MessageType.Response, tSS1A);
-            def.RegisterType("TSS1A", MessageType.Request, tSS1A);
+            def.RegisterType("TSS1A", MessageType.Response, payloadFields);
+            def.RegisterType("TSS1A", MessageType.Request, payloadFields);
 
             return new PayloadFormat(new List<MessageDef>() { def }, nullProtocolConfig, ByteOrder.BigEndian);
         }
