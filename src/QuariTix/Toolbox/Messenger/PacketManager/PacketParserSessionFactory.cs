@@ -49,10 +49,10 @@ public static class PacketParserSessionFactory
     {
         // The length placeholder occupies no bytes, so the start marker is the first real unit of
         // the first chunk.
-        var message = recipe.First().Where(x => x.Structure.Name != "__PACKETLENGTH__").First();
-        if (message.HasValidator && message.Validator is PacketParserUnitValidatorSync validator)
+        var startUnit = recipe.First().Where(x => x.Structure.Name != "__PACKETLENGTH__").First();
+        if (startUnit.HasValidator && startUnit.Validator is PacketParserUnitValidatorSync validator)
         {
-            startSequence = validator.Sync.GetValue(0, message.Structure.IsBigEndian)!;
+            startSequence = validator.Sync.GetValue(0, startUnit.Structure.IsBigEndian)!;
             return true;
         }
 
@@ -63,8 +63,8 @@ public static class PacketParserSessionFactory
     private static bool ExtractEndSequence(out byte[] endSequence, PacketParserRecipe recipe)
     {
         // The end marker is only looked for on the last unit of the last chunk.
-        var message = recipe.Last().Last();
-        if (message.HasValidator && message.Validator is PacketParserUnitValidatorSync validator)
+        var endUnit = recipe.Last().Last();
+        if (endUnit.HasValidator && endUnit.Validator is PacketParserUnitValidatorSync validator)
         {
             endSequence = validator.Sync.GetValue(0, recipe.Last().Last().Structure.IsBigEndian)!;
             return true;
