@@ -215,9 +215,8 @@ namespace QuariTix.Toolbox
     {
         protected override uint DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
             // Each byte is widened to uint before shifting, e.g. 78 56 34 12 gives 0x12345678.
-            return (uint)buffer[offset + 3] << 24 | (uint)buffer[offset + 2] << 16 | (uint)buffer[offset + 1] << 8 | (uint)buffer[offset];
+            return (uint)buffer[3] << 24 | (uint)buffer[2] << 16 | (uint)buffer[1] << 8 | (uint)buffer[0];
         }
     }
 
@@ -225,10 +224,9 @@ namespace QuariTix.Toolbox
     {
         protected override ulong DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
             // Widened to ulong first, because an int shift count of 32 or more is masked to its
             // low five bits.
-            return (ulong)buffer[offset + 7] << 56 | (ulong)buffer[offset + 6] << 48 | (ulong)buffer[offset + 5] << 40 | (ulong)buffer[offset + 4] << 32 | (ulong)buffer[offset + 3] << 24 | (ulong)buffer[offset + 2] << 16 | (ulong)buffer[offset + 1] << 8 | (ulong)buffer[offset];
+            return (ulong)buffer[7] << 56 | (ulong)buffer[6] << 48 | (ulong)buffer[5] << 40 | (ulong)buffer[4] << 32 | (ulong)buffer[3] << 24 | (ulong)buffer[2] << 16 | (ulong)buffer[1] << 8 | (ulong)buffer[0];
         }
     }
 
@@ -236,8 +234,7 @@ namespace QuariTix.Toolbox
     {
         protected override sbyte DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
-            return (sbyte)buffer[offset];
+            return (sbyte)buffer[0];
         }
     }
 
@@ -245,9 +242,8 @@ namespace QuariTix.Toolbox
     {
         protected override short DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
             // The cast to short keeps the sign: FF FF gives -1.
-            return (short)((buffer[offset + 1] << 8) | buffer[offset]);
+            return (short)((buffer[1] << 8) | buffer[0]);
         }
     }
 
@@ -255,10 +251,9 @@ namespace QuariTix.Toolbox
     {
         protected override int DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
             // The top byte shifted by 24 lands in the sign bit, so 00 00 00 80 gives int.MinValue
             // without a cast.
-            return (buffer[offset + 3] << 24) | (buffer[offset + 2] << 16) | (buffer[offset + 1] << 8) | buffer[offset];
+            return (buffer[3] << 24) | (buffer[2] << 16) | (buffer[1] << 8) | buffer[0];
         }
     }
 
@@ -266,9 +261,8 @@ namespace QuariTix.Toolbox
     {
         protected override long DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
             // Widened to long first, for the same reason as the 64-bit unsigned reader.
-            return (long)buffer[offset + 7] << 56 | (long)buffer[offset + 6] << 48 | (long)buffer[offset + 5] << 40 | (long)buffer[offset + 4] << 32 | (long)buffer[offset + 3] << 24 | (long)buffer[offset + 2] << 16 | (long)buffer[offset + 1] << 8 | (long)buffer[offset];
+            return (long)buffer[7] << 56 | (long)buffer[6] << 48 | (long)buffer[5] << 40 | (long)buffer[4] << 32 | (long)buffer[3] << 24 | (long)buffer[2] << 16 | (long)buffer[1] << 8 | (long)buffer[0];
         }
     }
 
@@ -276,10 +270,9 @@ namespace QuariTix.Toolbox
     {
         protected override float DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
             // BitConverter reads in the machine's byte order, which Deserialize has already
             // arranged.
-            return BitConverter.ToSingle(buffer, offset);
+            return BitConverter.ToSingle(buffer, 0);
         }
 
         public override float ParseString(string text)
@@ -311,8 +304,7 @@ namespace QuariTix.Toolbox
     {
         protected override double DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
-            return BitConverter.ToDouble(buffer, offset);
+            return BitConverter.ToDouble(buffer, 0);
         }
 
         public override double ParseString(string text)
@@ -374,9 +366,8 @@ namespace QuariTix.Toolbox
 
         protected override string DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
             // Bytes above 0x7F decode as '?'.
-            return Encoding.ASCII.GetString(buffer, offset, buffer.Length - offset);
+            return Encoding.ASCII.GetString(buffer, 0, buffer.Length);
         }
 
         public override string ParseString(string text)
@@ -409,9 +400,8 @@ namespace QuariTix.Toolbox
 
         protected override bool DeserializeImplementation(byte[] buffer)
         {
-            int offset = 0;
             // Only the first byte counts, and any nonzero value is true.
-            return BitConverter.ToBoolean(buffer, offset);
+            return BitConverter.ToBoolean(buffer, 0);
         }
 
         public override bool ParseString(string text)
@@ -426,8 +416,7 @@ namespace QuariTix.Toolbox
                 }
                 ulong val = ulong.Parse(text, System.Globalization.NumberStyles.HexNumber);
                 byte[] boolBytes = BitConverter.GetBytes(val);
-                int offset = 0;
-                return BitConverter.ToBoolean(boolBytes, offset);
+                return BitConverter.ToBoolean(boolBytes, 0);
             }
             return StringUtils.StringToBool(text);
         }
