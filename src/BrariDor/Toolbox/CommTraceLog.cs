@@ -140,9 +140,8 @@ public static class CommTraceLog
     /// <summary>Exports trace to a CSV file.</summary>
     public static void SaveCsv(string path)
     {
-        var csv = ToCsv();
         // Encoding.UTF8 writes a byte-order mark ahead of the text.
-        File.WriteAllText(path, csv, Encoding.UTF8);
+        File.WriteAllText(path, ToCsv(), Encoding.UTF8);
     }
 
     /// <summary>Converts timestamp delta to milliseconds (for performance analysis).</summary>

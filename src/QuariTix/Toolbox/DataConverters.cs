@@ -188,8 +188,7 @@ namespace QuariTix.Toolbox
         object IDataConverter.ParseHex(string hex) => ParseHex(hex);
         public T ParseHex(string hex, ByteOrder byteOrder)
         {
-            var array = StringUtils.HexToBytes(hex);
-            return Deserialize(array, byteOrder);
+            return Deserialize(StringUtils.HexToBytes(hex), byteOrder);
         }
         object IDataConverter.ParseHex(string hex, ByteOrder byteOrder) => ParseHex(hex, byteOrder);
     }

@@ -31,7 +31,6 @@ public static class ObjectExtensions
 
     public static string ToCommaSeparatedString(this Array objectArray)
     {
-        var array = objectArray.ToStringArray();
-        return String.Join(", ", array);
+        return String.Join(", ", objectArray.ToStringArray());
     }
 }
