@@ -146,5 +146,5 @@ public static class CommTraceLog
 
     /// <summary>Converts timestamp delta to milliseconds (for performance analysis).</summary>
     public static double TicksToMilliseconds(long timestampDelta)
-        => (double)timestampDelta * 1000.0 / Stopwatch.Frequency;
+        => timestampDelta * 1000.0 / Stopwatch.Frequency;
 }
