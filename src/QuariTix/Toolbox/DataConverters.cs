@@ -548,10 +548,10 @@ namespace QuariTix.Toolbox
             {
                 // value must implement the non-generic IList; ICollection<T> alone is not enough.
                 var array = value as System.Collections.IList;
-                var length2 = array.Count;
-                var result = new byte[length * length2];
+                var count = array.Count;
+                var result = new byte[length * count];
 
-                for (int i = 0; i < length2; i++)
+                for (int i = 0; i < count; i++)
                 {
                     // Elements are packed with no padding: three ints give 12 bytes.
                     Buffer.BlockCopy(ToByteArray(type, array[i]), 0, result, i * length, length);
@@ -598,10 +598,10 @@ namespace QuariTix.Toolbox
             var method = typeof(DataParser).GetMethods().SingleOrDefault(m => m.Name == methodName && m.IsGenericMethod).MakeGenericMethod([type]);
             // Parameters plus return type form the delegate type, e.g. Func<byte[], int, ushort>
             // for FromByteArray<ushort>.
-            var factoryFunc = Expression.GetFuncType(method.GetParameters().Select(p => p.ParameterType).Concat(new[] { method.ReturnType }).ToArray());
+            var funcType = Expression.GetFuncType(method.GetParameters().Select(p => p.ParameterType).Concat(new[] { method.ReturnType }).ToArray());
             return method.IsStatic ?
-            Delegate.CreateDelegate(factoryFunc, method) :
-            Delegate.CreateDelegate(factoryFunc, null, method);
+            Delegate.CreateDelegate(funcType, method) :
+            Delegate.CreateDelegate(funcType, null, method);
         }
 
         public static Delegate GetDataSerializer(this DataType dataType, ByteOrder encoding)
