@@ -34,12 +34,12 @@ public static class RandomUtils
     /// </summary>
     static private string GenerateString(int length, string charset)
     {
-        var str_build = new char[length];
+        var chars = new char[length];
 
-        for (int i = 0; i < str_build.Length; i++)
-            str_build[i] = charset[StaticRandom.Next(charset.Length)];
+        for (int i = 0; i < chars.Length; i++)
+            chars[i] = charset[StaticRandom.Next(charset.Length)];
 
-        return new string(str_build);
+        return new string(chars);
     }
 
     /// <summary>
