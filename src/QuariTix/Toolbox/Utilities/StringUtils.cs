@@ -23,17 +23,17 @@ public static class StringUtils
     {
         static uint[] CreateLookupTableByteToHexString()
         {
-            var tmp = new uint[256];
+            var table = new uint[256];
             for (var i = 0; i < 256; i++)
             {
                 var s = i.ToString("X2");
                 // Packs both hex characters of a byte into one uint, the first in the low 16 bits
                 // and the second in the high 16 bits. For example, 0xAB gives 'A' | ('B' << 16) =
                 // 0x00420041.
-                tmp[i] = s[0] + ((uint)s[1] << 16);
+                table[i] = s[0] + ((uint)s[1] << 16);
             }
 
-            return tmp;
+            return table;
         }
 
         public static readonly uint[] LookupTableByteToHexString = CreateLookupTableByteToHexString();
