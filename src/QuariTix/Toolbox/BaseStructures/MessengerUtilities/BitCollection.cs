@@ -21,11 +21,11 @@ namespace QuariTix.Toolbox.BaseStructures.MessengerUtilities
             {
                 Dictionary<string, BitDef> fieldMap = bitFields
                     .ToDictionary(b => b.Name, b => b);
-                foreach(DictionaryEntry vb in bitmap) {
-                    string key = vb.Key as string;
+                foreach(DictionaryEntry entry in bitmap) {
+                    string key = entry.Key as string;
                     // Values must be boxed as ulong; any other boxed type throws
                     // InvalidCastException.
-                    ulong value = (ulong)vb.Value;
+                    ulong value = (ulong)entry.Value;
                     BitDef field = fieldMap[key];
                     raw = WriteBits(raw, value, field.Offset, field.Mask);
                 }
@@ -34,10 +34,10 @@ namespace QuariTix.Toolbox.BaseStructures.MessengerUtilities
             {
                 int i = 0;
                 List<BitDef> listBitFields = bitFields.ToList();
-                foreach (object vb in bitValues) {
+                foreach (object bitValue in bitValues) {
                     // More values than fields throws; trailing fields without a value stay zero.
                     BitDef bits = listBitFields[i++];
-                    raw = WriteBits(raw, Convert.ToUInt64(vb), bits.Offset, bits.Mask);
+                    raw = WriteBits(raw, Convert.ToUInt64(bitValue), bits.Offset, bits.Mask);
                 }
             }
             return raw;
