@@ -525,70 +525,70 @@ public abstract class PacketDefinitionParserSession : IDisposable
             return length is not null ? payloadSection.Clone(length) : null;
         }
 
-        var section2 = (PacketContainerSection)section;
+        var containerSection = (PacketContainerSection)section;
 
-        if (section2.GetFields(false).HaveMultipleItems(@field => @field.IsIndefiniteLength))
+        if (containerSection.GetFields(false).HaveMultipleItems(@field => @field.IsIndefiniteLength))
         {
             throw new InvalidOperationException();
         }
 
-        var length2 = RealizeStructureLength(section.Length, section) ?? section.Length;
+        var sectionLength = RealizeStructureLength(section.Length, section) ?? section.Length;
         // True whenever realization produced a different length. The cases below also set it when
         // they rewrite the length or a field. A true value means the section is replaced by a
         // clone.
-        var hasIndefiniteLength = section.Length != length2;
-        var fields = section2.GetFields(false).ToList();
+        var isChanged = section.Length != sectionLength;
+        var fields = containerSection.GetFields(false).ToList();
 
-        switch (length2)
+        switch (sectionLength)
         {
             // The section stays indefinite if it has an indefinite field. Otherwise all fields
             // must be fixed, and their total becomes the section length.
             case StructureLengthIndefinite:
-                if (!section2.GetFields(false).Any(@field => @field.IsIndefiniteLength))
+                if (!containerSection.GetFields(false).Any(@field => @field.IsIndefiniteLength))
                 {
-                    if (section2.GetFields(false).Any(@field => !@field.IsFixedLength))
+                    if (containerSection.GetFields(false).Any(@field => !@field.IsFixedLength))
                     {
                         throw new NotImplementedException();
                     }
 
-                    length2 = (StructureLength)section2.GetFields(false).Sum(@field => @field.Size);
-                    hasIndefiniteLength = true;
+                    sectionLength = (StructureLength)containerSection.GetFields(false).Sum(@field => @field.Size);
+                    isChanged = true;
                 }
                 break;
 
             // A relative section length may wrap one indefinite field if the rest are fixed. With
             // no indefinite field, the relative length is dropped in favour of the fixed total.
             case StructureLengthRelative:
-                if (section2.GetFields(false).SingleOrDefault(@field => @field.IsIndefiniteLength) is PacketDataField indefiniteField)
+                if (containerSection.GetFields(false).SingleOrDefault(@field => @field.IsIndefiniteLength) is PacketDataField indefiniteField)
                 {
-                    if (section2.GetFields(false).Where(@field => !@field.IsIndefiniteLength).Any(@field => !@field.IsFixedLength))
+                    if (containerSection.GetFields(false).Where(@field => !@field.IsIndefiniteLength).Any(@field => !@field.IsFixedLength))
                     {
                         throw new NotImplementedException();
                     }
                 }
                 else
                 {
-                    if (section2.GetFields(false).Any(@field => !@field.IsFixedLength))
+                    if (containerSection.GetFields(false).Any(@field => !@field.IsFixedLength))
                     {
                         throw new NotImplementedException();
                     }
 
-                    length2 = (StructureLength)section2.GetFields(false).Sum(@field => @field.Size);
-                    hasIndefiniteLength = true;
+                    sectionLength = (StructureLength)containerSection.GetFields(false).Sum(@field => @field.Size);
+                    isChanged = true;
                 }
                 break;
 
             case StructureLengthAbsolute absoluteLength:
-                if (section2.GetFields(false).SingleOrDefault(@field => @field.IsIndefiniteLength) is PacketDataField variableLengthField)
+                if (containerSection.GetFields(false).SingleOrDefault(@field => @field.IsIndefiniteLength) is PacketDataField variableLengthField)
                 {
-                    var fieldsWithConstantLength = section2.GetFields(false).Where(@field => !@field.IsIndefiniteLength);
-                    if (!length2.IsConstant || fieldsWithConstantLength.Any(@field => !@field.IsFixedLength))
+                    var fieldsWithConstantLength = containerSection.GetFields(false).Where(@field => !@field.IsIndefiniteLength);
+                    if (!sectionLength.IsConstant || fieldsWithConstantLength.Any(@field => !@field.IsFixedLength))
                     {
                         throw new NotImplementedException();
                     }
 
                     int fieldsByteLength = fieldsWithConstantLength.Sum(@field => @field.Size);
-                    int sectionByteLength = (int)length2;
+                    int sectionByteLength = (int)sectionLength;
 
                     // At least one byte must remain for the variable field, so equal sizes are
                     // rejected too.
@@ -613,18 +613,18 @@ public abstract class PacketDefinitionParserSession : IDisposable
                     // Swaps within the list copy; the section gets the new fields only through
                     // the clone below.
                     fields.Swap(variableLengthField, variableLengthField.Clone(newLength));
-                    hasIndefiniteLength = true;
+                    isChanged = true;
                 }
                 else
                 {
-                    if (!length2.IsConstant || section2.GetFields(false).Any(@field => !@field.IsFixedLength))
+                    if (!sectionLength.IsConstant || containerSection.GetFields(false).Any(@field => !@field.IsFixedLength))
                     {
                         throw new NotImplementedException();
                     }
 
                     // Without a variable field, the fixed fields must fill the absolute length
                     // exactly.
-                    if (section2.GetFields(false).Sum(@field => @field.Size) != (int)absoluteLength)
+                    if (containerSection.GetFields(false).Sum(@field => @field.Size) != (int)absoluteLength)
                     {
                         throw new InvalidOperationException();
                     }
@@ -632,7 +632,7 @@ public abstract class PacketDefinitionParserSession : IDisposable
                 break;
         }
 
-        return hasIndefiniteLength ? section2.Clone(length2, fields) : null;
+        return isChanged ? containerSection.Clone(sectionLength, fields) : null;
     }
 
     /// <summary>
@@ -643,9 +643,9 @@ public abstract class PacketDefinitionParserSession : IDisposable
     {
         foreach (PacketSection section in _packetSections)
         {
-            if (section is PacketContainerSection section2)
+            if (section is PacketContainerSection containerSection)
             {
-                foreach (PacketField field in section2.GetFields(includeBitFields))
+                foreach (PacketField field in containerSection.GetFields(includeBitFields))
                 {
                     yield return field;
                 }
