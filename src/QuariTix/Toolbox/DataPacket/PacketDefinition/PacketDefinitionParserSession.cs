@@ -245,8 +245,7 @@ public abstract class PacketDefinitionParserSession : IDisposable
                         if (minSize > (endRefIndex - startRefIndex))
                         {
                             minSize = endRefIndex - startRefIndex;
-                            StructureLengthReference lengthRef = new StructureLengthReference(new StructureReference(packetLength.Name), packetLength.Start, packetLength.End);
-                            _packetSectionPayload.Length = lengthRef;
+                            _packetSectionPayload.Length = new StructureLengthReference(new StructureReference(packetLength.Name), packetLength.Start, packetLength.End);
                         }
 
                     }
@@ -274,8 +273,7 @@ public abstract class PacketDefinitionParserSession : IDisposable
         int endRefIndex = packetStructureList.FindIndex(x => x.Name.Equals(endRefName));
         var referencedFields = _packetStructures.Skip(startRefIndex).Take(endRefIndex - startRefIndex + 1);
 
-        StructureExpression expression = new StructureExpression(Enumerable.Empty<PacketStructure>(), referencedFields, 0);
-        return expression;
+        return new StructureExpression(Enumerable.Empty<PacketStructure>(), referencedFields, 0);
     }
 
     /// <summary>
@@ -301,8 +299,7 @@ public abstract class PacketDefinitionParserSession : IDisposable
             }
             else if (start is StructureIndexReference refstart)
             {
-                var reference = refstart.Reference;
-                startIndex = FindSectionReferenceIndex(reference.Name);
+                startIndex = FindSectionReferenceIndex(refstart.Reference.Name);
             }
             else
             {
@@ -315,8 +312,7 @@ public abstract class PacketDefinitionParserSession : IDisposable
             }
             else if (end is StructureIndexReference refEnd)
             {
-                var reference = refEnd.Reference;
-                endIndex = FindSectionReferenceIndex(reference.Name);
+                endIndex = FindSectionReferenceIndex(refEnd.Reference.Name);
             }
             else
             {
@@ -454,14 +450,12 @@ public abstract class PacketDefinitionParserSession : IDisposable
         StructureExpression expr = new StructureExpression(Enumerable.Empty<PacketStructure>(), Enumerable.Empty<PacketStructure>(),
             - _packetStructures.Skip(startIndex).Take(endIndex - startIndex + 1).Sum(x => x.Size));
 
-        StructureLengthRelative result = new StructureLengthRelative(
+        return new StructureLengthRelative(
             field,
             start,
             end
         )
         { Expression = expr};
-
-        return result;
     }
 
     private void FinalizePacketValidators()
@@ -850,13 +844,12 @@ public abstract class PacketDefinitionParserSession : IDisposable
 
         // The range runs from the first field of the first section to the last field of the third.
         // The offset is minus the summed data-field bytes; with 12 such bytes it is -12.
-        StructureLengthRelative result = new StructureLengthRelative(
+        payload.Length = new StructureLengthRelative(
             payloadSize.GetField("__PACKETLENGTH__"),
             StructureIndex.Parse(start.Name),
             StructureIndex.Parse(end.Name)
         )
         { Expression = new StructureExpression(Array.Empty<PacketStructure>(), Array.Empty<PacketStructure>(), -dataLength) };
-        payload.Length = result;
     }
     public PacketSection? GetSection(string name)
     {

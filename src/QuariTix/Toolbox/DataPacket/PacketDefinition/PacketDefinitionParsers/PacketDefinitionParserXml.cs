@@ -736,9 +736,8 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 			                                                  .Select(node => ParseField(node, sectionIsBigEndian));
 
 			// create new packet section from provided fields
-			PacketContainerSection result = new(sectionName, sectionLength, fields, sectionIsBigEndian)
+			return new PacketContainerSection(sectionName, sectionLength, fields, sectionIsBigEndian)
 				{ IsBigEndian = sectionIsBigEndian };
-			return result;
 		}
 
 		// Payload sections carry no field definitions, so their child nodes are not read.
