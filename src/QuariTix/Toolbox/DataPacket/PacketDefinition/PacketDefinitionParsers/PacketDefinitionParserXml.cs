@@ -231,12 +231,12 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 		foreach (XmlNode checksumNode in nodes.ChildNodes.Cast<XmlNode>())
 		{
 			// Extract checksum parameters
-			string type = AttributeParseName(checksumNode) !;
+			string name = AttributeParseName(checksumNode) !;
 			ChecksumType? checksumtype = AttributeParseEnum<ChecksumType>(checksumNode, "type");
 			IChecksumParameters? parameters = null;
 			// A missing or unrecognized type leaves the parameters null, which is rejected below.
-			if (checksumtype is { } isChecksumType)
-				parameters = isChecksumType switch
+			if (checksumtype is { } checksumTypeValue)
+				parameters = checksumTypeValue switch
 				{
 					ChecksumType.CRC => ParseCrcParameters(checksumNode),
 					ChecksumType.XOR => ParseXorParameters(checksumNode),
@@ -250,7 +250,7 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 			}
 
 			// The sequence is lazy, so a bad definition throws only when enumeration reaches it.
-			yield return new PacketChecksumAlgorithm(type, parameters);
+			yield return new PacketChecksumAlgorithm(name, parameters);
 		}
 	}
 
@@ -274,8 +274,8 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 		ValidatorType? validatorValue = AttributeParseEnum<ValidatorType>(validatorNode, "type");
 		// Only Sync and Checksum are handled. A missing or unknown type falls through to the final
 		// throw, so this method never returns null.
-		if (validatorValue is { } checksumtype)
-			switch (checksumtype)
+		if (validatorValue is { } validatorType)
+			switch (validatorType)
 			{
 				// if the validator is Sync (i.e. it controls for the synchronization bytes), parse the Sync validator
 				case ValidatorType.Sync:
@@ -399,7 +399,7 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 		// Parse according to length type
 		LengthType? type = AttributeParseEnum<LengthType>(lengthNode, "type");
 		// FieldValue is the only supported length type. A missing or unrecognized type throws.
-		if (type is { } isType && isType == LengthType.FieldValue)
+		if (type is { } lengthType && lengthType == LengthType.FieldValue)
 		{
 			// Parse the starting index of the length field
 			StructureIndex? startIndex = AttributeParseIndex(lengthNode, "start");
@@ -617,20 +617,20 @@ public sealed class PacketDefinitionParserXml : PacketDefinitionParser
 					// captured by the pattern is parsed with the field's own parser into a single
 					// list.
 					if (field.IsArray) throw new InvalidOperationException();
-					var valueArray2 = new List<object>();
+					var integerValues = new List<object>();
 					foreach (object? value in valueInteger.Groups["integer"].Captures.Select(x => x.Value).Select(field.Parse))
 					{
 						if (value == null) throw new InvalidOperationException();
-						valueArray2.Add(value);
+						integerValues.Add(value);
 					}
 
 					// A bit field rejects any value above its MaximumValue, even when the parent
 					// field's integer type could hold it.
 					if (field is PacketBitField bitField &&
-					    valueArray2.Cast<IComparable>().Any(value => value.CompareTo(bitField.MaximumValue) > 0))
+					    integerValues.Cast<IComparable>().Any(value => value.CompareTo(bitField.MaximumValue) > 0))
 						throw new InvalidOperationException();
 					
-					return new PacketFieldValueSingle(field.Type, valueArray2);
+					return new PacketFieldValueSingle(field.Type, integerValues);
 				}
 
 				if (valueRange.Success)
