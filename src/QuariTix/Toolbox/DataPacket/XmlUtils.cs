@@ -41,22 +41,22 @@ namespace QuariTix.Toolbox.DataPacket
         /// </summary>
         public static (DataType Type, int? Length) ParseTypeandLength(string datatypeStr, string nodeName)
         {
-            var m = RegexPatternDataType.Match(datatypeStr);
+            var match = RegexPatternDataType.Match(datatypeStr);
 
-            if (!m.Success)
+            if (!match.Success)
                 throw new FormatException("DataType of the given XML node does not have a valid format.");
 
-            var elementType = DataType.GetDataType(m.Groups["name"].Value);
+            var elementType = DataType.GetDataType(match.Groups["name"].Value);
 
             // The exception names nodeName as the parameter so the caller can point at the
             // offending node.
             if (elementType == null)
                 throw new ArgumentOutOfRangeException(nameof(nodeName), "DataType of the given XML node does not correspond to an actual data type.");
 
-            var g = m.Groups["length"];
+            var lengthGroup = match.Groups["length"];
 
             // No brackets means a single element.
-            int? length = g.Success ? StringParsers.Parse<int>(g.Value) : 1;
+            int? length = lengthGroup.Success ? StringParsers.Parse<int>(lengthGroup.Value) : 1;
 
             return (elementType, length);
         }
