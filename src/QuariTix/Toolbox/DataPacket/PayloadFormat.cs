@@ -58,7 +58,7 @@ namespace QuariTix.Toolbox.DataPacket
                 {
                     // A symmetric message registers one tag under its own identifier, with
                     // MessageType.Null.
-                    MessageTagMap.Add((object)messageDef.Identifier, new MessageTag(messageDef.Name));
+                    MessageTagMap.Add(messageDef.Identifier, new MessageTag(messageDef.Name));
                 }
                 else
                 {
@@ -67,7 +67,7 @@ namespace QuariTix.Toolbox.DataPacket
                     // that type's id.
                     foreach (var typeDef in typeDefs)
                     {
-                        MessageTagMap.Add((object)typeDef.Identifier, new MessageTag(messageDef.Name, typeDef.TypeId));
+                        MessageTagMap.Add(typeDef.Identifier, new MessageTag(messageDef.Name, typeDef.TypeId));
                     }
                 }
             }
