@@ -26,9 +26,8 @@ namespace QuariTix.Toolbox.DataPacket.PacketDefinition
         /// <summary>
         /// The list of possible validator types that can be defined in the packet definition file.
         /// </summary>
-        /// <seealso cref="Toolbox.PacketStructures.PacketValidators.SynchEofValidator"/>
-        /// <seealso cref="Toolbox.PacketStructures.PacketValidators.SynchEofBetweenValidator"/>
-        /// <seealso cref="Toolbox.PacketStructures.PacketValidators.ChecksumValidator"/>
+        /// <seealso cref="Toolbox.PacketStructures.PacketValidators.PacketValidatorSync"/>
+        /// <seealso cref="Toolbox.PacketStructures.PacketValidators.PacketValidatorChecksum"/>
         public enum ValidatorType
         {
             /// <summary>
@@ -39,14 +38,13 @@ namespace QuariTix.Toolbox.DataPacket.PacketDefinition
             /// <summary>
             /// The packet validator is a synchronization sequence validator.
             /// </summary>
-            /// <seealso cref="Toolbox.PacketStructures.PacketValidators.SynchEofValidator"/>
-            /// <seealso cref="Toolbox.PacketStructures.PacketValidators.SynchEofBetweenValidator"/>
+            /// <seealso cref="Toolbox.PacketStructures.PacketValidators.PacketValidatorSync"/>
             Sync,
 
             /// <summary>
             /// The packet validator is a checksum validator.
             /// </summary>
-            /// <seealso cref="Toolbox.PacketStructures.PacketValidators.ChecksumValidator"/>
+            /// <seealso cref="Toolbox.PacketStructures.PacketValidators.PacketValidatorChecksum"/>
             Checksum
         }
 
@@ -457,7 +455,7 @@ namespace QuariTix.Toolbox.DataPacket.PacketDefinition
         /// <returns>An enumeration of <see cref="PacketChecksumAlgorithm"/> objects.</returns>
         /// <exception cref="PacketDefinitionParserException">If the packet definition file is malformed.</exception>
         /// <seealso cref="PacketChecksumAlgorithm"/>
-        /// <seealso cref="ChecksumValidator"/>
+        /// <seealso cref="PacketValidatorChecksum"/>
         protected abstract IEnumerable<PacketChecksumAlgorithm> ExtractChecksumAlgorithms(
             PacketDefinitionParserSession session);
 
