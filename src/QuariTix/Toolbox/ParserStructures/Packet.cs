@@ -17,7 +17,7 @@ public class Packet : HashSet<PacketUnit>
 
     public DateTime ReceivedAt { get; init; }
 
-    public Packet(IEnumerable<(PacketParserUnitValue, int)> contents, IEnumerable<ReadOnlyMemory<byte>> _fragmentBytes)
+    public Packet(IEnumerable<(PacketParserUnitValue, int)> contents, IEnumerable<ReadOnlyMemory<byte>> fragmentBytes)
     {
         // Local clock time at construction; an object initializer runs after the constructor, so a
         // caller can still replace it through init.
@@ -34,7 +34,7 @@ public class Packet : HashSet<PacketUnit>
         // Each range is relative to its own fragment, and the paired int is the index of that
         // fragment in the fragment list.
         _packetRanges = contents.ToDictionary((content) => content.Item1.Structure.Name, (content) => (content.Item1.Range, content.Item2));
-        _rawFragmentBytes = _fragmentBytes.ToList();
+        _rawFragmentBytes = fragmentBytes.ToList();
         // The first payload section's value is used, and it must be a byte[] or Cast throws; with
         // no payload section this is an empty array.
         _packetPayload =
@@ -61,10 +61,10 @@ public class Packet : HashSet<PacketUnit>
         (Range range, int fragmentIndex) = _packetRanges[fieldName];
         var fragment = _rawFragmentBytes[fragmentIndex];
 
-        var inFragRange = range.Start.GetOffset(fragment.Length);
+        var inFragmentStart = range.Start.GetOffset(fragment.Length);
 
         var length = range.End.GetOffset(fragment.Length) - range.Start.GetOffset(fragment.Length);
-        return fragment.Slice(inFragRange, length);
+        return fragment.Slice(inFragmentStart, length);
     }
     /// <summary>
     /// Offsets count across all fragments joined in order, and the end is exclusive. A null start
@@ -107,10 +107,10 @@ public class Packet : HashSet<PacketUnit>
     /// With fragments of 4 and 6 bytes, offset 2 in fragment 1 gives 6. An index counted from the
     /// end is counted from the end of its own fragment.
     /// </summary>
-    private int FindIndex(Index _range, int _fragmentIndex)
+    private int FindIndex(Index position, int fragmentIndex)
     {
-        int index = _range.GetOffset(_rawFragmentBytes[_fragmentIndex].Length);
-        for (int i = 0; i < _fragmentIndex; i++)
+        int index = position.GetOffset(_rawFragmentBytes[fragmentIndex].Length);
+        for (int i = 0; i < fragmentIndex; i++)
             index += _rawFragmentBytes[i].Length;
         return index;
     }
@@ -119,14 +119,14 @@ public class Packet : HashSet<PacketUnit>
     /// </summary>
     public byte[] GetRaw()
     {
-        byte[] _raw = new byte[_rawFragmentBytes.Sum((memory) => memory.Length)];
+        byte[] raw = new byte[_rawFragmentBytes.Sum((memory) => memory.Length)];
         var index = 0;
         foreach (var memory in _rawFragmentBytes)
         {
-            memory.Span.CopyTo(_raw.AsSpan(index));
+            memory.Span.CopyTo(raw.AsSpan(index));
             index += memory.Length;
         }
-        return _raw;
+        return raw;
     }
 }
 

@@ -13,10 +13,10 @@ public record PacketFragment
         // Snapshot of the values, so later changes to the source sequence are not seen.
         _values = values.ToArray();
         // Copy so that the changes in the parser does not affect saved values
-        byte[] _rawBytes = bytes.ToArray();
-        var _map = new byte[bytes.Length];
-        Array.Copy(_rawBytes, _map, bytes.Length);
-        Bytes = _map;
+        byte[] rawBytes = bytes.ToArray();
+        var copy = new byte[bytes.Length];
+        Array.Copy(rawBytes, copy, bytes.Length);
+        Bytes = copy;
     }
     public IReadOnlyCollection<PacketParserUnitValue> GetValues() => _values;
 }
