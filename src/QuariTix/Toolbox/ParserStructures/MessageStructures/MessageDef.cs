@@ -152,7 +152,7 @@ namespace QuariTix.Toolbox.ParserStructures.MessageStructures
                     // For the FieldGroup special case, it is instead Group.Fields select Type.Size * length.Sum() for each length group,
                     // effectively meaning that Group.TotalLength = (Group1.L1 + Group1.L2 + ... + Group1.Ln) + (Group2.L1 + Group2.L2 + ... + Group2.Ln) + ...
 
-                    static int calculateLength(FieldBaseClass s, int v) => s.DataType.Size * (s.Length == -1 ? v : s.Length);
+                    static int calculateLength(FieldBaseClass structure, int variableCount) => structure.DataType.Size * (structure.Length == -1 ? variableCount : structure.Length);
 
                     // Inside a group, a -1 length counts as 1 and the group sum is multiplied:
                     // member sizes 1 and 2 with variableLength 3 give (1+2)*3 = 9.

@@ -45,7 +45,7 @@ public class MessageTypeDef
         foreach (var f in typeStructures)
         {
             // Flattens one level only, so a group nested inside a group is added whole.
-            if (f is FieldGroup fStruc) structures.AddRange(fStruc.Fields);
+            if (f is FieldGroup group) structures.AddRange(group.Fields);
             else structures.Add(f);
         }
 
