@@ -498,8 +498,8 @@ namespace QuariTix.Toolbox.DataLinks
             }
 
             // Create and initialize physical link.
-            if (!TryCreateInstanceFromConfig<T>(config, out var m_ethernetPhysicalLink) ||
-                m_ethernetPhysicalLink == null)
+            if (!TryCreateInstanceFromConfig<T>(config, out var link) ||
+                link == null)
             {
                 // Unlike the other failures, being unable to construct the link throws instead of
                 // returning false.
@@ -510,7 +510,7 @@ namespace QuariTix.Toolbox.DataLinks
             {
                 // Attempt to start the physical transport.
                 // If VerifyParametersForConnection passed, this should be valid, but keeping guarded.
-                m_ethernetPhysicalLink.Start();
+                link.Start();
             }
             catch
             {
@@ -522,7 +522,7 @@ namespace QuariTix.Toolbox.DataLinks
             {
                 // Only DataLinkTestException means "not reachable". Any other exception
                 // propagates, after Stop has run in the finally block.
-                m_ethernetPhysicalLink.TestConnection();
+                link.TestConnection();
             }
             catch (DataLinkTestException)
             {
@@ -536,7 +536,7 @@ namespace QuariTix.Toolbox.DataLinks
             {
                 // Runs after both success and failure of TestConnection, so the link is always
                 // stopped on return.
-                m_ethernetPhysicalLink.Stop();
+                link.Stop();
             }
 
             return true;
