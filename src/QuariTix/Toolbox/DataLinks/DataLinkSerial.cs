@@ -73,8 +73,7 @@ namespace QuariTix.Toolbox.DataLinks
         public static IEnumerable<string> GetPortNames()
         {
             // Get available ports from OS
-            string[] portList = SerialPort.GetPortNames();
-            foreach (string port in portList)
+            foreach (string port in SerialPort.GetPortNames())
             {
                 yield return port;
             }

@@ -38,7 +38,7 @@ public class DatalinkTCP : DataLinkStreamBase, IDataLinkEthernet
     /// </summary>
     /// <param name="name">The unique name for this TCP instance.</param>
     public DatalinkTCP(string name)
-        : this(name, (DataLinkConfigTcp)null)
+        : this(name, null)
     {
     }
 

@@ -21,7 +21,7 @@ namespace QuariTix.Toolbox.DataLinks
         /// <summary>
         /// A buffer of at least one maximum datagram lets a single read take any datagram whole.
         /// </summary>
-        public DatalinkUDPDatagram(string name) : base(name, (DataLinkConfigUdp)null, MaxDatagramLength) { }
+        public DatalinkUDPDatagram(string name) : base(name, null, MaxDatagramLength) { }
 
         public DatalinkUDPDatagram(string name, DataLinkConfigUdp config) : base(name, config, MaxDatagramLength) { }
 
