@@ -16,7 +16,7 @@ namespace QuariTix.Toolbox.DataLinks
         /// ChunkSize also caps each read at the buffer length, so a chunk always fits in the memory
         /// handed in.
         /// </summary>
-        public DataLinkFileStream(string name, DataLinkConfigFileStream config) : base(name, config, 4096) { }
+        public DataLinkFileStream(string name, DataLinkConfigFileStream config) : base(name, config, DefaultBufferLength) { }
 
         private FileStream _file;
         private readonly ReplayPacer _pacer = new ReplayPacer();
