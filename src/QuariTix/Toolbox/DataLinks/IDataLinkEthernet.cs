@@ -4,7 +4,7 @@ using System.Net.Sockets;
 namespace QuariTix.Toolbox.DataLinks;
 
 /// <summary>
-/// Parameters of an Ethernet connection, used with a <see cref="TcpDataLink" /> and <see cref="UdpDataLink" />.
+/// Parameters of an Ethernet connection, used with a <see cref="DatalinkTCP" /> and <see cref="DatalinkUDP" />.
 /// </summary>
 public interface IDataLinkEthernet
 {

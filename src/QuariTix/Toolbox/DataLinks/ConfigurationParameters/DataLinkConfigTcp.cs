@@ -1,7 +1,7 @@
 namespace QuariTix.Toolbox.DataLinks.ConfigurationParameters;
 
 /// <summary>
-/// Configuration of a <see cref="DataLink" /> to be used with <see cref="TcpDataLink" />.
+/// Configuration of a <see cref="DataLink" /> to be used with <see cref="DatalinkTCP" />.
 /// </summary>
 public sealed class DataLinkConfigTcp: DataLinkConfigEthernet
 {

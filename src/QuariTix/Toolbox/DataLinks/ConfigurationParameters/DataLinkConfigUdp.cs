@@ -4,7 +4,7 @@ using System.Net.Sockets;
 namespace QuariTix.Toolbox.DataLinks.ConfigurationParameters;
 
 /// <summary>
-/// Configuration of a <see cref="DataLink" /> to be used with <see cref="UdpDataLink" />.
+/// Configuration of a <see cref="DataLink" /> to be used with <see cref="DatalinkUDP" />.
 /// </summary>
 public sealed class DataLinkConfigUdp : DataLinkConfigEthernet
 {
