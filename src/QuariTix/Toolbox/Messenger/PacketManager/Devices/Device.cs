@@ -439,9 +439,9 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
         /// <returns></returns>
         public bool StartChannel(string channelName, out string exMessage, out Exception? error)
         {
-            var serialToConfig = _channels.SingleOrDefault(item => item.Name == channelName);
+            var channel = _channels.SingleOrDefault(item => item.Name == channelName);
 
-            if (serialToConfig == null)
+            if (channel == null)
             {
                 // An unknown channel name is a caller error and throws. Only failures of Start
                 // itself are reported through the out values and the false result.
@@ -450,7 +450,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
 
             try
             {
-                serialToConfig.Start();
+                channel.Start();
                 exMessage = "";
                 error = null;
                 return true;
@@ -516,14 +516,14 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
         /// <returns>the <see cref="ChannelComStateEnum"/> of the channel.</returns>
         public ChannelComStateEnum GetStateEnum(string channelName)
         {
-            var serialToConfig = _channels.SingleOrDefault(item => item.Name == channelName);
+            var channel = _channels.SingleOrDefault(item => item.Name == channelName);
 
-            if (serialToConfig == null)
+            if (channel == null)
             {
                 throw new ArgumentException("Given Channel Name Not Found");
             }
 
-            return serialToConfig.GetStateEnum();
+            return channel.GetStateEnum();
         }
 
         /// <summary>
@@ -1329,8 +1329,8 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
             // One queue is shared by every selected channel, so the stream interleaves messages
             // from all of them in arrival order.
             ParsedMessageQueue parsedMessageQueue = new ParsedMessageQueue();
-            CancellationTokenSource? timeStamp = null;
-            CancellationTokenSource? globalStamp = null;
+            CancellationTokenSource? totalTimeSource = null;
+            CancellationTokenSource? enumCancelSource = null;
 
             try
             {
@@ -1346,13 +1346,13 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
                 // registering does not count. A value of -1 means it never fires.
                 // CancellationTokenSource rejects any other negative value with
                 // ArgumentOutOfRangeException.
-                timeStamp = new CancellationTokenSource(totalListenTime);
+                totalTimeSource = new CancellationTokenSource(totalListenTime);
                 // Either the caller's token or the total-time timer ends the stream. For example,
                 // totalListenTime = 5000 stops enumeration after about 5 s even if the caller
                 // never cancels.
-                globalStamp = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeStamp.Token);
+                enumCancelSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, totalTimeSource.Token);
 
-                while (!globalStamp.IsCancellationRequested)
+                while (!enumCancelSource.IsCancellationRequested)
                 {
                     MessageRecord message;
                     try
@@ -1360,7 +1360,7 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
                         // The per-message timeout and the overall deadline are separate. For
                         // example, timeout = 200 ends the stream after a 200 ms gap between
                         // messages, even if totalListenTime has time left.
-                        if (!parsedMessageQueue.TryDequeue(out message, timeout, globalStamp.Token))
+                        if (!parsedMessageQueue.TryDequeue(out message, timeout, enumCancelSource.Token))
                         {
                             yield break;
                         }
@@ -1391,8 +1391,8 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices
                 }
                 // Disposed in reverse order of creation. The linked source is disposed before the
                 // timer source it listens to.
-                globalStamp?.Dispose();
-                timeStamp?.Dispose();
+                enumCancelSource?.Dispose();
+                totalTimeSource?.Dispose();
             }
         }
 
