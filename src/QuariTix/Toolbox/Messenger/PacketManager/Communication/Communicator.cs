@@ -136,13 +136,13 @@ public abstract class Communicator {
         // Blocks until the communicator is started and no other request is in flight.
         communicatorIdle.WaitOne();
 
-        var parent = request.OwnerChannel!.ChannelAgent;
+        var channelAgent = request.OwnerChannel!.ChannelAgent;
         var received = new List<Response>();
 
         CancellationTokenSource? linkedCts = null;
         var started = false;
         try {
-            parent.StartCommunication(request);
+            channelAgent.StartCommunication(request);
             started = true;
 
             var cancel = ct.HasValue
@@ -156,7 +156,7 @@ public abstract class Communicator {
                 if (send)
                     SendMessage(request);
                 try {
-                    send = !parent.GetResponse(request.Name, out var res, cancel, request.Timeout);
+                    send = !channelAgent.GetResponse(request.Name, out var res, cancel, request.Timeout);
                     if (!send)
                         received.Add(res);
                 } catch (TimeoutException) {
@@ -167,7 +167,7 @@ public abstract class Communicator {
             linkedCts?.Dispose();
             // EndCommunication только при успешном StartCommunication.
             if (started)
-                parent.EndCommunication(request);
+                channelAgent.EndCommunication(request);
             // The idle gate reopens even on exceptions, otherwise every later Communicate would
             // block forever; after a Stop it stays closed until Start opens it.
             if (IsRunning)
