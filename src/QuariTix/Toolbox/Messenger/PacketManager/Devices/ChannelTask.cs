@@ -45,15 +45,15 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
         /// cancelled step faults it and skips the steps after it.
         /// </summary>
         public Task RunAsync(Message message) {
-            Task t = null;
+            Task first = null;
             Task last = null;
             if (PreAction == null) {
-                t = last = new Task(() => Action(message), ActionCancel.Token, TaskCreationOptions.LongRunning);
+                first = last = new Task(() => Action(message), ActionCancel.Token, TaskCreationOptions.LongRunning);
             } else {
-                t = new Task(() => PreAction(message), ActionCancel.Token, TaskCreationOptions.LongRunning);
+                first = new Task(() => PreAction(message), ActionCancel.Token, TaskCreationOptions.LongRunning);
                 // The main action runs as a continuation once setup has succeeded; GetResult
                 // rethrows a failed or cancelled setup instead.
-                last = t.ContinueWith((firstStage) => {
+                last = first.ContinueWith((firstStage) => {
                     firstStage.GetAwaiter().GetResult();
                     Action(message);
                 });
@@ -62,14 +62,14 @@ namespace QuariTix.Toolbox.Messenger.PacketManager.Devices {
             if (PostAction != null) {
                 // Attached to the main action, so the follow-up runs after it and only when it
                 // succeeded.
-                last = last.ContinueWith((action) => {
-                    action.GetAwaiter().GetResult();
+                last = last.ContinueWith((mainStage) => {
+                    mainStage.GetAwaiter().GetResult();
                     PostAction(message);
                 });
             }
 
 
-            t.Start(TaskScheduler.Default);
+            first.Start(TaskScheduler.Default);
             return last;
         }
     }
