@@ -146,7 +146,7 @@ public abstract class Communicator {
             started = true;
 
             var cancel = ct.HasValue
-                ? (linkedCts = CancellationTokenSource.CreateLinkedTokenSource(communicatorCancelSource.Token, ct.Value!)).Token
+                ? (linkedCts = CancellationTokenSource.CreateLinkedTokenSource(communicatorCancelSource.Token, ct.Value)).Token
                 : communicatorCancelSource.Token;
 
             // If GetResponse returns false without a reply, the request is sent again; only a
@@ -193,7 +193,7 @@ public abstract class Communicator {
 
         // Messages with no owner are attributed to this communicator's channel.
         msgChannel = parentChannel!;
-        var channelAgent = msgChannel!.ChannelAgent;
+        var channelAgent = msgChannel.ChannelAgent;
         if (message is Response resp)
             received = channelAgent.OnResponseReceived(resp);
 
